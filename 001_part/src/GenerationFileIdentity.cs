@@ -258,7 +258,7 @@ internal static class GenerationFileIdentity {
 
     private static long? MeasureRetiredAllocation(SafeFileHandle file, uint attributes) {
         const uint CompressedOrEncryptedAttributes = 0x00004800;
-        const uint FilesystemIsRo = 0x08000000;
+        const uint FilesystemIsRo = 0x00080000;
         const int FileStandardInfoClass = 1;
         const uint FileAttributeSparseFile = 0x00000200;
         const uint RetrievalPointersControlCode = 0x00090073;
@@ -385,7 +385,7 @@ internal static class GenerationFileIdentity {
     }
 
     private static SafeFileHandle OpenStreamGuard(SafeFileHandle parent) {
-        const uint FilesystemSupportsTransactions = 0x00040000;
+        const uint FilesystemSupportsTransactions = 0x00200000;
         try {
             var fileSystem = new StringBuilder(32);
             uint serial, maximum, flags;

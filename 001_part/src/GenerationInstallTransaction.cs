@@ -400,7 +400,7 @@ internal sealed class GenerationInstallTransaction : IDisposable {
         if (bootstrapBytes == null || bootstrapBytes.Length == 0) {
             throw new InvalidDataException("BOOTSTRAP_PAYLOAD_MISSING");
         }
-        string target = Path.Combine(root, "ralvaLinLauncher.exe");
+        string target = Path.Combine(root, GenerationThinShellBootstrapAuthority.LegacyRelativePath);
         string expected = GenerationHash.Bytes(bootstrapBytes);
         bool present = GenerationPath.RequirePlainFileOrAbsent(target);
         // An existing bootstrap is never overwritten. It must already hash to the expected bytes,
@@ -430,19 +430,19 @@ internal sealed class GenerationInstallTransaction : IDisposable {
         if (shellBytes == null || shellBytes.Length == 0 || legacyBytes == null || legacyBytes.Length == 0) {
             throw new InvalidDataException("THIN_SHELL_RESOURCE_SET_INCOMPLETE");
         }
-        string shellTarget = Path.Combine(root, "ralvaLinShell.exe");
-        string launcherTarget = Path.Combine(root, "ralvaLinLauncher.exe");
+        string shellTarget = Path.Combine(root, GenerationThinShellBootstrapAuthority.ShellRelativePath);
+        string launcherTarget = Path.Combine(root, GenerationThinShellBootstrapAuthority.LegacyRelativePath);
         string expectedShell = GenerationHash.Bytes(shellBytes);
         string expectedLauncher = GenerationHash.Bytes(legacyBytes);
         bool shellPresent = GenerationPath.RequirePlainFileOrAbsent(shellTarget);
         bool launcherPresent = GenerationPath.RequirePlainFileOrAbsent(launcherTarget);
         GenerationPinnedBootstrapMigrationPlan shellMigration = shellPresent
             ? GenerationPinnedBootstrapMigration.InspectExisting(
-                shellTarget, "ralvaLinShell.exe", "LAUNCHER_SHELL_CONFLICT", shellBytes)
+                shellTarget, GenerationThinShellBootstrapAuthority.ShellRelativePath, "LAUNCHER_SHELL_CONFLICT", shellBytes)
             : null;
         GenerationPinnedBootstrapMigrationPlan launcherMigration = launcherPresent
             ? GenerationPinnedBootstrapMigration.InspectExisting(
-                launcherTarget, "ralvaLinLauncher.exe", "STABLE_BOOTSTRAP_CONFLICT", legacyBytes)
+                launcherTarget, GenerationThinShellBootstrapAuthority.LegacyRelativePath, "STABLE_BOOTSTRAP_CONFLICT", legacyBytes)
             : null;
 
         // Publishing runs only when a file is missing or needs the known unsigned-to-signed
@@ -893,7 +893,7 @@ internal sealed class GenerationInstallTransaction : IDisposable {
                         "archiveSha256", sha, "packageId", expected.Id, "packageKind", expected.Kind));
                 }
                 try {
-                    GenerationMaterialRetention.RecordArchive(root, AttemptId, lease,
+                    GenerationMaterialRetention.RecordArchive(root, AttemptId, this.lease,
                         relative, archiveIdentity, length, sha, previousSha);
                 } catch (Exception ex) {
                     log("TRANSACTION_MATERIAL_OWNERSHIP_UNAVAILABLE:" + ex.GetType().Name);
@@ -1132,7 +1132,7 @@ internal sealed class GenerationInstallTransaction : IDisposable {
             // is captured, so it is part of the sealed tree.
             generationLauncher = GenerationLauncherCandidate.PublishCreateNew(
                 buildingCandidate, Path.Combine(attemptDir, "private-staging"),
-                "ralvaLinGenerationLauncher.exe", generationLauncherBytes);
+                "99SimulatorGenerationLauncher.exe", generationLauncherBytes);
         }
         string buildingIdentity = GenerationFileIdentity.Capture(buildingCandidate);
         namedCandidate = Path.Combine(attemptDir, "candidate.tmp", SealedCandidateName);

@@ -864,7 +864,7 @@ internal static class GenerationMaterialRetention {
                 }
                 RequireClosedMaterialHistory(root, journal, current);
             } else if (GenerationRecovery.VerifyExactAttemptOutcome(
-                root, attemptId, true, !preview && admittedLease == null) == RootDisposition.Unknown)
+                root, attemptId, true, !preview && admittedLease == null) == GenerationExactAttemptOutcome.Unknown)
                 throw new InvalidDataException("RETENTION_EXACT_OUTCOME_UNKNOWN");
             if (batchContext == null || !batchContext.RollbackNamespaceValidated) GenerationRollbackSlot.ValidateNamespace(root);
             // The store directory is created only on a plain clean. Preview and recovery require

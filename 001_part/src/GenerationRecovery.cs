@@ -42,11 +42,11 @@ internal static class GenerationRecovery
         if (inspection.Corrupt || inspection.Terminal || !commitBoundary)
             throw new System.IO.InvalidDataException("COMMIT_BOUNDARY_ATTEMPT_STATE_INVALID");
         var common = GenerationJournal.CommonFrom(inspection.LastReceipt);
-        if (GenerationSystemIntegrationPlan.FromCommon(common) != null)
+        if (GenerationSystemIntegrationPlan.FromCommon(common, false) != null)
         {
             bool integrationReady = string.Equals(
                 inspection.LastState, "SYSTEM_INTEGRATION_STEP_READY", System.StringComparison.Ordinal);
-            var integrationProgress = GenerationSystemIntegrationProtocol.Inspect(inspection);
+            var integrationProgress = GenerationSystemIntegrationProtocol.Inspect(inspection, false);
             // Reaching STEP_READY with a plan counts only when every step is recorded.
             if (integrationReady
                 && integrationProgress.CompletedSteps != GenerationSystemIntegrationPlan.Steps.Length)
@@ -552,7 +552,7 @@ internal static class GenerationRecovery
         var common = GenerationJournal.CommonFrom(inspection.LastReceipt);
         if (string.Equals(inspection.LastState, "COMMITTED", System.StringComparison.Ordinal))
         {
-            var plan = GenerationSystemIntegrationPlan.FromCommon(common);
+            var plan = GenerationSystemIntegrationPlan.FromCommon(common, false);
             GenerationSystemIntegrationProtocol.Inspect(inspection, plan != null);
             var pointerPayload = GenerationJson.String(common, "newPointerPayload", true);
             var pointer = GenerationJson.ParseObject(pointerPayload);
@@ -832,7 +832,7 @@ internal static class GenerationRecovery
                 if (inspection.Retryable) return "SYSTEM_INTEGRATION_JOURNAL_IO_TRANSIENT";
                 if (inspection.Corrupt) return "TXN_ACTIVE_GENERATION_INVALID";
                 common = GenerationJournal.CommonFrom(inspection.LastReceipt);
-                var systemPlan = GenerationSystemIntegrationPlan.FromCommon(common);
+                var systemPlan = GenerationSystemIntegrationPlan.FromCommon(common, false);
                 if (systemPlan != null)
                 {
                     // Without a handler, an attempt that already recorded an integration intent is
@@ -884,7 +884,7 @@ internal static class GenerationRecovery
                             "SYSTEM_INTEGRATION_INTENT", empty);
                         inspection = GenerationJournal.Inspect(attemptDir);
                     }
-                    var progress = GenerationSystemIntegrationProtocol.Inspect(inspection);
+                    var progress = GenerationSystemIntegrationProtocol.Inspect(inspection, false);
                     var steps = GenerationSystemIntegrationPlan.Steps;
                     // "commit" is only a log label for the case where every step is already
                     // recorded.
@@ -906,7 +906,7 @@ internal static class GenerationRecovery
                         if (inspection.Corrupt || inspection.Terminal)
                             return "SYSTEM_INTEGRATION_FORWARD_ONLY_BLOCKED";
                         using (var thinShellWitness = GenerationThinShellBootstrapAuthority.Open(
-                            root, inspection))
+                            root, inspection, false))
                         {
                             var contextFailure = systemPlan.ValidateCurrentUserContext();
                             if (contextFailure != null)
@@ -1009,7 +1009,7 @@ internal static class GenerationRecovery
                 // proof and a final context check. Any failing check leaves the attempt
                 // non-terminal.
                 using (var thinShellWitness = GenerationThinShellBootstrapAuthority.Open(
-                    root, inspection))
+                    root, inspection, false))
                 {
                     var committedProof = VerifyCommitBoundaryAuthorityAndRollbackSet(
                         root, attemptDir, rootLease);

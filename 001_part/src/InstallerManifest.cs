@@ -323,7 +323,7 @@ internal static class ArchiveFileManifestVerifier
             && File.Exists(options.CandidateContainerPath))
                 ? options.CandidateContainerPath : null;
         string looseDir = (!string.IsNullOrWhiteSpace(options.Manifest)
-            && !options.Manifest.StartsWith("99sim-inline-manifest:", StringComparison.Ordinal)
+            && !options.Manifest.StartsWith(InstallerOptions.InlineManifestPrefix, StringComparison.Ordinal)
             && File.Exists(options.Manifest))
                 ? Path.GetDirectoryName(Path.GetFullPath(options.Manifest)) : null;
         ZipArchive openZip = null;

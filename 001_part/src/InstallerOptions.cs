@@ -454,7 +454,7 @@ sealed class InstallerOptions
             try
             {
                 string exeName = Path.GetFileName(Application.ExecutablePath);
-                if (string.Equals(exeName, "Uninstall ralvofen.exe", StringComparison.OrdinalIgnoreCase) ||
+                if (string.Equals(exeName, "Uninstall 99模拟器.exe", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(exeName, "卸载99模拟器.exe", StringComparison.OrdinalIgnoreCase))
                 {
                     options.Uninstall = true;

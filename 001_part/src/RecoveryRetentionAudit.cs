@@ -14,7 +14,7 @@ internal static class RecoveryRetentionAudit {
         try {
             // Proceeds only when the recovery result is for this exact attempt and has a definite
             // outcome.
-            if(recovery.ExactAttemptId!=attempt||recovery.ExactAttemptOutcome==RecoveryAttemptOutcome.NotExact) throw new InvalidDataException("RECOVERY_EXACT_OUTCOME_REQUIRED");
+            if(recovery.ExactAttemptId!=attempt||recovery.ExactAttemptOutcome==GenerationExactAttemptOutcome.Unknown) throw new InvalidDataException("RECOVERY_EXACT_OUTCOME_REQUIRED");
             root=GenerationPath.RequirePlainDirectory(root);
             using(GenerationRootMutex.Acquire(root)) {
                 // Pinned handles collect in retained and are disposed in reverse order in finally,

@@ -439,7 +439,7 @@ internal sealed class RemoteContainerIndex {
                 byte[] frameBytes;
                 bundle = LegalBundle.LoadFromContainer(frame, out frameBytes);
                 // Callers receive the temp ZIP bytes as Base64 behind this prefix.
-                inlineManifest = "99sim-inline-manifest:" + Convert.ToBase64String(frameBytes);
+                inlineManifest = InstallerOptions.InlineManifestPrefix + Convert.ToBase64String(frameBytes);
                 return idx;
             } catch (Exception ex) {
                 string message = ex.Message ?? "";
