@@ -20,7 +20,7 @@ sealed class InstallerOptions
     /// Marks a Manifest value as Base64 of the verified manifest bytes rather than a file path.
     /// </summary>
     public const string InlineManifestPrefix = "alvelor-inline-manifest:";
-    private const int MaxInlineManifestBytes = 1024 * 1024;
+    internal const int MaxInlineManifestBytes = 1024 * 1024;
 
     public string Manifest = "";
     /// <summary>
@@ -563,7 +563,9 @@ sealed class InstallerOptions
     {
         if (CanUsePreferredDrive("D:\\", 10L * 1024 * 1024 * 1024))
             return @"D:\ralvaLin";
-        string systemRoot = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+        // The Windows folder is empty under Mono on Linux, where GetPathRoot("") would throw.
+        string windowsDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        string systemRoot = windowsDir.Length == 0 ? "" : Path.GetPathRoot(windowsDir);
         string best = null;
         long bestFree = 0;
         try

@@ -154,12 +154,7 @@ internal sealed class RemoteContainerIndex {
         // A changed object either fails the If-Range match, giving a non-206 response that throws,
         // or reports a different total here.
         if (probeTotal != total) throw new IOException("REMOTE_CONTAINER_ETAG_CHANGED");
-        int eocd = -1;
-        // Scans backwards from the last position where 22 bytes still fit, so the signature
-        // closest to the end of the file wins.
-        for (int i = tail.Length - 22; i >= 0; i--) {
-            if (BitConverter.ToUInt32(tail, i) == 0x06054b50) { eocd = i; break; }
-        }
+        int eocd = FindEocd(tail);
         if (eocd < 0) throw new InvalidDataException("REMOTE_CONTAINER_EOCD_MISSING");
         long cdEntries = BitConverter.ToUInt16(tail, eocd + 10);
         long cdSize = BitConverter.ToUInt32(tail, eocd + 12);
@@ -251,6 +246,15 @@ internal sealed class RemoteContainerIndex {
             p += 46 + nameLen + extraLen + commentLen;
         }
         return idx;
+    }
+
+    // Scans backwards from the last position where 22 bytes still fit, so the signature
+    // closest to the end of the file wins. -1 when there is none.
+    internal static int FindEocd(byte[] tail) {
+        for (int i = tail.Length - 22; i >= 0; i--) {
+            if (BitConverter.ToUInt32(tail, i) == 0x06054b50) return i;
+        }
+        return -1;
     }
 
     public long ResolveMemberDataOffset(RemoteContainerMember member) {
@@ -438,7 +442,7 @@ internal sealed class RemoteContainerIndex {
                 }
                 byte[] frameBytes;
                 bundle = LegalBundle.LoadFromContainer(frame, out frameBytes);
-                // Callers receive the temp ZIP bytes as Base64 behind this prefix.
+                // Callers receive the latest.json bytes as Base64 behind this prefix.
                 inlineManifest = InstallerOptions.InlineManifestPrefix + Convert.ToBase64String(frameBytes);
                 return idx;
             } catch (Exception ex) {
