@@ -5,7 +5,7 @@ using System.IO;
 
 // static class RenderShot
 // 无人值守的 UI 截图：渲染指定屏并保存为 PNG。
-// 用法: --render-shot <屏>:<输出png>
+// 用法: --render-shot=<屏>:<输出png>
 // 供运维出 UI 对比图用。
 internal static class RenderShot
 {
@@ -17,7 +17,7 @@ internal static class RenderShot
         // path like "C:\shots\a.png" keeps its drive colon.
         if (colon <= 0)
         {
-            Console.Error.WriteLine("render-shot 需要 <屏>:<输出png>");
+            Console.Error.WriteLine("render-shot 需要 <屏>:<输出png>，屏：" + string.Join(", ", InstallerForm.ShotScreens));
             return;
         }
         string screen = spec.Substring(0, colon).Trim();
