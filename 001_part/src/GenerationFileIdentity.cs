@@ -256,7 +256,7 @@ internal static class GenerationFileIdentity {
         return allocated;
     }
 
-    private static long? MeasureRetiredAllocation(SafeFileHandle file, uint attributes) {
+    internal static long? MeasureRetiredAllocation(SafeFileHandle file, uint attributes) {
         const uint CompressedOrEncryptedAttributes = 0x00004800;
         const uint FilesystemIsRo = 0x00080000;
         const int FileStandardInfoClass = 1;
