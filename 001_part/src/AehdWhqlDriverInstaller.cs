@@ -282,7 +282,7 @@ internal static class AehdWhqlDriverInstaller
     /// A present "AEHD" DOS device name is the test for an installed, running driver. Install and
     /// ApplyElevated both skip all work when it holds.
     /// </summary>
-    private static bool IsDeviceReady()
+    internal static bool IsDeviceReady()
     {
         var buf = new StringBuilder(1024);
         return QueryDosDeviceW("AEHD", buf, (uint)buf.Capacity) != 0;
