@@ -8,7 +8,7 @@ packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //'
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 mkdir -p out
 status=0
-MONO_IOMAP=all xvfb-run -a mono "$runner" Tests/bin/Release/net48/Tests.dll -noappdomain -xml out/tests.xml || status=$?
+MONO_IOMAP=all xvfb-run -a mono "$runner" Tests/bin/Release/net48/Tests.dll -noappdomain -parallel none -xml out/tests.xml || status=$?
 python3 - <<'PY'
 import xml.etree.ElementTree as ET
 a = ET.parse("out/tests.xml").getroot().find("assembly")

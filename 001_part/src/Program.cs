@@ -422,6 +422,7 @@ internal sealed class InstallerExecution
                         host.SetProgress(97, "正在完成安装设置与安全校验");
                         host.RecordSessionMilestone(InstallerSessionMilestone.SYSTEM_INTEGRATION_BEGIN);
                         transaction.CompleteSystemIntegration(SystemIntegration.ApplyGenerationStep);
+                        SystemIntegration.StartPostInstallCheck(installDir, publication.PointerJson, delegate (string message) { host.AddLog(message); });
                         host.RecordSessionMilestone(InstallerSessionMilestone.SYSTEM_INTEGRATION_COMPLETE);
                         host.ReportGenerationRetention();
                     }
@@ -621,7 +622,7 @@ internal static class GraphicsExtensions
     /// Arcs are added clockwise from the top-left corner. The caller owns and disposes the returned
     /// path.
     /// </summary>
-    private static GraphicsPath CreateRoundedRectangle(Rectangle bounds, int radius)
+    internal static GraphicsPath CreateRoundedRectangle(Rectangle bounds, int radius)
     {
         // At least 1, so a radius of 0 still gives a non-empty arc rectangle. A radius of 6 gives
         // 12.

@@ -20,7 +20,7 @@ internal static class SetupProgram
         InstallerSessionJournal journal = InstallerSessionJournal.StartForNormalInstall(args);
         InstallerOptions options = InstallerOptions.Parse(args);
         options.SessionJournal = journal;
-        InstallerPerformanceDiagnosticSession diagnostics;
+        InstallerPerformanceDiagnosticSession diagnostics = null;
         string modeError = InstallerPerformanceDiagnosticAdmission.ValidateParsedMode(options)
             ?? InstallerPerformanceDiagnosticAdmission.TryStart(options, out diagnostics);
         if (modeError != null)
