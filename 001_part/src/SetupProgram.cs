@@ -38,7 +38,15 @@ internal static class SetupProgram
         if (!string.IsNullOrWhiteSpace(options.RenderShot))
         {
             Application.EnableVisualStyles();
-            RenderShot.Run(options);
+            try
+            {
+                RenderShot.Run(options);
+            }
+            catch (ArgumentException error)
+            {
+                Console.Error.WriteLine(error.Message);
+                return 2;
+            }
             return 0;
         }
         if (!string.IsNullOrWhiteSpace(options.RecoveryAttemptId))
@@ -75,30 +83,25 @@ internal static class SetupProgram
             return UninstallFlow.RunPurge(options);
         }
 
+        if (!options.Uninstall)
+        {
+            try
+            {
+                options.RequireLegalAdmission();
+            }
+            catch (Exception error)
+            {
+                Console.Error.WriteLine(error.Message);
+                if (!options.Silent) MessageBox.Show(error.Message, "99模拟器安装器", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                if (diagnostics != null) diagnostics.Complete(false, error.Message);
+                return 3;
+            }
+        }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        if (options.Uninstall)
-        {
-            using (InstallerForm form = new InstallerForm(options))
-            {
-                form.EnterUninstallMode(options.Root);
-                Application.Run(form);
-            }
-            return Environment.ExitCode;
-        }
-        try
-        {
-            options.RequireLegalAdmission();
-        }
-        catch (Exception error)
-        {
-            Console.Error.WriteLine(error.Message);
-            if (!options.Silent) MessageBox.Show(error.Message, "99模拟器安装器", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            if (diagnostics != null) diagnostics.Complete(false, error.Message);
-            return 3;
-        }
         using (InstallerForm form = new InstallerForm(options))
         {
+            if (options.Uninstall) form.EnterUninstallMode(options.Root);
             Application.Run(form);
         }
         if (diagnostics != null && !diagnostics.IsCompleted) diagnostics.Complete(false, "INSTALLER_WINDOW_CLOSED");
