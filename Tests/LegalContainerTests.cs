@@ -1,9 +1,12 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.IO.Compression;
+using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // Containers come from stubs/make_container.py; the cloud container is served by
@@ -74,6 +77,65 @@ public class LegalContainerTests : IDisposable
         options.AcceptLegalBundleSha256 = bundleId.ToUpperInvariant();
         options.RequireLegalAdmission();
         Assert.True(options.LegalConsent.IsAcceptedFor(options.CandidateLegalBundle));
+    }
+
+    // The box as it stands at the install click decides, whatever was ticked before.
+    [Fact]
+    public void WelcomeInstallClickFollowsTheAgreementBox()
+    {
+        string container = Path.Combine(temp, "x.alvelor");
+        Python("make_container.py", container);
+        string savedLocalAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA");
+        Environment.SetEnvironmentVariable("LOCALAPPDATA", temp);
+        try
+        {
+            InstallerOptions options = InstallerOptions.Parse(new[] { "--offline-only", "--install-dir=" + Path.Combine(temp, "root") });
+            string error;
+            options.Manifest = InstallerOptions.ExtractManifestFromContainerFile(container, out error, out options.CandidateLegalBundle);
+            options.CandidateContainerPath = container;
+            using (InstallerForm form = new InstallerForm(options))
+            {
+                // Set after the form took its interactive state: no dialog blocks the test, and the
+                // preflight rejection ends on the result screen.
+                options.Silent = true;
+                form.Show();
+                form.Refresh();
+                Rectangle toggle = Field<Rectangle>(form, "agreementToggleRect");
+                Rectangle install = Field<Rectangle>(form, "installRect");
+                Click(form, toggle);
+                Click(form, toggle);
+                Click(form, install);
+                Assert.False(Field<bool>(form, "installing"));
+                Assert.Equal(1, Field<int>(form, "step"));
+                Assert.False(options.LegalConsent.IsAcceptedFor(options.CandidateLegalBundle));
+
+                Click(form, toggle);
+                Click(form, install);
+                Assert.Equal(2, Field<int>(form, "step"));
+                Assert.True(options.LegalConsent.IsAcceptedFor(options.CandidateLegalBundle));
+                Stopwatch waited = Stopwatch.StartNew();
+                while (!form.IsDisposed && Field<bool>(form, "installing") && waited.Elapsed < TimeSpan.FromSeconds(60))
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("LOCALAPPDATA", savedLocalAppData);
+        }
+    }
+
+    internal static void Click(InstallerForm form, Rectangle target)
+    {
+        MouseEventArgs click = new MouseEventArgs(MouseButtons.Left, 1, target.X + target.Width / 2, target.Y + target.Height / 2, 0);
+        typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { click });
+    }
+
+    internal static T Field<T>(InstallerForm form, string name)
+    {
+        return (T)typeof(InstallerForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
     }
 
     [Fact]

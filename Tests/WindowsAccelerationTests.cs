@@ -1,4 +1,7 @@
 using System;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
 using Xunit;
 
 public class WindowsAccelerationTests
@@ -19,5 +22,25 @@ public class WindowsAccelerationTests
         }
         Assert.Equal(12, Enum.GetValues(typeof(WindowsAccelerationState)).Length);
         Assert.Equal(0, (int)WindowsAccelerationState.Unchecked);
+    }
+
+    // "稍后处理" on the result screen declines the offer; the launch box then takes clicks.
+    [Fact]
+    public void LaterLinkDeclinesTheOfferAndFreesTheLaunchBox()
+    {
+        InstallerOptions options = InstallerOptions.Parse(new[] { "--install-dir=" + Path.Combine(Path.GetTempPath(), "later-link-root") });
+        using (InstallerForm form = new InstallerForm(options))
+        {
+            form.PrepareForShot("complete");
+            typeof(InstallerForm).GetField("windowsAcceleration", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(form, WindowsAccelerationState.EnableOffered);
+            Rectangle later = LegalContainerTests.Field<Rectangle>(form, "laterRect");
+            bool launch = LegalContainerTests.Field<bool>(form, "launchAfterInstall");
+            LegalContainerTests.Click(form, later);
+            Assert.Equal(WindowsAccelerationState.Declined, LegalContainerTests.Field<WindowsAccelerationState>(form, "windowsAcceleration"));
+            Assert.Equal(launch, LegalContainerTests.Field<bool>(form, "launchAfterInstall"));
+            LegalContainerTests.Click(form, later);
+            Assert.Equal(!launch, LegalContainerTests.Field<bool>(form, "launchAfterInstall"));
+        }
     }
 }

@@ -20,7 +20,7 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost
     private Image appLogo;
     private Rectangle customToggleRect, browseRect, desktopShortcutRect, startMenuShortcutRect, installRect;
     private Rectangle agreementCheckRect, agreementToggleRect, userAgreementLinkRect, privacyPolicyLinkRect;
-    private Rectangle finishRect, launchToggleRect, installRetryRect, installOpenLogRect, cancelRect;
+    private Rectangle finishRect, launchToggleRect, laterRect, installRetryRect, installOpenLogRect, cancelRect;
     private Rectangle uninstallStartRect, uninstallCancelRect, uninstallKeepChoiceRect, uninstallBackRect, uninstallNextRect,
         uninstallPurgeGoRect, uninstallConfirmCheckRect, uninstallDoneRect, uninstallRetryRect, uninstallOpenLogRect, uninstallPurgeChoiceRect;
     private LegalAgreementLayout legalAgreementLayout;
@@ -70,6 +70,7 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost
         installRect = RC(270, 362 + shift, 220, 46);
         finishRect = RC(280, 384, 200, 44);
         launchToggleRect = RC(304, 331, 208, 24);
+        laterRect = RC(260, 331, 240, 22);
         installRetryRect = RC(394, 384, 140, 44);
         installOpenLogRect = RC(226, 384, 152, 44);
         cancelRect = RC(594, 408, 120, 32);
@@ -281,6 +282,8 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost
         {
             // The launch box is drawn only when launching is possible.
             if (launchToggleRect.Contains(p) && WindowsAccelerationSetup.CanLaunch(windowsAcceleration) && !previewRun) return "launchToggle";
+            // The "稍后处理" link is drawn while an acceleration offer is open.
+            if (laterRect.Contains(p) && WindowsAccelerationSetup.NeedsUserAction(windowsAcceleration)) return "later";
             return finishRect.Contains(p) ? "finish" : null;
         }
         if (failed) return installRetryRect.Contains(p) ? "installRetry" : installOpenLogRect.Contains(p) ? "installOpenLog" : null;
@@ -348,9 +351,6 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost
                 break;
             case "agreementToggle":
                 agreementAccepted = !agreementAccepted;
-                // With a bundle, StartInstall checks the consent recorded for that bundle.
-                if (agreementAccepted && options.CandidateLegalBundle != null)
-                    options.LegalConsent.AcceptInteractive(options.CandidateLegalBundle);
                 Invalidate();
                 break;
             case "customToggle":
@@ -363,10 +363,18 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost
             case "startMenuShortcut": createStartMenuShortcut = !createStartMenuShortcut; Invalidate(); break;
             case "install":
             case "installRetry":
+                // With a bundle, StartInstall checks the consent recorded for it: the box as it
+                // stands at the click records or withdraws it.
+                if (options.CandidateLegalBundle != null)
+                {
+                    if (agreementAccepted) options.LegalConsent.AcceptInteractive(options.CandidateLegalBundle);
+                    else options.LegalConsent.Withdraw();
+                }
                 StartInstall();
                 break;
             case "cancel": ConfirmCancel(); break;
             case "launchToggle": launchAfterInstall = !launchAfterInstall; Invalidate(); break;
+            case "later": windowsAcceleration = WindowsAccelerationState.Declined; Invalidate(); break;
             case "finish": FinishInstall(); break;
             case "installOpenLog":
                 // Reveal the install log in Explorer; errors are ignored.
