@@ -31,15 +31,15 @@ public class PreviewInstallTests
                 typeof(InstallerForm).GetMethod("CompleteInstallPreflight", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(form, new object[] { attempt, Stopwatch.GetTimestamp(), null });
                 Stopwatch waited = Stopwatch.StartNew();
-                while ((bool)Get(form, "installing") && waited.Elapsed < TimeSpan.FromSeconds(60))
+                while (LegalContainerTests.Field<bool>(form, "installing") && waited.Elapsed < TimeSpan.FromSeconds(60))
                 {
                     Application.DoEvents();
                     Thread.Sleep(10);
                 }
-                Assert.True((bool)Get(form, "completed"), (string)Get(form, "failureMessage"));
-                Assert.Equal(100, (int)Get(form, "progress"));
-                Assert.True((bool)Get(form, "previewRun"));
-                Assert.Contains("快捷方式创建完成", File.ReadAllText((string)Get(form, "installLogPath")));
+                Assert.True(LegalContainerTests.Field<bool>(form, "completed"), LegalContainerTests.Field<string>(form, "failureMessage"));
+                Assert.Equal(100, LegalContainerTests.Field<int>(form, "progress"));
+                Assert.True(LegalContainerTests.Field<bool>(form, "previewRun"));
+                Assert.Contains("快捷方式创建完成", File.ReadAllText(LegalContainerTests.Field<string>(form, "installLogPath")));
                 Assert.False(Directory.Exists(root));
             }
         }
@@ -48,11 +48,6 @@ public class PreviewInstallTests
             Environment.SetEnvironmentVariable("LOCALAPPDATA", savedLocalAppData);
             try { Directory.Delete(temp, true); } catch { }
         }
-    }
-
-    private static object Get(InstallerForm form, string name)
-    {
-        return typeof(InstallerForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
     }
 
     private static void Set(InstallerForm form, string name, object value)
