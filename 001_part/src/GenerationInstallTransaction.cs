@@ -639,10 +639,15 @@ internal sealed class GenerationInstallTransaction : IDisposable {
                 if (!archiveReady.Add(leased.Expected.Id)) {
                     throw new InvalidOperationException("PACKAGE_ARCHIVE_ALREADY_RECORDED:" + leased.Expected.Id);
                 }
-                Append("PACKAGE_ARCHIVE_READY", Objects(
+                Dictionary<string, object> archiveReadyObjects = Objects(
                     "archiveBytes", length.ToString(CultureInfo.InvariantCulture),
                     "archiveRelativePath", relative,
-                    "archiveSha256", sha, "packageId", leased.Expected.Id, "packageKind", leased.Expected.Kind));
+                    "archiveSha256", sha, "packageId", leased.Expected.Id, "packageKind", leased.Expected.Kind);
+                if (leased.Verified.ReconstructedViaFileManifest) {
+                    archiveReadyObjects["reconstructedViaFileManifest"] = "true";
+                    archiveReadyObjects["fileManifestSha256"] = (leased.Expected.FileManifestSha256 ?? "").ToLowerInvariant();
+                }
+                Append("PACKAGE_ARCHIVE_READY", archiveReadyObjects);
                 // Retention bookkeeping is best effort. A failure is only logged and does not fail
                 // the install.
                 try {
