@@ -67,8 +67,10 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost {
           if (workspace != null) workspace.DeleteArchiveForRetry(target); else File.Delete(target);
           existing = 0;
         }
-        // A zero-size member is never treated as already present and is always requested.
+        // A zero-size member is never treated as already present. A stored one is written as an
+        // empty file; a deflate one is always requested.
         if (existing == uncompressedSize && uncompressedSize > 0) { UpdateDownloadProgress(completedBefore + uncompressedSize, 0); break; }
+        if (member.Method == 0 && uncompressedSize == 0) { using (var output = OpenOwnedDownloadTarget(target, false, workspace)) output.Flush(true); UpdateDownloadProgress(completedBefore, 0); break; }
         if (existing > 0) AddLog("已发现未完成在线下载（已有 " + (existing / 1048576) + " MB），断点续传中");
         // Only stored members of 16 MiB or more remaining go parallel, since their bytes map
         // one-to-one onto archive offsets.
