@@ -4,7 +4,7 @@ using Xunit;
 
 public class LauncherTests
 {
-    // The setup refuses to install without these three resources (Program.cs ReadEmbeddedExecutable);
+    // The setup refuses to install without these three resources (InstallerExecution.cs ReadEmbeddedExecutable);
     // each must be the right launcher, a .NET executable with an entry point.
     [Theory]
     [InlineData("generation-launcher.exe", "99SimulatorGenerationLauncher", "StableLauncherProgram")]

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 internal sealed partial class InstallerForm : Form, IInstallerExecutionHost {
-    // Fixed by Program.cs: a prepared archive list carries this instead of a path when the
+    // Fixed by InstallerExecution.cs: a prepared archive list carries this instead of a path when the
     // installed component is reused without a download.
     private const string ReuseExistingComponentSentinel = "::REUSE_INSTALLED_COMPONENT::";
     // Legacy side-by-side staging folder under the install root.
