@@ -308,16 +308,16 @@ internal static class GenerationAuthority {
             // handed to the decision.
             retainedTree = generation.TreeSnapshot;
             RequireSharedPointerProjection(pointerDict, generation);
-            string receiptFile;
+            string receiptPayload;
             string receiptIdentityValue;
             if (pointerDetached) {
-                receiptFile = detachedInstallReceiptPayload;
+                receiptPayload = detachedInstallReceiptPayload;
                 receiptIdentityValue = "";
-                GenerationInstallReceipt.VerifyPayload(pointerDict, receiptFile);
+                GenerationInstallReceipt.VerifyPayload(pointerDict, receiptPayload);
             } else {
-                receiptFile = GenerationInstallReceipt.ReadVerifiedPayload(d.Root, pointerDict, out receiptIdentityValue);
+                receiptPayload = GenerationInstallReceipt.ReadVerifiedPayload(d.Root, pointerDict, out receiptIdentityValue);
             }
-            string receiptSha = GenerationHash.Text(receiptFile);
+            string receiptSha = GenerationHash.Text(receiptPayload);
             // Detached callers pass null identities, which skips the physical-identity checks in
             // the binding.
             GenerationAttemptInspection publishAttempt = VerifyPublishedAttemptBinding(d.Root, pointerDict, pointerRaw, manifestSha, receiptSha, pointerDetached ? null : pointerIdentity, pointerDetached ? null : receiptIdentityValue);
@@ -368,7 +368,7 @@ internal static class GenerationAuthority {
             d.LauncherIdentity = pointerLauncherPresent ? generation.LauncherIdentity : "";
             d.PointerPayload = pointerRaw;
             d.PointerIdentity = pointerIdentity;
-            d.InstallReceiptPayload = receiptFile;
+            d.InstallReceiptPayload = receiptPayload;
             d.InstallReceiptSha256 = receiptSha;
             d.InstallReceiptIdentity = receiptIdentityValue;
             if (retainReuseTree) {
@@ -449,16 +449,16 @@ internal static class GenerationAuthority {
             GenerationJson.String(objects, "installReceiptIdentity", true),
             inspection);
         Dictionary<string, object> activatedObjects = null;
-        Dictionary<string, object> published = null;
-        Dictionary<string, object> receiptJournal = null;
+        Dictionary<string, object> publishIntentObjects = null;
+        Dictionary<string, object> receiptIntentObjects = null;
         // If a state repeats, its last receipt wins.
         foreach (Dictionary<string, object> receipt in inspection.Receipts) {
             string state = GenerationJson.String(receipt, "state", true);
             if (state == "CANDIDATE_READY") activatedObjects = GenerationJson.Object(receipt, "objects");
-            if (state == "PUBLISH_INTENT") published = GenerationJson.Object(receipt, "objects");
-            if (state == "INSTALL_RECEIPT_INTENT") receiptJournal = GenerationJson.Object(receipt, "objects");
+            if (state == "PUBLISH_INTENT") publishIntentObjects = GenerationJson.Object(receipt, "objects");
+            if (state == "INSTALL_RECEIPT_INTENT") receiptIntentObjects = GenerationJson.Object(receipt, "objects");
         }
-        if (activatedObjects == null || published == null || receiptJournal == null) {
+        if (activatedObjects == null || publishIntentObjects == null || receiptIntentObjects == null) {
             throw new InvalidDataException("RETENTION_COMMITTED_PUBLICATION_INCOMPLETE");
         }
         string adoption = GenerationJson.String(activatedObjects, "adoption", true);
@@ -469,20 +469,20 @@ internal static class GenerationAuthority {
         if (adoption != "idempotent_existing" && adoption != "same_volume_directory_rename"
             || GenerationJson.String(activatedObjects, "versionPath", true) != "versions/" + GenerationJson.String(pointer, "generationId", true)
             || GenerationJson.String(objects, "versionDirectoryIdentity", true) != versionDirectoryIdentity
-            || GenerationJson.String(published, "expectedVersionIdentity", true) != versionDirectoryIdentity
-            || GenerationJson.String(published, "intendedPointerPayload", true) != pointerRaw
-            || GenerationJson.String(published, "intendedPointerSha256", true) != GenerationHash.Text(pointerRaw)
-            || GenerationJson.String(published, "intendedPointerIdentity", true) != GenerationJson.String(objects, "activePointerIdentity", true)
-            || GenerationJson.String(receiptJournal, "activePointerSha256", true) != GenerationHash.Text(pointerRaw)
-            || GenerationJson.String(receiptJournal, "activePointerIdentity", true) != GenerationJson.String(objects, "activePointerIdentity", true)) {
+            || GenerationJson.String(publishIntentObjects, "expectedVersionIdentity", true) != versionDirectoryIdentity
+            || GenerationJson.String(publishIntentObjects, "intendedPointerPayload", true) != pointerRaw
+            || GenerationJson.String(publishIntentObjects, "intendedPointerSha256", true) != GenerationHash.Text(pointerRaw)
+            || GenerationJson.String(publishIntentObjects, "intendedPointerIdentity", true) != GenerationJson.String(objects, "activePointerIdentity", true)
+            || GenerationJson.String(receiptIntentObjects, "activePointerSha256", true) != GenerationHash.Text(pointerRaw)
+            || GenerationJson.String(receiptIntentObjects, "activePointerIdentity", true) != GenerationJson.String(objects, "activePointerIdentity", true)) {
             throw new InvalidDataException("RETENTION_COMMITTED_PUBLICATION_MISMATCH");
         }
-        string receiptPayload = GenerationJson.String(receiptJournal, "intendedInstallReceiptPayload", true);
+        string receiptPayload = GenerationJson.String(receiptIntentObjects, "intendedInstallReceiptPayload", true);
         // The payload is checked against the pointer before its hash and identity are compared.
         GenerationInstallReceipt.VerifyPayload(pointer, receiptPayload);
-        if (GenerationJson.String(receiptJournal, "intendedInstallReceiptSha256", true) != GenerationHash.Text(receiptPayload)
+        if (GenerationJson.String(receiptIntentObjects, "intendedInstallReceiptSha256", true) != GenerationHash.Text(receiptPayload)
             || GenerationJson.String(objects, "installReceiptSha256", true) != GenerationHash.Text(receiptPayload)
-            || GenerationJson.String(receiptJournal, "intendedInstallReceiptIdentity", true) != GenerationJson.String(objects, "installReceiptIdentity", true)) {
+            || GenerationJson.String(receiptIntentObjects, "intendedInstallReceiptIdentity", true) != GenerationJson.String(objects, "installReceiptIdentity", true)) {
             throw new InvalidDataException("RETENTION_COMMITTED_INSTALL_RECEIPT_MISMATCH");
         }
     }
@@ -500,8 +500,8 @@ internal static class GenerationAuthority {
         // retried.
         if (!ns.Exists || ns.Corrupt) throw new InvalidDataException("GENERATION_COMPONENT_OWNER_HISTORY_INVALID");
         string ownerPath = "versions/" + reference.OwnerGenerationId;
-        foreach (string guid in ns.Attempts) {
-            GenerationAttemptInspection txInspection = GenerationJournal.Inspect(guid);
+        foreach (string txDir in ns.Attempts) {
+            GenerationAttemptInspection txInspection = GenerationJournal.Inspect(txDir);
             if (txInspection.Retryable) throw new IOException("GENERATION_COMPONENT_OWNER_HISTORY_UNREADABLE");
             if (txInspection.Corrupt) throw new InvalidDataException("GENERATION_COMPONENT_OWNER_HISTORY_INVALID");
             if (!txInspection.Terminal || txInspection.LastState != "COMMITTED") continue;

@@ -71,9 +71,9 @@ internal static class GenerationClosedHistory
 		string vault = GenerationPath.RequireOwnedPlainDirectory(root, relative, false);
 		foreach (string group in Directory.GetFileSystemEntries(vault))
 		{
-			string plan = Path.GetFileName(group);
-			Require(GroupName.IsMatch(plan));
-			string dir = GenerationPath.RequireOwnedPlainDirectory(vault, plan, false);
+			string groupName = Path.GetFileName(group);
+			Require(GroupName.IsMatch(groupName));
+			string dir = GenerationPath.RequireOwnedPlainDirectory(vault, groupName, false);
 			System.Collections.Generic.HashSet<string> names = new System.Collections.Generic.HashSet<string>(Directory.GetFileSystemEntries(dir).Select(Path.GetFileName), StringComparer.Ordinal);
 			// A group without slot.json can only be empty or hold a lone plan.json. This is what
 			// remains when Archive published the plan but the transaction never committed.
@@ -84,7 +84,7 @@ internal static class GenerationClosedHistory
 			}
 			System.Collections.Generic.Dictionary<string, object> declaredValue = GenerationJson.ParseObject(GenerationDurableFile.ObserveStagedText(Path.Combine(dir, "plan.json")).Payload);
 			GenerationStagedText slotOnDisk = GenerationDurableFile.ObserveStagedText(Path.Combine(dir, "slot.json"));
-			Require(plan == GenerationHash.Text(slotOnDisk.Identity + "|" + slotOnDisk.Sha256) && GenerationJson.String(declaredValue, "rootIdentity", true) == GenerationFileIdentity.Capture(root) && GenerationJson.String(declaredValue, "slotIdentity", true) == slotOnDisk.Identity && GenerationJson.String(declaredValue, "slotSha256", true) == slotOnDisk.Sha256);
+			Require(groupName == GenerationHash.Text(slotOnDisk.Identity + "|" + slotOnDisk.Sha256) && GenerationJson.String(declaredValue, "rootIdentity", true) == GenerationFileIdentity.Capture(root) && GenerationJson.String(declaredValue, "slotIdentity", true) == slotOnDisk.Identity && GenerationJson.String(declaredValue, "slotSha256", true) == slotOnDisk.Sha256);
 			System.Collections.Generic.Dictionary<string, object> slotValue = GenerationJson.ParseObject(slotOnDisk.Payload);
 			string groupGeneration = GenerationJson.String(slotValue, "generationId", true);
 			GenerationRollbackSlotProof slot = new GenerationRollbackSlotProof{GenerationId = groupGeneration, RelativePath = "install/rollback/" + groupGeneration + ".json", Identity = slotOnDisk.Identity, Sha256 = slotOnDisk.Sha256, GenerationDirectoryIdentity = GenerationJson.String(slotValue, "generationDirectoryIdentity", true)};
@@ -213,7 +213,7 @@ internal static class GenerationClosedHistory
 		if (!slots.TryGetValue(gid, out rollbackSlot)) return null;
 		if (rollbackSlot.GenerationDirectoryIdentity != ownerIdentity) return "HOLD_SLOT_OWNER_IDENTITY";
 		// Ordinal sort fixes the move order. Add throws if an attempt id repeats.
-		System.Collections.Generic.SortedDictionary<string, GenerationAttemptInspection> local = new System.Collections.Generic.SortedDictionary<string, GenerationAttemptInspection>(StringComparer.Ordinal);
+		System.Collections.Generic.SortedDictionary<string, GenerationAttemptInspection> selected = new System.Collections.Generic.SortedDictionary<string, GenerationAttemptInspection>(StringComparer.Ordinal);
 		System.Collections.Generic.Dictionary<string, object> planned = new System.Collections.Generic.Dictionary<string, object>();
 		foreach (GenerationAttemptInspection h in history)
 		{
@@ -233,22 +233,22 @@ internal static class GenerationClosedHistory
 			if (!GenerationMaterialRetention.IsSettledForArchive(root, h.AttemptId, current.PointerPayload)) return "HOLD_TRANSACTION_MATERIAL";
 			if (h.LastState == "COMMITTED") GenerationAuthority.VerifyHistoricalCommittedMaterial(root, h);
 			RequireSlotHistory(root, h, rollbackSlot, current);
-			local.Add(h.AttemptId, h);
+			selected.Add(h.AttemptId, h);
 			planned[h.AttemptId] = Proof(h);
 		}
-		if (local.Count == 0) return "KEEP_ORIGINAL_ROLLBACK_SLOT";
+		if (selected.Count == 0) return "KEEP_ORIGINAL_ROLLBACK_SLOT";
 		// Without collect this is only an eligibility check, and nothing on disk is created.
 		if (!collect) return "ELIGIBLE_CLOSED_ROLLBACK_SLOT";
 		// Tree and consumers are checked before any vault or group directory is created.
 		verifyTree();
-		string heldA = consumers();
-		if (heldA != null) return heldA;
+		string heldBeforeMove = consumers();
+		if (heldBeforeMove != null) return heldBeforeMove;
 		string slotHash = GenerationHash.Text(rollbackSlot.Identity + "|" + rollbackSlot.Sha256);
 		// Any rolled-back attempt sends the whole group to the v2 vault, because Read rejects
 		// ROLLED_BACK attempts in the v1 vault.
-		string rollbackVaultRelative = local.Values.Any(h => h.LastState == "ROLLED_BACK") ? RollbackVault : Vault;
+		string vaultRelative = selected.Values.Any(h => h.LastState == "ROLLED_BACK") ? RollbackVault : Vault;
 		string archiveRoot = GenerationPath.RequireOwnedPlainDirectory(
-			GenerationPath.RequireOwnedPlainDirectory(root, rollbackVaultRelative, true), slotHash, true);
+			GenerationPath.RequireOwnedPlainDirectory(root, vaultRelative, true), slotHash, true);
 		// Mirrors exactly the fields ReadVault checks: root identity, slot identity and hash, and
 		// one proof per attempt compared in canonical form.
 		string payload = GenerationJson.Canonical(new System.Collections.Generic.Dictionary<string, object>{{ "rootIdentity", GenerationFileIdentity.Capture(root) }, { "slotIdentity", rollbackSlot.Identity }, { "slotSha256", rollbackSlot.Sha256 }, { "attempts", planned }});
@@ -258,7 +258,7 @@ internal static class GenerationClosedHistory
 		{
 			GenerationRetirement.PinToRoot(root, archiveRoot, pins);
 			pins.Add(GenerationFileIdentity.OpenPinnedDirectory(Path.GetDirectoryName(rollbackSlot.Path)));
-			pins.Add(GenerationFileIdentity.OpenPinnedDirectory(Path.GetDirectoryName(local.Values.First().Directory)));
+			pins.Add(GenerationFileIdentity.OpenPinnedDirectory(Path.GetDirectoryName(selected.Values.First().Directory)));
 			// The plan is written outside the transaction. A plan left by an interrupted run is
 			// reused only if its payload is identical.
 			if (!GenerationPath.RequirePlainFileOrAbsent(plan)) GenerationDurableFile.PublishNewText(archiveRoot, plan, payload);
@@ -268,7 +268,7 @@ internal static class GenerationClosedHistory
 				// A failed CreateTransaction returns INVALID_HANDLE_VALUE. Unavailable must run
 				// right after it so the last Win32 error is still the one this call set.
 				if (tx.IsInvalid) return Unavailable();
-				foreach (GenerationAttemptInspection h in local.Values)
+				foreach (GenerationAttemptInspection h in selected.Values)
 				{
 					string to = Path.Combine(archiveRoot, h.AttemptId);
 					System.Collections.Generic.Dictionary<string, object> expected = (System.Collections.Generic.Dictionary<string, object>)planned[h.AttemptId];
@@ -281,9 +281,9 @@ internal static class GenerationClosedHistory
 				if (interrupt != null) interrupt("archive-staged");
 				// Consumers are checked again because one may have appeared while the moves were
 				// staged.
-				string heldB = consumers();
-				if (heldB != null) return heldB;
-				foreach (GenerationAttemptInspection h in local.Values)
+				string heldAfterStaging = consumers();
+				if (heldAfterStaging != null) return heldAfterStaging;
+				foreach (GenerationAttemptInspection h in selected.Values)
 				{
 					// Outside the transaction, the directory is still seen at its old path. This
 					// confirms that its journal did not gain receipts since planning.

@@ -360,13 +360,13 @@ internal sealed class GenerationConsumerReferences : IDisposable {
             string[] avdEntries = Children(avdDir); string config = Path.Combine(avdDir, "config.ini");
             ConfigOverrides(config, avdDir);
             // GenPath reports KEEP when the AVD's image lies in the candidate generation.
-            string sysdir = Normal(Ini(config, "image.sysdir.1", true)[0]), gidC = GenPath(sysdir, "KEEP_AVD_IMAGE_GENERATION");
+            string sysdir = Normal(Ini(config, "image.sysdir.1", true)[0]), imageGeneration = GenPath(sysdir, "KEEP_AVD_IMAGE_GENERATION");
             // Backslashes become slashes and a trailing slash is dropped before the pattern check.
             // The config sysdir must then equal cache/generations/<gid>/sdk/<that path> for the
             // registry's own generation.
             var expectedSysdir = (Field(row, "sysdir") ?? "").Replace('\\', '/').TrimEnd('/');
             Require(Regex.IsMatch(expectedSysdir, "^system-images/android-[0-9]+/[a-zA-Z0-9._-]+/[a-zA-Z0-9_-]+\\z")
-                && gid == gidC && Names.Equals(sysdir, Normal(Path.Combine(root, "cache", "generations", gid, "sdk", expectedSysdir))),
+                && gid == imageGeneration && Names.Equals(sysdir, Normal(Path.Combine(root, "cache", "generations", gid, "sdk", expectedSysdir))),
                 "HOLD_CONFLICTING_INSTANCE_IMAGE");
             GenerationPath.RequirePlainDirectory(sysdir);
             if (Has(avdEntries, "hardware-qemu.ini")) Hardware(Path.Combine(avdDir, "hardware-qemu.ini"), avdDir);
@@ -627,11 +627,11 @@ internal sealed class GenerationConsumerReferences : IDisposable {
             return 0;
         }
         Require(format == "raw" || format == "qcow2", "HOLD_UNKNOWN_BACKING_FORMAT");
-        stream.Position = (long)off; string raw2 = Utf8.GetString(Bytes(stream, (int)len)), backing;
+        stream.Position = (long)off; string backingName = Utf8.GetString(Bytes(stream, (int)len)), backing;
         // A relative backing name must be one of the known disk leaves and resolves inside this
         // AVD.
-        if (Path.IsPathRooted(raw2)) backing = Normal(raw2);
-        else { Require(Has(DiskNames, raw2), "HOLD_EXTERNAL_OR_AMBIGUOUS_BACKING"); backing = Path.Combine(avd, raw2); }
+        if (Path.IsPathRooted(backingName)) backing = Normal(backingName);
+        else { Require(Has(DiskNames, backingName), "HOLD_EXTERNAL_OR_AMBIGUOUS_BACKING"); backing = Path.Combine(avd, backingName); }
         observations.Add("backing:" + backing);
         // GenPath runs before the hold, so a backing file inside the candidate generation reports
         // KEEP instead.
@@ -763,11 +763,11 @@ internal sealed class GenerationConsumerReferences : IDisposable {
             foreach (string gid in Children(generations)) {
                 Require(Gid.IsMatch(gid), "HOLD_UNKNOWN_CACHE_CONSUMER");
                 string generation = Path.Combine(generations, gid), proof = Path.Combine(generation, "sysimg-authority.json");
-                string[] golden = Children(generation);
-                foreach (string childGeneration in golden) Require(childGeneration == "sdk" || childGeneration == "sysimg-authority.json", "HOLD_UNKNOWN_CACHE_CONSUMER");
+                string[] children = Children(generation);
+                foreach (string childGeneration in children) Require(childGeneration == "sdk" || childGeneration == "sysimg-authority.json", "HOLD_UNKNOWN_CACHE_CONSUMER");
                 // An empty generation directory holds no consumer.
-                if (golden.Length == 0) continue;
-                Require(Has(golden, "sdk") && Has(golden, "sysimg-authority.json"), "HOLD_CACHE_AUTHORITY_UNKNOWN");
+                if (children.Length == 0) continue;
+                Require(Has(children, "sdk") && Has(children, "sysimg-authority.json"), "HOLD_CACHE_AUTHORITY_UNKNOWN");
                 var row = Json(proof); string sysimg = Normal(Field(row, "sysimgDir"));
                 Require(Field(row, "generationId") == gid && Under(sysimg, Path.Combine(generation, "sdk", "system-images"))
                     && Regex.IsMatch(Field(row, "fingerprint") ?? "", "^[0-9a-f]{64}\\z"), "HOLD_CACHE_AUTHORITY_UNKNOWN");

@@ -52,17 +52,17 @@ internal static class GenerationDurableFile {
         GenerationPath.RequirePlainDirectory(stagingDirectory);
         GenerationPath.RequirePlainDirectory(Path.GetDirectoryName(target));
         // The random 32-hex-digit name keeps concurrent publishes in one staging directory apart.
-        string stable = Path.Combine(stagingDirectory, ".publish-" + Guid.NewGuid().ToString("N"));
-        CreateNewBytes(stable, bytes);
+        string stagedPath = Path.Combine(stagingDirectory, ".publish-" + Guid.NewGuid().ToString("N"));
+        CreateNewBytes(stagedPath, bytes);
         string expected = GenerationHash.Bytes(bytes);
-        if (!string.Equals(GenerationHash.File(stable), expected, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(GenerationHash.File(stagedPath), expected, StringComparison.OrdinalIgnoreCase))
             throw new IOException("STAGED_PUBLICATION_HASH_MISMATCH");
         GenerationPath.RequirePlainDirectory(stagingDirectory);
-        GenerationFileIdentity.CaptureImmutableFile(stable);
+        GenerationFileIdentity.CaptureImmutableFile(stagedPath);
         GenerationPath.RequireAbsentPath(GenerationPath.RequirePlainDirectory(Path.GetDirectoryName(target)), Path.GetFileName(target));
         // File.Move never overwrites, so a target created after the absence check makes this throw
         // instead of being clobbered.
-        File.Move(stable, target);
+        File.Move(stagedPath, target);
         // A mismatch throws with the file already at target. Nothing is removed.
         if (!string.Equals(GenerationHash.File(target), expected, StringComparison.OrdinalIgnoreCase))
             throw new IOException("PUBLISHED_FILE_HASH_MISMATCH:" + Path.GetFileName(target));
@@ -112,12 +112,12 @@ internal static class GenerationDurableFile {
         CreateNewText(replacement, content);
         // Null and empty both mean the target must be absent. For example, expectedContent "" with
         // an existing empty file fails with a presence mismatch.
-        bool repeatable = !string.IsNullOrEmpty(expectedContent);
+        bool targetExpected = !string.IsNullOrEmpty(expectedContent);
         try {
             bool targetExists = GenerationPath.RequirePlainFileOrAbsent(target);
             // If a file is expected, the target must be present; if none is expected, it must be
             // absent. Either mismatch aborts before anything moves.
-            if (targetExists != repeatable) throw new InvalidOperationException("ATOMIC_REPLACE_CAS_PRESENCE_MISMATCH");
+            if (targetExists != targetExpected) throw new InvalidOperationException("ATOMIC_REPLACE_CAS_PRESENCE_MISMATCH");
             if (!targetExists) {
                 GenerationPath.RequirePlainDirectory(Path.GetDirectoryName(replacement));
                 GenerationFileIdentity.CaptureImmutableFile(replacement);
@@ -146,10 +146,10 @@ internal static class GenerationDurableFile {
                 // A mismatch means a different object took the path between the re-read and
                 // File.Replace, and that object, not the checked one, was moved to the backup.
                 if (!string.Equals(removedContent, expectedContent, StringComparison.Ordinal) || !string.Equals(removedIdentity, expectedIdentity, StringComparison.OrdinalIgnoreCase)) {
-                    string restored = GenerationFileIdentity.Capture(target);
+                    string currentIdentity = GenerationFileIdentity.Capture(target);
                     // The undo runs only if target still holds the new content with the identity
                     // captured right after the replace. Otherwise the path is left as found.
-                    if (string.Equals(File.ReadAllText(target, Utf8), content, StringComparison.Ordinal) && string.Equals(restored, replaced, StringComparison.OrdinalIgnoreCase)) {
+                    if (string.Equals(File.ReadAllText(target, Utf8), content, StringComparison.Ordinal) && string.Equals(currentIdentity, replaced, StringComparison.OrdinalIgnoreCase)) {
                         string rejected = backupPath + ".rejected-" + Guid.NewGuid().ToString("N");
                         GenerationPath.RequirePlainDirectory(Path.GetDirectoryName(backupPath));
                         GenerationPath.RequirePlainDirectory(Path.GetDirectoryName(target));
@@ -232,13 +232,13 @@ internal static class GenerationDurableFile {
         // again before each move.
         ReadStagedText(staged.Path, staged.Payload, staged.Sha256, staged.Identity);
         GenerationPath.RequirePlainDirectory(Path.GetDirectoryName(target));
-        bool repeatable = !string.IsNullOrEmpty(expectedContent);
+        bool targetExpected = !string.IsNullOrEmpty(expectedContent);
         // Expected content and identity must be both set or both empty. Content "x" with a null
         // identity is rejected before any file is touched.
-        if (repeatable != !string.IsNullOrEmpty(expectedIdentity)) throw new InvalidDataException("ATOMIC_REPLACE_CAS_EXPECTED_IDENTITY_INVALID");
+        if (targetExpected != !string.IsNullOrEmpty(expectedIdentity)) throw new InvalidDataException("ATOMIC_REPLACE_CAS_EXPECTED_IDENTITY_INVALID");
         GenerationStagedText current;
         bool targetExists = TryReadImmutableText(target, out current);
-        if (targetExists != repeatable) throw new InvalidOperationException("ATOMIC_REPLACE_CAS_PRESENCE_MISMATCH");
+        if (targetExists != targetExpected) throw new InvalidOperationException("ATOMIC_REPLACE_CAS_PRESENCE_MISMATCH");
         if (!targetExists) {
             ReadStagedText(staged.Path, staged.Payload, staged.Sha256, staged.Identity);
             GenerationPath.RequirePlainDirectory(Path.GetDirectoryName(staged.Path));

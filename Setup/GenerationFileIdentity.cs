@@ -181,7 +181,7 @@ internal static class GenerationFileIdentity {
     private static extern bool FindClose(IntPtr findHandle);
 
     [DllImport("kernel32.dll", EntryPoint = "SetFileInformationByHandle", SetLastError = true)]
-    private static extern bool SetRetiredAllocation(
+    private static extern bool SetFileInformationByHandle(
         SafeFileHandle handle,
         int kind,
         ref long bytes,
@@ -367,8 +367,8 @@ internal static class GenerationFileIdentity {
         var parent = GenerationPath.RequirePlainDirectory(Path.GetDirectoryName(path));
         var requireStreamGuard = expectedSha256 != null || usage != null;
         using (var directory = requireStreamGuard ? OpenPinnedDirectory(parent) : null)
-        using (var parentWitness = requireStreamGuard ? OpenStreamGuard(directory) : null)
-        using (var witness = requireStreamGuard && parentWitness != null && usage != null
+        using (var transaction = requireStreamGuard ? OpenStreamGuard(directory) : null)
+        using (var witness = requireStreamGuard && transaction != null && usage != null
             ? CreateFile(
                 path,
                 FileReadAttributes,
@@ -380,7 +380,7 @@ internal static class GenerationFileIdentity {
             : null) {
             return DeletePinnedFile(
                 path, expectedIdentity, expectedBytes, missingIsSuccess, expectedSha256, usage,
-                parentWitness, witness);
+                transaction, witness);
         }
     }
 
@@ -418,16 +418,16 @@ internal static class GenerationFileIdentity {
         SafeFileHandle witness) {
         long? allocationBefore = null;
         const uint fileReadAttributes = 0x00000080;
-        const uint deleteAttribute = 0x00010000;
-        const uint retireAllocation = 0x80000000;
+        const uint deleteAccess = 0x00010000;
+        const uint genericRead = 0x80000000;
         const int FileAllocationInfo = 5;
         const int FileDispositionInformation = 13;
         // Hash the exact handle that will be disposition-deleted. A post-hash
         // handle would authenticate different bytes than the unlinked file.
         var verification = witness != null && !witness.IsInvalid && expectedSha256 != null;
         var requestedAccess =
-            fileReadAttributes | deleteAttribute
-            | (expectedSha256 == null && usage == null ? 0 : retireAllocation);
+            fileReadAttributes | deleteAccess
+            | (expectedSha256 == null && usage == null ? 0 : genericRead);
         using (var file = transaction == null
             ? CreateFile(
                 path,
@@ -472,7 +472,7 @@ internal static class GenerationFileIdentity {
                 if (verification) {
                     RequireArchiveHandleIdentity(witness, expectedIdentity, false);
                     long zero = 0;
-                    if (!SetRetiredAllocation(file, FileAllocationInfo, ref zero, sizeof(long))
+                    if (!SetFileInformationByHandle(file, FileAllocationInfo, ref zero, sizeof(long))
                         || !ZeroAllocation(file, false)) {
                         throw new RetirementStreamGuardUnavailable("ALLOCATION:"
                             + Marshal.GetLastWin32Error().ToString());

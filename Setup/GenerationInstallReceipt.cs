@@ -74,10 +74,10 @@ internal static class GenerationInstallReceipt
             return staged.Sha256;
         }
 
-        string preserve = Path.Combine(attemptDir, "install-receipt.before.json");
+        string backupPath = Path.Combine(attemptDir, "install-receipt.before.json");
         // The swap happens only when the current target matches the expected content and identity.
         // The receipt it replaces is kept under the attempt directory.
-        GenerationDurableFile.ReplaceStagedTextCas(target, staged, expectedExisting, expectedExistingIdentity, preserve);
+        GenerationDurableFile.ReplaceStagedTextCas(target, staged, expectedExisting, expectedExistingIdentity, backupPath);
         // Hashes the file on disk after the swap so a short or altered write fails here, not on a
         // later read.
         if (!string.Equals(GenerationHash.File(target), staged.Sha256, StringComparison.OrdinalIgnoreCase))
@@ -111,26 +111,26 @@ internal static class GenerationInstallReceipt
         {
             throw new InvalidDataException("INSTALL_RECEIPT_MISSING");
         }
-        Dictionary<string, object> re = GenerationJson.ParseObject(raw);
+        Dictionary<string, object> receipt = GenerationJson.ParseObject(raw);
         // The raw text must equal its own canonical re-serialization, so any spacing or key-order
         // variant fails. Byte comparisons and hashes of receipts therefore stay stable.
-        if (!string.Equals(raw, GenerationJson.Canonical(re), StringComparison.Ordinal))
+        if (!string.Equals(raw, GenerationJson.Canonical(receipt), StringComparison.Ordinal))
         {
             throw new InvalidDataException("INSTALL_RECEIPT_NONCANONICAL");
         }
-        if (GenerationJson.Integer(re, "schemaVersion") != 1 ||
-            !string.Equals(GenerationJson.String(re, "recordKind", true), "immutable_generation_install_receipt", StringComparison.Ordinal) ||
-            !string.Equals(GenerationJson.String(re, "layout", true), "immutable-generation-v1", StringComparison.Ordinal))
+        if (GenerationJson.Integer(receipt, "schemaVersion") != 1 ||
+            !string.Equals(GenerationJson.String(receipt, "recordKind", true), "immutable_generation_install_receipt", StringComparison.Ordinal) ||
+            !string.Equals(GenerationJson.String(receipt, "layout", true), "immutable-generation-v1", StringComparison.Ordinal))
         {
             throw new InvalidDataException("INSTALL_RECEIPT_SCHEMA_INVALID");
         }
         string pointerRaw = GenerationJson.Canonical(pointer);
         // Every field that ties the receipt to the active pointer must match. Hashes compare
         // case-insensitively, ids exactly.
-        if (!string.Equals(GenerationJson.String(re, "activePointerSha256", true), GenerationHash.Text(pointerRaw), StringComparison.OrdinalIgnoreCase) ||
-            !string.Equals(GenerationJson.String(re, "generationId", true), GenerationJson.String(pointer, "generationId", true), StringComparison.Ordinal) ||
-            !string.Equals(GenerationJson.String(re, "generationManifestSha256", true), GenerationJson.String(pointer, "generationManifestSha256", true), StringComparison.OrdinalIgnoreCase) ||
-            !string.Equals(GenerationJson.String(re, "attemptId", true), GenerationJson.String(pointer, "publishedAttemptId", true), StringComparison.Ordinal))
+        if (!string.Equals(GenerationJson.String(receipt, "activePointerSha256", true), GenerationHash.Text(pointerRaw), StringComparison.OrdinalIgnoreCase) ||
+            !string.Equals(GenerationJson.String(receipt, "generationId", true), GenerationJson.String(pointer, "generationId", true), StringComparison.Ordinal) ||
+            !string.Equals(GenerationJson.String(receipt, "generationManifestSha256", true), GenerationJson.String(pointer, "generationManifestSha256", true), StringComparison.OrdinalIgnoreCase) ||
+            !string.Equals(GenerationJson.String(receipt, "attemptId", true), GenerationJson.String(pointer, "publishedAttemptId", true), StringComparison.Ordinal))
         {
             throw new InvalidDataException("INSTALL_RECEIPT_AUTHORITY_MISMATCH");
         }

@@ -1016,8 +1016,8 @@ internal sealed class GenerationInstallTransaction : IDisposable {
             // A donor without a commit is skipped; any other invalid data still blocks.
             try {
                 expectedRoot = GenerationComponentReferences.Resolve(root, expected, reference, out identity);
-            } catch (System.IO.InvalidDataException noComponentDonor) {
-                if (noComponentDonor.Message != "GENERATION_COMPONENT_OWNER_COMMIT_MISSING") {
+            } catch (System.IO.InvalidDataException ex) {
+                if (ex.Message != "GENERATION_COMPONENT_OWNER_COMMIT_MISSING") {
                     throw;
                 }
                 return false;
@@ -1180,7 +1180,7 @@ internal sealed class GenerationInstallTransaction : IDisposable {
         }
         Append("CANDIDATE_NAMED", namedObjects);
         Fault("after-short-candidate-before-seal");
-        GenerationPublication sealed_;
+        GenerationPublication sealedPublication;
         using (GenerationTree.Snapshot namedSnapshot = thinShellMode
             ? GenerationTree.CaptureLeasedForSealWithLauncher(namedCandidate, packages,
                 generationLauncher, interruptionObserver, "publish-precommit", componentReferences)
@@ -1190,7 +1190,7 @@ internal sealed class GenerationInstallTransaction : IDisposable {
             // snapshot is checked again after sealing, so nothing changed while the manifest was
             // written.
             VerifyRecordedPackageAuthority(namedCandidate, "publish-precommit", namedSnapshot);
-            sealed_ = thinShellMode
+            sealedPublication = thinShellMode
                 ? GenerationTree.SealWithLauncher(namedCandidate, packages, namedSnapshot,
                     generationLauncher, componentReferences)
                 : GenerationTree.Seal(namedCandidate, packages, namedSnapshot);
@@ -1200,8 +1200,8 @@ internal sealed class GenerationInstallTransaction : IDisposable {
 
         if (reportProgress != null) { reportProgress(93, "正在校验并写入版本目录"); }
         // From here on, the manifest hash is in common, so every later record carries it.
-        string generationId = sealed_.GenerationId;
-        common["manifestSha256"] = sealed_.ManifestSha256;
+        string generationId = sealedPublication.GenerationId;
+        common["manifestSha256"] = sealedPublication.ManifestSha256;
         // App, runtime and images must each occur exactly once. A referenced component points into
         // its owner generation rather than this one.
         string mainPath = PointerPackagePath("app", generationId);
@@ -1210,7 +1210,7 @@ internal sealed class GenerationInstallTransaction : IDisposable {
         Dictionary<string, object> pointerObject = new Dictionary<string, object>();
         pointerObject["generationId"] = generationId;
         pointerObject["generationManifestRelativePath"] = "versions/" + generationId + "/generation-manifest.json";
-        pointerObject["generationManifestSha256"] = sealed_.ManifestSha256;
+        pointerObject["generationManifestSha256"] = sealedPublication.ManifestSha256;
         pointerObject["imagesRelativePath"] = imagesPath;
         pointerObject["mainRelativePath"] = mainPath;
         if (thinShellMode) {
@@ -1240,7 +1240,7 @@ internal sealed class GenerationInstallTransaction : IDisposable {
         if (GenerationPath.TryRequireOwnedPlainDirectory(root, "versions/" + generationId)) {
             // An identical generation already exists; verify the version independently.
             versionDirectoryExists = true;
-            VerifyGenerationTree(versionDirectory, generationId, sealed_.ManifestSha256, false);
+            VerifyGenerationTree(versionDirectory, generationId, sealedPublication.ManifestSha256, false);
             Dictionary<string, object> existingCandidateReady = Objects("adoption", "idempotent_existing",
                 "versionDirectoryIdentity", GenerationFileIdentity.Capture(versionDirectory), "versionPath", RelativeToRoot(versionDirectory));
             // This capture also overwrites the recorded tree digests with those of the adopted
@@ -1260,14 +1260,14 @@ internal sealed class GenerationInstallTransaction : IDisposable {
             if (!string.Equals(namedIdentity, versionIdentity, StringComparison.OrdinalIgnoreCase)) {
                 throw new InvalidDataException("VERSION_RENAME_IDENTITY_MISMATCH");
             }
-            VerifyGenerationTree(versionDirectory, generationId, sealed_.ManifestSha256, false);
+            VerifyGenerationTree(versionDirectory, generationId, sealedPublication.ManifestSha256, false);
             Dictionary<string, object> candidateReadyAdoption = Objects(
                 "adoption", "same_volume_directory_rename",
                 "versionDirectoryIdentity", versionIdentity, "versionPath", RelativeToRoot(versionDirectory));
             // Creation is recorded for retirement before CANDIDATE_READY, and only for a directory
             // this attempt renamed into place.
             GenerationRetirement.RecordCreated(root, AttemptId, generationId,
-                sealed_.ManifestSha256, candidateReadyAdoption);
+                sealedPublication.ManifestSha256, candidateReadyAdoption);
             Append("CANDIDATE_READY", candidateReadyAdoption);
         }
         if (thinShellMode) {
@@ -1290,10 +1290,10 @@ internal sealed class GenerationInstallTransaction : IDisposable {
         if (oldPointer.Length > 0) {
             try {
                 rollbackSlot = GenerationRollbackSlot.StageOrGet(root, attemptDir, oldPointer);
-            } catch (InvalidDataException protectedProof) {
+            } catch (InvalidDataException ex) {
                 // A slot that exists but does not match the old tree blocks the install under the
                 // rollback-failed code.
-                if (string.Equals(protectedProof.Message,
+                if (string.Equals(ex.Message,
                         "TXN_ROLLBACK_SLOT_TREE_MISMATCH", StringComparison.Ordinal)) {
                     throw new InvalidDataException("TXN_ROLLBACK_FAILED_BLOCKED");
                 }
@@ -1322,7 +1322,7 @@ internal sealed class GenerationInstallTransaction : IDisposable {
         // This verification keeps leases on the tree. Its snapshot is disposed at the end of the
         // using block.
         GenerationPublication publishedCandidate = VerifyGenerationTree(versionDirectory, generationId,
-            sealed_.ManifestSha256, true);
+            sealedPublication.ManifestSha256, true);
         string packageAuthoritySha;
         string expectedVersionIdentity;
         GenerationStagedText intendedPointer;
@@ -1401,11 +1401,11 @@ internal sealed class GenerationInstallTransaction : IDisposable {
             Fault("after-launcher-switch-before-generation-pointer");
         }
         string pointerPath = Path.Combine(root, "install", "active-generation.json");
-        string pointerJson = GenerationJson.String(common, "oldPointerPayload", false);
+        string oldPointerPayload = GenerationJson.String(common, "oldPointerPayload", false);
         string oldPointerCapture = Path.Combine(attemptDir, "active-generation.before.json");
         // Compare-and-swap: the pointer is replaced only if it still holds the old payload with
         // the old file identity. The old content is copied into the attempt directory.
-        GenerationDurableFile.ReplaceStagedTextCas(pointerPath, intendedPointer, pointerJson,
+        GenerationDurableFile.ReplaceStagedTextCas(pointerPath, intendedPointer, oldPointerPayload,
             oldAuthorityBeforePublish.PointerIdentity ?? "",
             oldPointerCapture);
         Fault("after-pointer-replace");
@@ -1416,7 +1416,7 @@ internal sealed class GenerationInstallTransaction : IDisposable {
         // The tree is reopened under a commit lease that is held until COMMITTED. The package
         // digest must still equal the one computed before the pointer switch.
         this.commitTreeLease = GenerationCommitTreeLease.Open(root, attemptDir, lease, versionDirectory,
-            generationId, sealed_.ManifestSha256, thinShellMode, interruptionObserver, out publishedCandidate);
+            generationId, sealedPublication.ManifestSha256, thinShellMode, interruptionObserver, out publishedCandidate);
         if (!string.Equals(VerifyRecordedPackageAuthority(versionDirectory, "publish-commit-drain",
             publishedCandidate.TreeSnapshot), packageAuthoritySha, StringComparison.OrdinalIgnoreCase)) {
             throw new InvalidDataException("PACKAGE_AUTHORITY_DIGEST_CHANGED");
@@ -1504,7 +1504,7 @@ internal sealed class GenerationInstallTransaction : IDisposable {
             GenerationId = generationId,
             GenerationDirectory = versionDirectory,
             ManifestPath = Path.Combine(versionDirectory, "generation-manifest.json"),
-            ManifestSha256 = sealed_.ManifestSha256,
+            ManifestSha256 = sealedPublication.ManifestSha256,
             PointerPath = pointerPath,
             PointerJson = newPointer,
             PointerSha256 = GenerationHash.Text(newPointer)
@@ -1649,8 +1649,8 @@ internal sealed class GenerationInstallTransaction : IDisposable {
         if (oldPointerPayload.Length > 0 && (lastState == "ROLLBACK_POINTER_READY" || lastState == "PUBLISH_INTENT")) {
             try {
                 GenerationRollbackSlot.RequireReady(root, GenerationJournal.Inspect(attemptDir));
-            } catch (InvalidDataException protectedSlot) {
-                if (protectedSlot.Message.StartsWith("TXN_ROLLBACK_SLOT_", StringComparison.Ordinal)) {
+            } catch (InvalidDataException ex) {
+                if (ex.Message.StartsWith("TXN_ROLLBACK_SLOT_", StringComparison.Ordinal)) {
                     GenerationJournal.MarkCorrupt(attemptDir, "TXN_ROLLBACK_FAILED_BLOCKED");
                     throw new InvalidOperationException("TXN_ROLLBACK_FAILED_BLOCKED");
                 }

@@ -62,11 +62,11 @@ internal static class GenerationMaterialRetention {
     /// passed to both directory checks.
     /// </summary>
     private static string Store(string root, string id, List<IDisposable> held, bool create = true) {
-        string retention = Attempt(root, id);
-        PinDirectory(retention, held);
-        GenerationPath.RequireOwnedPlainDirectory(retention, "private-staging", create);
-        held.Add(GenerationFileIdentity.OpenPinnedDirectory(Path.Combine(retention, "private-staging")));
-        string store = GenerationPath.RequireOwnedPlainDirectory(retention, DirectoryName, create);
+        string attempt = Attempt(root, id);
+        PinDirectory(attempt, held);
+        GenerationPath.RequireOwnedPlainDirectory(attempt, "private-staging", create);
+        held.Add(GenerationFileIdentity.OpenPinnedDirectory(Path.Combine(attempt, "private-staging")));
+        string store = GenerationPath.RequireOwnedPlainDirectory(attempt, DirectoryName, create);
         held.Add(GenerationFileIdentity.OpenPinnedDirectory(store));
         return store;
     }
@@ -187,7 +187,7 @@ internal static class GenerationMaterialRetention {
         var paths = Directory.GetFiles(store, "part-*.json");
         // Upper bound on record files: 3 packages, each with a stage and a move record (2), plus a
         // file and a flush record per entry (2 × 16384). That gives 3 × 32770 = 98310.
-        if (paths.Length > 3 * (2 + 2 * 16384)) throw new InvalidDataException("PARTIAL_RECORD_COUNT_BOUND");
+        if (paths.Length > 3 * (2 + 2 * PartialExtraction.MaximumEntries)) throw new InvalidDataException("PARTIAL_RECORD_COUNT_BOUND");
         List<string> partFilePaths = new List<string>();
         Dictionary<string, object> binding = null;
         foreach (string path in paths) {
@@ -202,7 +202,7 @@ internal static class GenerationMaterialRetention {
                 // spelling of the same place is rejected.
                 if (!candidate.StartsWith(candidatePrefix, StringComparison.Ordinal) || GenerationPath.Relative(candidate.Substring(candidatePrefix.Length)).Replace('\\', '/') != candidate.Substring(candidatePrefix.Length)) throw new InvalidDataException("PARTIAL_CANDIDATE_SCOPE");
                 long entryCount = PartialNumber(row, "entryCount");
-                if (entryCount > 16384) throw new InvalidDataException("PARTIAL_ENTRY_BOUND");
+                if (entryCount > PartialExtraction.MaximumEntries) throw new InvalidDataException("PARTIAL_ENTRY_BOUND");
                 if (binding == null) binding = Binding(root, id);
                 // Fields that the journal and binding can supply are rebuilt here instead of being
                 // read from the record. The stage file must then match the rebuilt row exactly, so
@@ -459,13 +459,13 @@ internal static class GenerationMaterialRetention {
                     int idx = Interlocked.Increment(ref nextCursor);
                     if (idx >= count) return;
                     var it = items[idx];
-                    Dictionary<string, object> tmp = Map("schemaVersion", 1, "attemptId", attemptId, "status", "DEFERRED",
+                    Dictionary<string, object> itemResult = Map("schemaVersion", 1, "attemptId", attemptId, "status", "DEFERRED",
                         "releasedBytes", 0L, "released", 0L, "skipped", 0L, "failed", 0L, "unknown", 0L, "eligible", 0L,
                         "physicalReleasedBytes", null, "confirmedPhysicalBytes", 0L, "physicalUnknownFiles", 0L, "files", new List<object>());
                     try {
                         DeleteRow(root, attemptId, store, terminalSha, it.Item1, it.Item2, it.Item3, it.Item4, it.Item5, it.Item6,
-                            tmp, null, false, it.Item7);
-                        itemResults[idx] = tmp;
+                            itemResult, null, false, it.Item7);
+                        itemResults[idx] = itemResult;
                     } catch (OperationCanceledException oce) {
                         Interlocked.CompareExchange(ref workerCancel, oce, null);
                         break;
@@ -478,21 +478,21 @@ internal static class GenerationMaterialRetention {
         if (workerCancel != null) throw workerCancel;
         var fileList = (List<object>)result["files"];
         for (int i = 0; i < count; i++) {
-            Dictionary<string, object> tmp = itemResults[i];
+            Dictionary<string, object> itemResult = itemResults[i];
             // A null slot means that item never ran because of cancellation. DeleteRow catches
             // every other exception itself.
-            if (tmp == null) continue;
+            if (itemResult == null) continue;
             // checked makes a byte-sum overflow raise OverflowException rather than wrap.
             // Evaluate's catch then records it as a failed row.
-            result["releasedBytes"] = checked((long)result["releasedBytes"] + (long)tmp["releasedBytes"]);
-            result["released"] = (long)result["released"] + (long)tmp["released"];
-            result["skipped"] = (long)result["skipped"] + (long)tmp["skipped"];
-            result["failed"] = (long)result["failed"] + (long)tmp["failed"];
-            result["unknown"] = (long)result["unknown"] + (long)tmp["unknown"];
-            result["eligible"] = (long)result["eligible"] + (long)tmp["eligible"];
-            result["confirmedPhysicalBytes"] = checked((long)result["confirmedPhysicalBytes"] + (long)tmp["confirmedPhysicalBytes"]);
-            result["physicalUnknownFiles"] = (long)result["physicalUnknownFiles"] + (long)tmp["physicalUnknownFiles"];
-            fileList.AddRange((List<object>)tmp["files"]);
+            result["releasedBytes"] = checked((long)result["releasedBytes"] + (long)itemResult["releasedBytes"]);
+            result["released"] = (long)result["released"] + (long)itemResult["released"];
+            result["skipped"] = (long)result["skipped"] + (long)itemResult["skipped"];
+            result["failed"] = (long)result["failed"] + (long)itemResult["failed"];
+            result["unknown"] = (long)result["unknown"] + (long)itemResult["unknown"];
+            result["eligible"] = (long)result["eligible"] + (long)itemResult["eligible"];
+            result["confirmedPhysicalBytes"] = checked((long)result["confirmedPhysicalBytes"] + (long)itemResult["confirmedPhysicalBytes"]);
+            result["physicalUnknownFiles"] = (long)result["physicalUnknownFiles"] + (long)itemResult["physicalUnknownFiles"];
+            fileList.AddRange((List<object>)itemResult["files"]);
         }
     }
     /// <summary>
@@ -875,13 +875,12 @@ internal static class GenerationMaterialRetention {
             PartialValidation partials = ReadPartials(root, attemptId, store, journal);
             HashSet<string> ownedPathKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var pendingArchiveDeletes = new List<Tuple<string, string, string, long, string, string, string>>();
-            foreach (var receiptObject in journal.Receipts) {
-                var receipt = (Dictionary<string, object>)receiptObject;
+            foreach (Dictionary<string, object> receipt in journal.Receipts) {
                 string state = GenerationJson.String(receipt, "state", true);
                 Dictionary<string, object> objects = GenerationJson.Object(receipt, "objects");
                 string receiptSha = GenerationHash.Text(GenerationJson.Canonical(receipt));
                 if (state == "PACKAGE_ARCHIVE_READY") {
-                    string relative, directory, fileIdentity, receiptRoot; long bytes;
+                    string relative, directory, fileIdentity, directoryIdentity; long bytes;
                     if (string.Equals(GenerationJson.String(objects, "reusedWithoutDownload", false), "true", StringComparison.Ordinal)) {
                         // The empty-path shape is valid only for package kinds
                         // that never owned an archive.  A mutated download
@@ -894,11 +893,11 @@ internal static class GenerationMaterialRetention {
                             throw new InvalidDataException("RETENTION_REUSED_ARCHIVE_CONTRACT_INVALID");
                         continue;
                     }
-                    relative = GenerationJson.String(objects, "archiveRelativePath", true); string root2 = "install/transactions/" + attemptId + "/downloads/";
+                    relative = GenerationJson.String(objects, "archiveRelativePath", true); string downloadsPrefix = "install/transactions/" + attemptId + "/downloads/";
                     // The archive must lie directly in this attempt's downloads directory. For
                     // example, install/transactions/<id>/downloads/a.zip passes, and
                     // .../downloads/x/a.zip is rejected.
-                    if (!relative.StartsWith(root2, StringComparison.Ordinal) || relative.Substring(root2.Length).Contains("/")) throw new InvalidDataException("RETENTION_ARCHIVE_PATH_INVALID");
+                    if (!relative.StartsWith(downloadsPrefix, StringComparison.Ordinal) || relative.Substring(downloadsPrefix.Length).Contains("/")) throw new InvalidDataException("RETENTION_ARCHIVE_PATH_INVALID");
                     // The path counts as owned even before its ownership record is checked. A
                     // missing record then yields only NO_ARCHIVE_OWNERSHIP, not also
                     // UNRECORDED_DOWNLOAD.
@@ -916,15 +915,15 @@ internal static class GenerationMaterialRetention {
                     identityRow["sha256"] = GenerationJson.String(objects, "archiveSha256", true);
                     identityRow["receiptSha256"] = receiptSha;
                     RequireRecord(ownershipRecord, identityRow);
-                    directory = Path.Combine(attempt, "downloads"); receiptRoot = GenerationFileIdentity.Capture(directory);
+                    directory = Path.Combine(attempt, "downloads"); directoryIdentity = GenerationFileIdentity.Capture(directory);
                     fileIdentity = (string)identityRow["fileIdentity"]; bytes = (long)identityRow["bytes"];
                     // Batching happens only when no observer is given. Observer runs keep the
                     // one-by-one order of callbacks.
                     if (!preview && observer == null) {
-                        pendingArchiveDeletes.Add(Tuple.Create(receiptSha, relative, fileIdentity, bytes, directory, receiptRoot,
+                        pendingArchiveDeletes.Add(Tuple.Create(receiptSha, relative, fileIdentity, bytes, directory, directoryIdentity,
                             (string)identityRow["sha256"]));
                     } else DeleteRow(root, attemptId, store, journal.LastReceiptSha256, receiptSha, relative,
-                        fileIdentity, bytes, directory, receiptRoot, result, observer, preview, (string)identityRow["sha256"]);
+                        fileIdentity, bytes, directory, directoryIdentity, result, observer, preview, (string)identityRow["sha256"]);
                 } else if (state == "PACKAGE_TREE_READY") {
                     // Queued archives are flushed before any tree work, so their dispositions come
                     // before the tree's in receipt order.
@@ -984,13 +983,13 @@ internal static class GenerationMaterialRetention {
                                     int order = Interlocked.Increment(ref nextCursor);
                                     if (order >= fileCount) return;
                                     int itemOrder = deletionOrder[order];
-                                    Dictionary<string, object> tmp = Map("schemaVersion", 1, "attemptId", attemptId, "status", "DEFERRED",
+                                    Dictionary<string, object> itemResult = Map("schemaVersion", 1, "attemptId", attemptId, "status", "DEFERRED",
                                         "releasedBytes", 0L, "released", 0L, "skipped", 0L, "failed", 0L, "unknown", 0L, "eligible", 0L,
                                         "physicalReleasedBytes", null, "confirmedPhysicalBytes", 0L, "physicalUnknownFiles", 0L, "files", new List<object>());
                                     try {
                                         DeleteRow(root, attemptId, store, journal.LastReceiptSha256, receiptSha, relatives[itemOrder],
-                                            fileIdentities[itemOrder], sizes[itemOrder], selected, packageIdentity, tmp, null, false, shas[itemOrder]);
-                                        itemResults[itemOrder] = tmp;
+                                            fileIdentities[itemOrder], sizes[itemOrder], selected, packageIdentity, itemResult, null, false, shas[itemOrder]);
+                                        itemResults[itemOrder] = itemResult;
                                     } catch (OperationCanceledException oce) {
                                         Interlocked.CompareExchange(ref workerCancel, oce, null);
                                         break;
@@ -1004,17 +1003,17 @@ internal static class GenerationMaterialRetention {
                         if (workerCancel != null) throw workerCancel;
                         var fileList = (List<object>)result["files"];
                         for (int i = 0; i < fileCount; ++i) {
-                            Dictionary<string, object> tmp = itemResults[i];
-                            if (tmp == null) continue;
-                            result["releasedBytes"] = checked((long)result["releasedBytes"] + (long)tmp["releasedBytes"]);
-                            result["released"] = (long)result["released"] + (long)tmp["released"];
-                            result["skipped"] = (long)result["skipped"] + (long)tmp["skipped"];
-                            result["failed"] = (long)result["failed"] + (long)tmp["failed"];
-                            result["unknown"] = (long)result["unknown"] + (long)tmp["unknown"];
-                            result["eligible"] = (long)result["eligible"] + (long)tmp["eligible"];
-                            result["confirmedPhysicalBytes"] = checked((long)result["confirmedPhysicalBytes"] + (long)tmp["confirmedPhysicalBytes"]);
-                            result["physicalUnknownFiles"] = (long)result["physicalUnknownFiles"] + (long)tmp["physicalUnknownFiles"];
-                            fileList.AddRange((List<object>)tmp["files"]);
+                            Dictionary<string, object> itemResult = itemResults[i];
+                            if (itemResult == null) continue;
+                            result["releasedBytes"] = checked((long)result["releasedBytes"] + (long)itemResult["releasedBytes"]);
+                            result["released"] = (long)result["released"] + (long)itemResult["released"];
+                            result["skipped"] = (long)result["skipped"] + (long)itemResult["skipped"];
+                            result["failed"] = (long)result["failed"] + (long)itemResult["failed"];
+                            result["unknown"] = (long)result["unknown"] + (long)itemResult["unknown"];
+                            result["eligible"] = (long)result["eligible"] + (long)itemResult["eligible"];
+                            result["confirmedPhysicalBytes"] = checked((long)result["confirmedPhysicalBytes"] + (long)itemResult["confirmedPhysicalBytes"]);
+                            result["physicalUnknownFiles"] = (long)result["physicalUnknownFiles"] + (long)itemResult["physicalUnknownFiles"];
+                            fileList.AddRange((List<object>)itemResult["files"]);
                         }
                         continue;
                     }

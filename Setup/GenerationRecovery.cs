@@ -662,7 +662,7 @@ internal static class GenerationRecovery
         var lastSeq = inspection.LastSeq;
         var previous = inspection.LastReceiptSha256;
         var attemptDir = inspection.Directory;
-        var empty = new System.Collections.Generic.Dictionary<string, object>();
+        var objects = new System.Collections.Generic.Dictionary<string, object>();
         // This check comes before the pointer comparison. Once a rollback intent is durable,
         // recovery never goes forward again, even when the live pointer still holds the new value.
         if (string.Equals(inspection.LastState, "ROLLBACK_INTENT", System.StringComparison.Ordinal))
@@ -733,15 +733,15 @@ internal static class GenerationRecovery
                     && !string.Equals(inspection.LastState, "SYSTEM_INTEGRATION_INTENT", System.StringComparison.Ordinal)
                     && !string.Equals(inspection.LastState, "SYSTEM_INTEGRATION_STEP_READY", System.StringComparison.Ordinal))
                 {
-                    empty = new System.Collections.Generic.Dictionary<string, object>();
-                    empty["recoveredPointerSha256"] = (object)livePointerSha;
-                    empty["activePointerSha256"] = (object)livePointerSha;
-                    empty["activePointerIdentity"] = (object)livePublishedIdentity;
+                    objects = new System.Collections.Generic.Dictionary<string, object>();
+                    objects["recoveredPointerSha256"] = livePointerSha;
+                    objects["activePointerSha256"] = livePointerSha;
+                    objects["activePointerIdentity"] = livePublishedIdentity;
                     if (launcherSwitch != null)
                         GenerationLauncherPointerSwitch.AddAppliedEvidence(
-                            empty, launcherSwitch, "published");
+                            objects, launcherSwitch, "published");
                     previous = GenerationJournal.Append(
-                        attemptDir, common, ++lastSeq, previous, "PUBLISHED", empty);
+                        attemptDir, common, ++lastSeq, previous, "PUBLISHED", objects);
                 }
                 else
                 {
@@ -766,18 +766,18 @@ internal static class GenerationRecovery
                 if (FindReceipt(inspection, "INSTALL_RECEIPT_INTENT") == null)
                 {
                     intentReceipt = GenerationInstallReceipt.Stage(attemptDir, common, pointer);
-                    empty = new System.Collections.Generic.Dictionary<string, object>();
-                    empty["activePointerSha256"] = (object)livePointerSha;
-                    empty["activePointerIdentity"] = (object)livePublishedIdentity;
-                    empty["expectedOldInstallReceiptIdentity"] = (object)GenerationJson.String(intent, "oldInstallReceiptIdentity", false);
-                    empty["expectedOldInstallReceiptPayload"] = (object)GenerationJson.String(intent, "oldInstallReceiptPayload", false);
-                    empty["expectedOldInstallReceiptSha256"] = (object)GenerationJson.String(intent, "oldInstallReceiptSha256", false);
-                    empty["generationId"] = (object)generationId;
-                    empty["intendedInstallReceiptIdentity"] = (object)intentReceipt.Identity;
-                    empty["intendedInstallReceiptPayload"] = (object)intentReceipt.Payload;
-                    empty["intendedInstallReceiptSha256"] = (object)intentReceipt.Sha256;
-                    empty["intendedInstallReceiptStagedRelativePath"] = (object)RelativeToRoot(root, intentReceipt.Path);
-                    previous = GenerationJournal.Append(attemptDir, common, ++lastSeq, previous, "INSTALL_RECEIPT_INTENT", empty);
+                    objects = new System.Collections.Generic.Dictionary<string, object>();
+                    objects["activePointerSha256"] = livePointerSha;
+                    objects["activePointerIdentity"] = livePublishedIdentity;
+                    objects["expectedOldInstallReceiptIdentity"] = GenerationJson.String(intent, "oldInstallReceiptIdentity", false);
+                    objects["expectedOldInstallReceiptPayload"] = GenerationJson.String(intent, "oldInstallReceiptPayload", false);
+                    objects["expectedOldInstallReceiptSha256"] = GenerationJson.String(intent, "oldInstallReceiptSha256", false);
+                    objects["generationId"] = generationId;
+                    objects["intendedInstallReceiptIdentity"] = intentReceipt.Identity;
+                    objects["intendedInstallReceiptPayload"] = intentReceipt.Payload;
+                    objects["intendedInstallReceiptSha256"] = intentReceipt.Sha256;
+                    objects["intendedInstallReceiptStagedRelativePath"] = RelativeToRoot(root, intentReceipt.Path);
+                    previous = GenerationJournal.Append(attemptDir, common, ++lastSeq, previous, "INSTALL_RECEIPT_INTENT", objects);
                 }
                 else
                 {
@@ -820,11 +820,11 @@ internal static class GenerationRecovery
                         System.IO.Path.Combine(root, "install", "receipt.json"));
                     if (!string.Equals(verifiedReceiptIdentity, intentReceipt.Identity, System.StringComparison.OrdinalIgnoreCase))
                         throw new System.IO.InvalidDataException("RECOVERED_INSTALL_RECEIPT_IDENTITY_MISMATCH");
-                    empty = new System.Collections.Generic.Dictionary<string, object>();
-                    empty["installReceiptIdentity"] = (object)verifiedReceiptIdentity;
-                    empty["installReceiptSha256"] = (object)receiptSha;
+                    objects = new System.Collections.Generic.Dictionary<string, object>();
+                    objects["installReceiptIdentity"] = verifiedReceiptIdentity;
+                    objects["installReceiptSha256"] = receiptSha;
                     previous = GenerationJournal.Append(
-                        attemptDir, common, ++lastSeq, previous, "INSTALL_RECEIPT_READY", empty);
+                        attemptDir, common, ++lastSeq, previous, "INSTALL_RECEIPT_READY", objects);
                 }
                 // The journal is reinspected because the appends above moved it. common is re-read
                 // from the new last receipt.
@@ -873,15 +873,15 @@ internal static class GenerationRecovery
                     if (string.Equals(inspection.LastState, "INSTALL_RECEIPT_READY",
                             System.StringComparison.Ordinal))
                     {
-                        empty = new System.Collections.Generic.Dictionary<string, object>();
-                        empty["actualUserSid"] = GenerationSystemIntegrationUserContext.CurrentUserSid();
-                        empty["planSha256"] = systemPlan.Sha256;
-                        empty["registryScope"] = systemPlan.RegistryScope;
-                        empty["registryView"] = systemPlan.RegistryView;
-                        empty["targetUserSid"] = systemPlan.TargetUserSid;
+                        objects = new System.Collections.Generic.Dictionary<string, object>();
+                        objects["actualUserSid"] = GenerationSystemIntegrationUserContext.CurrentUserSid();
+                        objects["planSha256"] = systemPlan.Sha256;
+                        objects["registryScope"] = systemPlan.RegistryScope;
+                        objects["registryView"] = systemPlan.RegistryView;
+                        objects["targetUserSid"] = systemPlan.TargetUserSid;
                         previous = GenerationJournal.Append(
                             attemptDir, common, ++lastSeq, previous,
-                            "SYSTEM_INTEGRATION_INTENT", empty);
+                            "SYSTEM_INTEGRATION_INTENT", objects);
                         inspection = GenerationJournal.Inspect(attemptDir);
                     }
                     var progress = GenerationSystemIntegrationProtocol.Inspect(inspection, false);
@@ -938,17 +938,17 @@ internal static class GenerationRecovery
                             }
                             if (thinShellWitness != null)
                                 thinShellWitness.RequireCurrent();
-                            empty = new System.Collections.Generic.Dictionary<string, object>();
-                            empty["actualUserSid"] = GenerationSystemIntegrationUserContext.CurrentUserSid();
-                            empty["disposition"] = operationDisposition;
-                            empty["installRoot"] = root;
-                            empty["registryScope"] = systemPlan.RegistryScope;
-                            empty["registryView"] = systemPlan.RegistryView;
-                            empty["step"] = operation;
-                            empty["targetUserSid"] = systemPlan.TargetUserSid;
+                            objects = new System.Collections.Generic.Dictionary<string, object>();
+                            objects["actualUserSid"] = GenerationSystemIntegrationUserContext.CurrentUserSid();
+                            objects["disposition"] = operationDisposition;
+                            objects["installRoot"] = root;
+                            objects["registryScope"] = systemPlan.RegistryScope;
+                            objects["registryView"] = systemPlan.RegistryView;
+                            objects["step"] = operation;
+                            objects["targetUserSid"] = systemPlan.TargetUserSid;
                             previous = GenerationJournal.Append(
                                 attemptDir, common, ++lastSeq, previous,
-                                "SYSTEM_INTEGRATION_STEP_READY", empty);
+                                "SYSTEM_INTEGRATION_STEP_READY", objects);
                             if (log != null)
                                 log((string.Equals(
                                         operationDisposition, "applied", System.StringComparison.Ordinal)
@@ -1080,20 +1080,20 @@ internal static class GenerationRecovery
             // ABORT_INTENT is not written twice when resuming an abort.
             if (!string.Equals(inspection.LastState, "ABORT_INTENT", System.StringComparison.Ordinal))
             {
-                empty = new System.Collections.Generic.Dictionary<string, object>();
-                empty["recovery"] = (object)"pre_publish_old_generation_preserved";
-                previous = GenerationJournal.Append(attemptDir, common, ++lastSeq, previous, "ABORT_INTENT", empty);
+                objects = new System.Collections.Generic.Dictionary<string, object>();
+                objects["recovery"] = "pre_publish_old_generation_preserved";
+                previous = GenerationJournal.Append(attemptDir, common, ++lastSeq, previous, "ABORT_INTENT", objects);
             }
-            empty = new System.Collections.Generic.Dictionary<string, object>();
-            empty["activePointerSha256"] = (object)livePointerSha;
+            objects = new System.Collections.Generic.Dictionary<string, object>();
+            objects["activePointerSha256"] = livePointerSha;
             if (launcherSwitch != null)
             {
-                empty["launcherPointersRestored"] = "exact_old_or_absent";
+                objects["launcherPointersRestored"] = "exact_old_or_absent";
                 GenerationLauncherPointerSwitch.AddRestoredEvidence(
-                    empty, launcherSwitch, "restored");
+                    objects, launcherSwitch, "restored");
             }
             KeepDataInstallation.ParkBoundRollback(root, rollbackDecision);
-            GenerationJournal.Append(attemptDir, common, ++lastSeq, previous, "ROLLED_BACK", empty);
+            GenerationJournal.Append(attemptDir, common, ++lastSeq, previous, "ROLLED_BACK", objects);
             return "RECOVERED";
         }
         // The live pointer matches neither old nor new. The caller marks this reason corrupt
@@ -1316,20 +1316,20 @@ internal static class GenerationRecovery
         else
         {
             var rollbackObjects = new System.Collections.Generic.Dictionary<string, object>();
-            rollbackObjects["failedInstallReceiptIdentity"] = (object)(failedReceiptIdentity ?? "");
-            rollbackObjects["failedInstallReceiptPayload"] = (object)failedReceiptPayload;
-            rollbackObjects["failedInstallReceiptSha256"] = (object)failedReceiptSha;
-            rollbackObjects["failedInstallReceiptObserved"] = (object)failedReceiptObserved;
-            rollbackObjects["failedPointerIdentity"] = (object)intendedPointer.Identity;
-            rollbackObjects["failedPointerObserved"] = (object)failedPointerObserved;
-            rollbackObjects["failedPointerPayload"] = (object)intendedPointer.Payload;
-            rollbackObjects["failedPointerSha256"] = (object)intendedPointer.Sha256;
-            rollbackObjects["oldInstallReceiptIdentity"] = (object)oldInstallReceiptIdentity;
-            rollbackObjects["oldInstallReceiptPayload"] = (object)oldReceiptPayload;
-            rollbackObjects["oldInstallReceiptSha256"] = (object)oldReceiptSha;
-            rollbackObjects["rollbackPointerIdentity"] = (object)oldPointerIdentity;
-            rollbackObjects["rollbackPointerPayload"] = (object)oldPointerPayload;
-            rollbackObjects["rollbackPointerSha256"] = (object)oldPointerSha;
+            rollbackObjects["failedInstallReceiptIdentity"] = failedReceiptIdentity ?? "";
+            rollbackObjects["failedInstallReceiptPayload"] = failedReceiptPayload;
+            rollbackObjects["failedInstallReceiptSha256"] = failedReceiptSha;
+            rollbackObjects["failedInstallReceiptObserved"] = failedReceiptObserved;
+            rollbackObjects["failedPointerIdentity"] = intendedPointer.Identity;
+            rollbackObjects["failedPointerObserved"] = failedPointerObserved;
+            rollbackObjects["failedPointerPayload"] = intendedPointer.Payload;
+            rollbackObjects["failedPointerSha256"] = intendedPointer.Sha256;
+            rollbackObjects["oldInstallReceiptIdentity"] = oldInstallReceiptIdentity;
+            rollbackObjects["oldInstallReceiptPayload"] = oldReceiptPayload;
+            rollbackObjects["oldInstallReceiptSha256"] = oldReceiptSha;
+            rollbackObjects["rollbackPointerIdentity"] = oldPointerIdentity;
+            rollbackObjects["rollbackPointerPayload"] = oldPointerPayload;
+            rollbackObjects["rollbackPointerSha256"] = oldPointerSha;
             // ROLLBACK_INTENT is made durable before any live file moves. A crash after this point
             // resumes through the rollbackIntentResume path, which trusts the recorded
             // observations instead of the half-restored files.
@@ -1455,15 +1455,15 @@ internal static class GenerationRecovery
             receiptQuarantine, failedReceiptObserved, intendedInstallReceipt,
             oldPointerPayload, oldPointerIdentity, oldReceiptPayload, oldInstallReceiptIdentity);
         var rolledBackObjects = new System.Collections.Generic.Dictionary<string, object>();
-        rolledBackObjects["activePointerSha256"] = (object)oldPointerSha;
-        rolledBackObjects["installReceiptSha256"] = (object)oldReceiptSha;
-        rolledBackObjects["recovery"] = (object)"failed_new_generation_restored_exact_old_authority";
+        rolledBackObjects["activePointerSha256"] = oldPointerSha;
+        rolledBackObjects["installReceiptSha256"] = oldReceiptSha;
+        rolledBackObjects["recovery"] = "failed_new_generation_restored_exact_old_authority";
         // repairRequired is written only when a ROLLBACK_INTENT with system-integration intent
         // history is resumed. VerifyExactAttemptOutcome requires this flag for any rolled-back
         // attempt with that history.
         if (rollbackIntentResume && GenerationSystemIntegrationProtocol.HasIntentHistory(inspection))
         {
-            rolledBackObjects["repairRequired"] = (object)true;
+            rolledBackObjects["repairRequired"] = true;
             rolledBackObjects["repairReason"] = "legacy_system_integration_split_authority";
         }
         if (launcherSwitch != null)
@@ -1552,8 +1552,8 @@ internal static class GenerationRecovery
 
         // current may be null. It is compared with the initial old authority only when its pointer
         // equals the old pointer.
-        bool newAuthorityCurrent = current != null && current.PointerPayload == oldPointer;
-        if (newAuthorityCurrent && !MatchesInitialOldAuthority(journal, terminal, current))
+        bool oldAuthorityCurrent = current != null && current.PointerPayload == oldPointer;
+        if (oldAuthorityCurrent && !MatchesInitialOldAuthority(journal, terminal, current))
             throw new System.IO.InvalidDataException("RETENTION_ROLLBACK_LIVE_AUTHORITY_CHANGED");
         if (GenerationLauncherPointerSwitch.HasIntent(publish))
         {
@@ -1573,7 +1573,7 @@ internal static class GenerationRecovery
                 publish, objects,
                 string.Equals(failedPointerObserved, "present",
                     System.StringComparison.Ordinal),
-                newAuthorityCurrent);
+                oldAuthorityCurrent);
         }
         else if (objects.ContainsKey("launcherPointersRestored"))
             throw new System.IO.InvalidDataException("RETENTION_ROLLBACK_LAUNCHER_MODE_MISMATCH");

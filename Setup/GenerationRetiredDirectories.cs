@@ -71,17 +71,17 @@ internal sealed class GenerationRetiredDirectories
         // non-retryable attempt qualifies.
         if (!Regex.IsMatch(attempt, "^[0-9a-f]{32}\\z") || vaultLeaf != "retired-version-v1" || history == null || history.AttemptId != attempt || !history.Terminal || history.Corrupt || history.Retryable)
             throw new InvalidDataException("RETIRE_DIRECTORY_HISTORY_INVALID");
-        string expectedHistory = Path.GetFullPath(history.Directory).TrimEnd('\\');
+        string historyDirectory = Path.GetFullPath(history.Directory).TrimEnd('\\');
         string oldTransaction = GenerationPath.UnderRoot(root, "install/transactions/" + attempt);
-        if (!string.Equals(expectedHistory, oldTransaction, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(historyDirectory, oldTransaction, StringComparison.OrdinalIgnoreCase))
         {
-            string ancestry = Path.GetFileName(Path.GetDirectoryName(expectedHistory));
-            if (!Regex.IsMatch(ancestry, "^[0-9a-f]{64}\\z") ||
-                (!string.Equals(expectedHistory, GenerationPath.UnderRoot(root, "install/closed-history-v1/" + ancestry + "/" + attempt), StringComparison.OrdinalIgnoreCase) &&
-                 !string.Equals(expectedHistory, GenerationPath.UnderRoot(root, "install/closed-history-v2/" + ancestry + "/" + attempt), StringComparison.OrdinalIgnoreCase)))
+            string groupName = Path.GetFileName(Path.GetDirectoryName(historyDirectory));
+            if (!Regex.IsMatch(groupName, "^[0-9a-f]{64}\\z") ||
+                (!string.Equals(historyDirectory, GenerationPath.UnderRoot(root, "install/closed-history-v1/" + groupName + "/" + attempt), StringComparison.OrdinalIgnoreCase) &&
+                 !string.Equals(historyDirectory, GenerationPath.UnderRoot(root, "install/closed-history-v2/" + groupName + "/" + attempt), StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidDataException("RETIRE_DIRECTORY_JOURNAL_INVALID");
         }
-        if (!string.Equals(store, Path.Combine(expectedHistory, "private-staging"), StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(store, Path.Combine(historyDirectory, "private-staging"), StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("RETIRE_DIRECTORY_STORE_INVALID");
         List<IDisposable> pins = new List<IDisposable>();
         try

@@ -38,18 +38,18 @@ internal static class GenerationRetirement {
             string manifestHash, Dictionary<string, object> ready) {
         string dir = GenerationPath.RequireOwnedPlainDirectory(root, "versions/" + gid, false);
         string manifestPath = Path.Combine(dir, "generation-manifest.json");
-        var f = GenerationJson.ParseObject(
+        var manifest = GenerationJson.ParseObject(
             GenerationDurableFile.ObserveStagedText(manifestPath).Payload);
         var files = new List<object>();
         var directories = new Dictionary<string, object>();
-        foreach (object o in GenerationJson.Array(f, "directories")) {
+        foreach (object o in GenerationJson.Array(manifest, "directories")) {
             // Separators are normalized to "/" so the keys match the paths that CheckContents
             // builds.
             string relative = GenerationPath.Relative((string)o).Replace('\\', '/');
             string p = GenerationPath.RequireOwnedPlainDirectory(dir, relative, false);
             directories.Add(relative, GenerationFileIdentity.Capture(p));
         }
-        object[] manifestFiles = GenerationJson.Array(f, "files");
+        object[] manifestFiles = GenerationJson.Array(manifest, "files");
         int manifestCount = manifestFiles.Length;
         if (manifestCount >= 4) {
             // Results are stored by index, so the file order matches manifest order whichever
@@ -172,18 +172,18 @@ internal static class GenerationRetirement {
                 "retirementOwnershipIdentityV1", true) || record.Sha256
                 != GenerationJson.String(ready, "retirementOwnershipSha256V1", true))
             throw new InvalidDataException("RETIREMENT_OWNERSHIP_CHANGED");
-        Dictionary<string, object> f = GenerationJson.ParseObject(record.Payload);
-        if (GenerationJson.String(f, "recordKind", true)
+        Dictionary<string, object> ownership = GenerationJson.ParseObject(record.Payload);
+        if (GenerationJson.String(ownership, "recordKind", true)
                 != "unpublished_version_ownership_v1"
-                || GenerationJson.String(f, "attemptId", true) != h.AttemptId
-                || GenerationJson.String(f, "generationId", true) != gid
-                || GenerationJson.String(f, "rootIdentity", true)
+                || GenerationJson.String(ownership, "attemptId", true) != h.AttemptId
+                || GenerationJson.String(ownership, "generationId", true) != gid
+                || GenerationJson.String(ownership, "rootIdentity", true)
                 != GenerationFileIdentity.Capture(root)
-                || GenerationJson.String(f, "directoryIdentity", true)
+                || GenerationJson.String(ownership, "directoryIdentity", true)
                 != GenerationJson.String(ready, "versionDirectoryIdentity", true)) {
             throw new InvalidDataException("RETIREMENT_OWNERSHIP_BINDING");
         }
-        return f;
+        return ownership;
     }
 
     internal static Dictionary<string, object> HistoricalReaderOwnership(
@@ -198,7 +198,7 @@ internal static class GenerationRetirement {
                 GenerationPath.RequirePlainDirectory(h.Directory),
                 "private-staging", false);
             GenerationStagedText record;
-            Dictionary<string, object> f =
+            Dictionary<string, object> ownership =
                 ReadBoundOwnership(root, gid, store, h, ready, out record);
             // The matching attempt's last new pointer must hash to its recorded sha256 and name
             // this attempt, version and manifest.
@@ -213,10 +213,10 @@ internal static class GenerationRetirement {
                     || GenerationJson.String(published, "generationId", true) != gid
                     || GenerationJson.String(published,
                     "generationManifestSha256", true)
-                    != GenerationJson.String(f, "manifestSha256", true)) {
+                    != GenerationJson.String(ownership, "manifestSha256", true)) {
                 throw new InvalidDataException("RETIREMENT_HISTORY_READER_BINDING");
             }
-            return f;
+            return ownership;
         }
         // Returns null when no history entry adopted this version.
         return null;
@@ -333,8 +333,7 @@ internal static class GenerationRetirement {
                         owner, row, current)) return "HOLD_OTHER_ATTEMPT";
             }
         }
-        string consumers = Consumers(root, gid, processOrResume, scanCtx);
-        return consumers ?? "ELIGIBLE_UNREFERENCED";
+        return Consumers(root, gid, processOrResume, scanCtx) ?? "ELIGIBLE_UNREFERENCED";
     }
 
     /// <summary>
@@ -777,18 +776,18 @@ internal static class GenerationRetirement {
                 // Uses between 2 and 8 threads and never more threads than files. For example, 3
                 // files on 16 processors give 3 threads, 100 files on 1 processor give 2, and 100
                 // files on 16 processors give 8.
-                int tc = Math.Min(fileCount,
+                int threadCount = Math.Min(fileCount,
                     Math.Max(2, Math.Min(8, Environment.ProcessorCount)));
-                var threads = new Thread[tc];
-                for (int t = 0; t < tc; t++) {
+                var threads = new Thread[threadCount];
+                for (int t = 0; t < threadCount; t++) {
                     threads[t] = new Thread(() => {
                         while (true) {
                             if (Volatile.Read(ref firstErr) != null) return;
                             // nextIdx starts at -1, so the first claim is slot 0. Each slot of
                             // deleteOrder is claimed by exactly one thread.
-                            int ni = Interlocked.Increment(ref nextIdx);
-                            if (ni >= fileCount) return;
-                            int i = deleteOrder[ni];
+                            int slot = Interlocked.Increment(ref nextIdx);
+                            if (slot >= fileCount) return;
+                            int i = deleteOrder[slot];
                             try {
                                 string id;
                                 if (!GenerationPath.TryGetPlainFileIdentity(paths[i], out id)) {
@@ -821,7 +820,7 @@ internal static class GenerationRetirement {
                     threads[t].IsBackground = true;
                     threads[t].Start();
                 }
-                for (int t = 0; t < tc; t++) threads[t].Join();
+                for (int t = 0; t < threadCount; t++) threads[t].Join();
                 absent += localAbsent;
                 // Only the first recorded error is rethrown, after every thread has joined. The
                 // other threads stop at their next claim once an error is set.

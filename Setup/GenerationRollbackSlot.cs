@@ -279,8 +279,7 @@ internal static class GenerationRollbackSlot {
         RequirePointerProjection(parsed, generationId, manifestSha, publication);
         // The slot payload is rebuilt only from id, manifest sha and directory identity. Other
         // fields in the pointer never reach the slot.
-        Dictionary<string, object> descriptor = Descriptor(generationId, manifestSha, generationIdentity);
-        string payload = GenerationJson.Canonical(descriptor);
+        string payload = GenerationJson.Canonical(Descriptor(generationId, manifestSha, generationIdentity));
         return new GenerationRollbackSlotProof {
             GenerationId = generationId,
             RelativePath = "install/rollback/" + generationId + ".json",
@@ -497,15 +496,15 @@ internal static class GenerationRollbackSlot {
         // A cache hit still re-captures the directory identity. A tree that changed since it was
         // verified is rejected rather than trusted from cache.
         if (verified != null && verified.TryGetValue(cacheKey, out cached)) {
-            string cachedIdentity = GenerationFileIdentity.Capture(generationDir);
+            string currentIdentity = GenerationFileIdentity.Capture(generationDir);
             if (!string.Equals(
                     cached.DirectoryIdentity,
-                    cachedIdentity,
+                    currentIdentity,
                     StringComparison.OrdinalIgnoreCase)) {
                 throw new InvalidDataException("TXN_ROLLBACK_SLOT_TREE_MISMATCH");
             }
             publication = cached.Publication;
-            return cachedIdentity;
+            return currentIdentity;
         }
         // Identity is captured before and after the full tree verification. A difference means the
         // tree changed while it was being verified.

@@ -10,8 +10,8 @@ using System.IO;
 // do not read, stream, hash, or reuse its contents.
 internal static class GenerationRuntimeLogIsolation {
     internal static bool HasLog(string generationRoot) {
-        string literal = GenerationPath.UnderRoot(generationRoot, "main/debug.log");
-        return GenerationPath.RequirePlainFileOrAbsent(literal);
+        string logPath = GenerationPath.UnderRoot(generationRoot, "main/debug.log");
+        return GenerationPath.RequirePlainFileOrAbsent(logPath);
     }
 
     internal static void PreserveFromVerifiedAuthority(string root,
@@ -20,11 +20,11 @@ internal static class GenerationRuntimeLogIsolation {
                                                        string manifestSha,
                                                        GenerationAttemptInspection inspection) {
         string generation = GenerationPath.RequireOwnedPlainDirectory(generationRoot, "main", false);
-        string literal = GenerationPath.UnderRoot(generation, "debug.log");
+        string logPath = GenerationPath.UnderRoot(generation, "debug.log");
         string logIdentity;
         // No plain file is present, so there is nothing to preserve and the manifest is never
         // read.
-        if (!GenerationPath.TryGetPlainFileIdentity(literal, out logIdentity)) {
+        if (!GenerationPath.TryGetPlainFileIdentity(logPath, out logIdentity)) {
             return;
         }
 
@@ -114,7 +114,7 @@ internal static class GenerationRuntimeLogIsolation {
             // before the rename.
             string destination = GenerationPath.RequireAbsentPath(logs, destinationName);
             using (FileStream lease =
-                       GenerationFileIdentity.OpenRuntimeLogRenameLease(literal, logIdentity)) {
+                       GenerationFileIdentity.OpenRuntimeLogRenameLease(logPath, logIdentity)) {
                 // Three identities must agree: the one captured at the start, the one from the
                 // open handle (which must be a single-link regular file), and the one re-read from
                 // the path. A hard-linked or swapped file throws before any rename.
@@ -123,7 +123,7 @@ internal static class GenerationRuntimeLogIsolation {
                                        lease, "runtime-log"),
                                    StringComparison.OrdinalIgnoreCase) ||
                     !string.Equals(logIdentity,
-                                   GenerationFileIdentity.CaptureImmutableFile(literal),
+                                   GenerationFileIdentity.CaptureImmutableFile(logPath),
                                    StringComparison.OrdinalIgnoreCase)) {
                     throw new InvalidDataException("RUNTIME_LOG_SOURCE_CHANGED");
                 }

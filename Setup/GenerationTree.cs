@@ -202,8 +202,7 @@ internal static class GenerationTree {
             observer(phase);
         }
         Dictionary<string, object> row = new Dictionary<string, object>();
-        FileInfo info = new FileInfo(file);
-        long length = info.Length;
+        long length = new FileInfo(file).Length;
         string identity = GenerationFileIdentity.CaptureImmutableFile(
             file,
             InstallerPerformanceDiagnostics.ScopeForPhase(phase)

@@ -48,17 +48,17 @@ internal static class KeepDataInstallation
         // The id becomes a path segment, so it must be exactly 32 lowercase hex characters. \z,
         // unlike $, also rejects a trailing newline.
         if (!Regex.IsMatch(attempt, "^[0-9a-f]{32}\\z")) throw new InvalidDataException("KEEP_DATA_INVALID_ATTEMPT");
-        GenerationAttemptInspection i = GenerationJournal.Inspect(GenerationPath.UnderRoot(root, "install/transactions/" + attempt));
-        if (i.Corrupt || i.Retryable || i.LastState != "COMMITTED") throw new InvalidDataException("KEEP_DATA_COMMIT_UNPROVEN");
-        Dictionary<string, object> o = GenerationJson.Object(i.LastReceipt, "objects");
+        GenerationAttemptInspection journal = GenerationJournal.Inspect(GenerationPath.UnderRoot(root, "install/transactions/" + attempt));
+        if (journal.Corrupt || journal.Retryable || journal.LastState != "COMMITTED") throw new InvalidDataException("KEEP_DATA_COMMIT_UNPROVEN");
+        Dictionary<string, object> objects = GenerationJson.Object(journal.LastReceipt, "objects");
         // The parked pointer and the receipt must be the exact records the committed journal
         // recorded.
-        if (!string.Equals(parked.Identity, GenerationJson.String(o, "activePointerIdentity", true), StringComparison.OrdinalIgnoreCase) || !string.Equals(receipt.Identity, GenerationJson.String(o, "installReceiptIdentity", true), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("KEEP_DATA_RECORD_IDENTITY_CHANGED");
+        if (!string.Equals(parked.Identity, GenerationJson.String(objects, "activePointerIdentity", true), StringComparison.OrdinalIgnoreCase) || !string.Equals(receipt.Identity, GenerationJson.String(objects, "installReceiptIdentity", true), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("KEEP_DATA_RECORD_IDENTITY_CHANGED");
         RequireBinding(root, attempt, parked.Identity, receipt.Identity, false);
-        GenerationAuthorityDecision d = GenerationAuthority.InspectDetachedRecoveryTarget(root, parked.Payload, receipt.Payload, pendingAttempt, forInstallPreflight);
-        if (!d.Allowed || d.Code != "ACTIVE_GENERATION_READY") throw new InvalidDataException("KEEP_DATA_PRESERVATION_UNVERIFIED:" + d.Code);
+        GenerationAuthorityDecision decision = GenerationAuthority.InspectDetachedRecoveryTarget(root, parked.Payload, receipt.Payload, pendingAttempt, forInstallPreflight);
+        if (!decision.Allowed || decision.Code != "ACTIVE_GENERATION_READY") throw new InvalidDataException("KEEP_DATA_PRESERVATION_UNVERIFIED:" + decision.Code);
         // The reported identities are those of the parked file and the receipt.
-        d.PointerIdentity = parked.Identity; d.InstallReceiptIdentity = receipt.Identity; return d;
+        decision.PointerIdentity = parked.Identity; decision.InstallReceiptIdentity = receipt.Identity; return decision;
     }
     internal static bool HasLedger(string root) { return GenerationPath.TryRequireOwnedPlainDirectory(root, "install") && GenerationPath.TryRequireOwnedPlainDirectory(root, "install/retained-bindings-v1"); }
     static bool HasBinding(string root, string pointer)

@@ -230,42 +230,42 @@ internal static class PayloadPathBudget {
 
       // Each stage below joins the longest member to that stage's deepest base; the first result
       // over the limit is returned and later stages are not checked.
-      int best = Path.Combine(root, "versions", GenerationId,
+      int stagePathLength = Path.Combine(root, "versions", GenerationId,
         unpackTo, generationRelative).Length;
-      if (best > MaxWin32PathUtf16)
+      if (stagePathLength > MaxWin32PathUtf16)
         return "INSTALL_PATH_BUDGET_EXCEEDED:final:" +
-          best + ":" + MaxWin32PathUtf16;
+          stagePathLength + ":" + MaxWin32PathUtf16;
       var finalAggregate = ValidateDirectoryBudget("final", Path.Combine(
         root, "versions", GenerationId, unpackTo),
         budget.maxMemberParentUtf16.Value);
       if (finalAggregate != null) return finalAggregate;
       string zeroAttempt = new string('0', AttemptIdUtf16);
       string zeroStaging = ".creating-" + zeroAttempt + "-" + zeroAttempt;
-      best = Path.Combine(root, "install", "transaction-staging",
+      stagePathLength = Path.Combine(root, "install", "transaction-staging",
         zeroStaging, "candidate.tmp", "b", unpackTo, generationRelative).Length;
-      if (best > MaxWin32PathUtf16)
+      if (stagePathLength > MaxWin32PathUtf16)
         return "INSTALL_PATH_BUDGET_EXCEEDED:building:" +
-          best + ":" + MaxWin32PathUtf16;
+          stagePathLength + ":" + MaxWin32PathUtf16;
       var buildingAggregate = ValidateDirectoryBudget("building", Path.Combine(
         root, "install", "transaction-staging", zeroStaging,
         "candidate.tmp", "b", unpackTo), budget.maxMemberParentUtf16.Value);
       if (buildingAggregate != null) return buildingAggregate;
-      best = Path.Combine(root, "install", "transactions", zeroAttempt,
+      stagePathLength = Path.Combine(root, "install", "transactions", zeroAttempt,
         "candidate.tmp", "s", unpackTo, generationRelative).Length;
-      if (best > MaxWin32PathUtf16)
+      if (stagePathLength > MaxWin32PathUtf16)
         return "INSTALL_PATH_BUDGET_EXCEEDED:sealed:" +
-          best + ":" + MaxWin32PathUtf16;
+          stagePathLength + ":" + MaxWin32PathUtf16;
       var sealedAggregate = ValidateDirectoryBudget("sealed", Path.Combine(
         root, "install", "transactions", zeroAttempt,
         "candidate.tmp", "s", unpackTo), budget.maxMemberParentUtf16.Value);
       if (sealedAggregate != null) return sealedAggregate;
       // Extraction writes staged names, so this stage uses the staged member (with the DLL suffix)
       // and the id as the base directory.
-      best = Path.Combine(root, "install", "transactions", zeroAttempt,
+      stagePathLength = Path.Combine(root, "install", "transactions", zeroAttempt,
         "extract", id, stagedRelative).Length;
-      if (best > MaxWin32PathUtf16)
+      if (stagePathLength > MaxWin32PathUtf16)
         return "INSTALL_PATH_BUDGET_EXCEEDED:extract:" +
-          best + ":" + MaxWin32PathUtf16;
+          stagePathLength + ":" + MaxWin32PathUtf16;
       var extractAggregate = ValidateDirectoryBudget("extract", Path.Combine(
         root, "install", "transactions", zeroAttempt, "extract", id),
         budget.maxMemberParentUtf16.Value);

@@ -283,7 +283,7 @@ internal sealed class PreparedPayloadWorkspace : IDisposable
         CleanupResult["physicalReleasedBytes"] =
             N(CleanupResult, "unknown") == 0 && N(CleanupResult, "failed") == 0 &&
             N(CleanupResult, "physicalUnknownFiles") == 0
-                ? (object) CleanupResult["confirmedPhysicalBytes"] : null;
+                ? CleanupResult["confirmedPhysicalBytes"] : null;
     }
     private static void Hit(string name, string path) { }
 
@@ -306,7 +306,7 @@ internal sealed class PreparedPayloadWorkspace : IDisposable
             int length = BitConverter.ToInt32(buffer, 8);
             // Two bytes is the shortest possible JSON object. An out-of-range length is treated as
             // an unwritten slot.
-            if (length < 2 || length > 32 * 1024 - HeaderBytes) return null;
+            if (length < 2 || length > SlotBytes - HeaderBytes) return null;
             string json = Utf8.GetString(buffer, HeaderBytes, length);
             if (Encoding.ASCII.GetString(buffer, 12, 64) !=
                 GenerationHash.Text(json)) return null;
@@ -504,7 +504,7 @@ internal sealed class PreparedPayloadWorkspace : IDisposable
             record["sequence"] = checked(sequence + 1);
             string json = GenerationJson.Canonical(record);
             byte[] payload = Utf8.GetBytes(json);
-            if (payload.Length > 32 * 1024 - HeaderBytes)
+            if (payload.Length > SlotBytes - HeaderBytes)
                 throw new InvalidDataException("PAYLOAD_LIFETIME_RECORD_OVERSIZE");
             byte[] slot = new byte[SlotBytes];
             Encoding.ASCII.GetBytes("B1LIFE01").CopyTo(slot, 0);
