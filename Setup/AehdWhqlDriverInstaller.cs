@@ -467,11 +467,11 @@ internal static class AehdWhqlDriverInstaller
                 bool started = StartServiceW(svc, 0, IntPtr.Zero);
                 if (!started)
                 {
-                    int le = Marshal.GetLastWin32Error();
+                    int lastError = Marshal.GetLastWin32Error();
                     // An already-running service counts as started.
-                    if (le != ErrorServiceAlreadyRunning)
+                    if (lastError != ErrorServiceAlreadyRunning)
                     {
-                        Console.WriteLine("AEHD_ELEVATED_ERROR:START_SERVICE:" + le);
+                        Console.WriteLine("AEHD_ELEVATED_ERROR:START_SERVICE:" + lastError);
                         // Only a service this run created is removed on failure.
                         if (!preexistingAehdService)
                         {

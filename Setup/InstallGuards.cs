@@ -53,8 +53,8 @@ static class InstallGuards
         // Messages are shown to the user as returned. The cheap path checks run before any disk is
         // queried.
         if (string.IsNullOrWhiteSpace(dir)) return "安装目录为空";
-        string swap = PayloadPathBudget.ValidateInstallRootSelection(dir);
-        if (swap != null) return swap;
+        string pathBudgetError = PayloadPathBudget.ValidateInstallRootSelection(dir);
+        if (pathBudgetError != null) return pathBudgetError;
 
         string full;
         try { full = Path.GetFullPath(dir); }
@@ -146,7 +146,7 @@ static class InstallGuards
                 string exe;
                 if (retirement)
                 {
-                    using (Microsoft.Win32.SafeHandles.SafeFileHandle handle = OpenRetirementProcess(
+                    using (Microsoft.Win32.SafeHandles.SafeFileHandle handle = OpenProcess(
                         0x00001000, false, p.Id))
                     {
                         // Error 87 (invalid parameter) from OpenProcess skips this process instead
@@ -162,7 +162,7 @@ static class InstallGuards
                         // reset before every call.
                         imagePath.Length = 0;
                         uint size = (uint)imagePath.Capacity;
-                        if (handle.IsInvalid || !QueryOwnedAdbImagePath(
+                        if (handle.IsInvalid || !QueryFullProcessImageName(
                             handle.DangerousGetHandle(), 0, imagePath, ref size))
                         {
                             throw new IOException(
@@ -243,8 +243,8 @@ static class InstallGuards
                     if (TryStopOwnedAdbHandle(
                         process.Handle,
                         prefix,
-                        TerminateOwnedAdbProcess,
-                        WaitOwnedAdbProcess))
+                        TerminateProcess,
+                        WaitForSingleObject))
                     {
                         stopped = true;
                     }
@@ -294,7 +294,7 @@ static class InstallGuards
                         {
                             continue;
                         }
-                        using (Microsoft.Win32.SafeHandles.SafeFileHandle handle = OpenRetirementProcess(
+                        using (Microsoft.Win32.SafeHandles.SafeFileHandle handle = OpenProcess(
                             0x00101001, false, process.Id))
                         {
                             if (handle == null || handle.IsInvalid)
@@ -304,8 +304,8 @@ static class InstallGuards
                             if (TryStopOwnedCloudAgentHandle(
                                 handle.DangerousGetHandle(),
                                 prefix,
-                                TerminateOwnedAdbProcess,
-                                WaitOwnedAdbProcess))
+                                TerminateProcess,
+                                WaitForSingleObject))
                             {
                                 stopped = true;
                                 foundOwned = true;
@@ -366,7 +366,7 @@ static class InstallGuards
         }
         StringBuilder image = new StringBuilder(32768);
         uint size = (uint)image.Capacity;
-        if (!QueryOwnedAdbImagePath(process, 0, image, ref size))
+        if (!QueryFullProcessImageName(process, 0, image, ref size))
         {
             return false;
         }
@@ -471,7 +471,7 @@ static class InstallGuards
                     {
                         continue;
                     }
-                    using (Microsoft.Win32.SafeHandles.SafeFileHandle handle = OpenRetirementProcess(
+                    using (Microsoft.Win32.SafeHandles.SafeFileHandle handle = OpenProcess(
                         0x00101001, false, process.Id))
                     {
                         if (handle == null || handle.IsInvalid)
@@ -481,7 +481,7 @@ static class InstallGuards
                         IntPtr native = handle.DangerousGetHandle();
                         StringBuilder image = new StringBuilder(32768);
                         uint size = (uint)image.Capacity;
-                        if (!QueryOwnedAdbImagePath(native, 0, image, ref size))
+                        if (!QueryFullProcessImageName(native, 0, image, ref size))
                         {
                             continue;
                         }
@@ -489,12 +489,12 @@ static class InstallGuards
                         {
                             continue;
                         }
-                        if (WaitOwnedAdbProcess(native, 0) != 0x00000102)
+                        if (WaitForSingleObject(native, 0) != 0x00000102)
                         {
                             continue;
                         }
-                        if (TerminateOwnedAdbProcess(native, 0)
-                            && WaitOwnedAdbProcess(native, 5000) == 0)
+                        if (TerminateProcess(native, 0)
+                            && WaitForSingleObject(native, 5000) == 0)
                         {
                             stopped = true;
                         }
@@ -552,17 +552,17 @@ static class InstallGuards
     }
 
     [DllImport("kernel32.dll", EntryPoint = "QueryFullProcessImageNameW", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool QueryOwnedAdbImagePath(IntPtr process, uint flags,
+    private static extern bool QueryFullProcessImageName(IntPtr process, uint flags,
         StringBuilder imagePath, ref uint size);
 
     [DllImport("kernel32.dll", EntryPoint = "TerminateProcess", SetLastError = true)]
-    private static extern bool TerminateOwnedAdbProcess(IntPtr process, uint exitCode);
+    private static extern bool TerminateProcess(IntPtr process, uint exitCode);
 
     [DllImport("kernel32.dll", EntryPoint = "WaitForSingleObject", SetLastError = true)]
-    private static extern uint WaitOwnedAdbProcess(IntPtr process, uint milliseconds);
+    private static extern uint WaitForSingleObject(IntPtr process, uint milliseconds);
 
     [DllImport("kernel32.dll", EntryPoint = "OpenProcess", SetLastError = true)]
-    private static extern Microsoft.Win32.SafeHandles.SafeFileHandle OpenRetirementProcess(
+    private static extern Microsoft.Win32.SafeHandles.SafeFileHandle OpenProcess(
         uint access, bool inherit, int pid);
 
     private static bool TryStopOwnedAdbHandle(
@@ -577,7 +577,7 @@ static class InstallGuards
         }
         StringBuilder image = new StringBuilder(32768);
         uint size = (uint)image.Capacity;
-        if (!QueryOwnedAdbImagePath(process, 0, image, ref size))
+        if (!QueryFullProcessImageName(process, 0, image, ref size))
         {
             return false;
         }
@@ -1077,20 +1077,20 @@ static class InstallGuards
                                 {
                                     Dictionary<string, object> p = item as Dictionary<string, object>;
                                     if (p == null) continue;
-                                    string pid = p.ContainsKey("id") ? Convert.ToString(p["id"], CultureInfo.InvariantCulture) : "";
+                                    string packageId = p.ContainsKey("id") ? Convert.ToString(p["id"], CultureInfo.InvariantCulture) : "";
                                     string kind = p.ContainsKey("kind") ? Convert.ToString(p["kind"], CultureInfo.InvariantCulture) : "";
                                     // A package qualifies by id "app" or kind "app". The first one
                                     // with a strict version wins. Non-strict app entries are
                                     // skipped, which can fall through to the receipt.
-                                    if (!string.Equals(pid, "app", StringComparison.OrdinalIgnoreCase)
+                                    if (!string.Equals(packageId, "app", StringComparison.OrdinalIgnoreCase)
                                         && !string.Equals(kind, "app", StringComparison.OrdinalIgnoreCase))
                                     {
                                         continue;
                                     }
                                     string ver = p.ContainsKey("version")
                                         ? Convert.ToString(p["version"], CultureInfo.InvariantCulture) : "";
-                                    int dmj, dmn, dmp;
-                                    if (TryParseStrictThreePartSemver(ver, out dmj, out dmn, out dmp))
+                                    int major, minor, patch;
+                                    if (TryParseStrictThreePartSemver(ver, out major, out minor, out patch))
                                     {
                                         return ver.Trim();
                                     }
@@ -1110,8 +1110,8 @@ static class InstallGuards
                 if (rcp != null && rcp.ContainsKey("productVersion"))
                 {
                     string ver = Convert.ToString(rcp["productVersion"], CultureInfo.InvariantCulture);
-                    int rmj, rmn, rmp;
-                    if (TryParseStrictThreePartSemver(ver, out rmj, out rmn, out rmp))
+                    int major, minor, patch;
+                    if (TryParseStrictThreePartSemver(ver, out major, out minor, out patch))
                     {
                         return ver.Trim();
                     }
@@ -1222,10 +1222,10 @@ static class InstallGuards
             if (setStage != null) { setStage("正在恢复上次未完成的安装"); }
             // Free space 0 skips the space check. Recovery still requires a local, fixed NTFS
             // target that is owned and plain.
-            string allocationReason = ValidateInstallTarget(rootDir, 0);
-            if (allocationReason != null)
+            string targetRejection = ValidateInstallTarget(rootDir, 0);
+            if (targetRejection != null)
             {
-                throw new InvalidDataException("RETENTION_TARGET_REJECTED:" + allocationReason);
+                throw new InvalidDataException("RETENTION_TARGET_REJECTED:" + targetRejection);
             }
             // Recovery without a live-process probe is refused rather than run unguarded.
             if (liveProcessProbe == null)
@@ -1293,11 +1293,11 @@ static class InstallGuards
         if (state.Count != 0)
         {
             if (setStage != null) { setStage("正在回收上次安装的暂存材料"); }
-            string allocationReason = ValidateInstallTarget(rootDir, 0);
-            if (allocationReason != null)
+            string targetRejection = ValidateInstallTarget(rootDir, 0);
+            if (targetRejection != null)
             {
                 throw new InvalidDataException(
-                    "RETENTION_TARGET_REJECTED:" + allocationReason);
+                    "RETENTION_TARGET_REJECTED:" + targetRejection);
             }
             // Stateless recovery is judged by the terminal history. Otherwise the receipt-based
             // orphan check decides. Either way an unknown layout stops the install before any

@@ -678,10 +678,10 @@ internal sealed class InstallerPerformanceDiagnosticOutputAuthority
                 return "PERFORMANCE_DIAGNOSTICS_OUTPUT_INSIDE_CONTAINER_STAGING";
             }
             string temporaryRoot = Path.GetFullPath(Path.GetTempPath());
-            string temporaryRootPath = Path.GetPathRoot(temporaryRoot);
+            string temporaryDriveRoot = Path.GetPathRoot(temporaryRoot);
             // GetTempPath ends with a backslash. It is trimmed unless the temp folder is a drive
             // root, where "C:\" would become the drive-relative "C:".
-            if (!String.Equals(temporaryRoot, temporaryRootPath, StringComparison.OrdinalIgnoreCase))
+            if (!String.Equals(temporaryRoot, temporaryDriveRoot, StringComparison.OrdinalIgnoreCase))
             {
                 temporaryRoot = temporaryRoot.TrimEnd('\\', '/');
             }

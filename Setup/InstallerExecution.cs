@@ -350,10 +350,9 @@ internal sealed class InstallerExecution
                                             // started yet skip their work.
                                             if (Volatile.Read(ref firstExtractError) != null) { return; }
                                             host.ThrowIfCanceled();
-                                            var result = host.PreExtractPackageForParallelCommit(
+                                            staged[index] = host.PreExtractPackageForParallelCommit(
                                                 packages[index], generationPlans[index],
                                                 transactionArchives[index], transaction);
-                                            staged[index] = result;
                                             // Shared with other workers, so the increment must be
                                             // atomic.
                                             var doneNow = Interlocked.Increment(ref doneCount);

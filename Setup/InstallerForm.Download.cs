@@ -208,11 +208,11 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost {
                       // `reported` is not reset between attempts, so a retried chunk credits
                       // progress only for bytes beyond what an earlier attempt already counted.
                       if (delivered > reported) { int credited = delivered - reported; reported = delivered;
-                        long nd = Interlocked.Add(ref downloadedInSession, credited);
+                        long downloadedSoFar = Interlocked.Add(ref downloadedInSession, credited);
                         long now = sw.ElapsedMilliseconds; long old = Interlocked.Read(ref lastUiMs);
                         // The compare-exchange lets only one thread report in each 120 ms window.
                         // The others skip the UI update.
-                        if (now - old >= 120 && Interlocked.CompareExchange(ref lastUiMs, now, old) == old) { double seconds = Math.Max(0.05, now / 1000.0); UpdateDownloadProgress(completedBefore + existing + nd, nd / seconds); }
+                        if (now - old >= 120 && Interlocked.CompareExchange(ref lastUiMs, now, old) == old) { double seconds = Math.Max(0.05, now / 1000.0); UpdateDownloadProgress(completedBefore + existing + downloadedSoFar, downloadedSoFar / seconds); }
                       }
                     }
                   }
@@ -406,12 +406,12 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost {
   private void VerifyRuntimeIdentityAtPath(PackageInfo package, string baseDir) {
     if (package == null || package.identity == null) return;
     if (!string.Equals(package.kind, "runtime", StringComparison.OrdinalIgnoreCase)) return;
-    var id = package.identity;
+    var identity = package.identity;
     // An empty list throws rather than passing with nothing checked.
-    if (id.artifacts == null || id.artifacts.Count == 0)
+    if (identity.artifacts == null || identity.artifacts.Count == 0)
       throw new InvalidOperationException("运行环境身份清单为空，安装终止（载荷生成侧缺陷）");
-    AddLog("正在核验运行环境身份（" + (id.version ?? "?") + "，" + id.artifacts.Count + " 个关键文件）...");
-    foreach (var kv in id.artifacts) {
+    AddLog("正在核验运行环境身份（" + (identity.version ?? "?") + "，" + identity.artifacts.Count + " 个关键文件）...");
+    foreach (var kv in identity.artifacts) {
       // Manifest keys use '/', and hashes are compared case-insensitively after trimming.
       string rel = (kv.Key ?? "").Replace('/', '\\');
       string full = Path.Combine(baseDir, rel);
@@ -460,10 +460,10 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost {
       if (extractFormat != "zip") {
         throw new InvalidDataException("GENERATION_PACKAGE_EXTRACT_INVALID:" + SafeId(package));
       }
-      string candidateRoot = transaction.ExtractionRoot;
+      string extractionRoot = transaction.ExtractionRoot;
       string packageId = GenerationPackageSet.RequireCanonicalId(plan.Id);
       // The staging path must not already exist.
-      stagingPath = GenerationPath.RequireAbsentPath(candidateRoot, packageId);
+      stagingPath = GenerationPath.RequireAbsentPath(extractionRoot, packageId);
       string expectedSha256 = (package.sha256 ?? "").Trim();
       // Pre-extraction requires a full 64-hex-digit SHA-256. Unlike VerifyPackage, there is no
       // skip here.

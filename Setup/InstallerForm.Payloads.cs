@@ -299,21 +299,21 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost {
             object[] pkgs = genJson["packages"] as object[];
             if (pkgs == null) return false;
             string needUnpack = GenerationPath.Relative(package.unpackTo ?? "").Replace('\\', '/');
-            foreach (object po in pkgs) {
-                Dictionary<string, object> pm = po as Dictionary<string, object>;
-                if (pm == null) continue;
-                string id = pm.ContainsKey("id") ? Convert.ToString(pm["id"], CultureInfo.InvariantCulture) : "";
-                string gkind = pm.ContainsKey("kind") ? Convert.ToString(pm["kind"], CultureInfo.InvariantCulture) : "";
-                string gver = pm.ContainsKey("version") ? Convert.ToString(pm["version"], CultureInfo.InvariantCulture) : "";
-                string gsha = pm.ContainsKey("archiveSha256") ? Convert.ToString(pm["archiveSha256"], CultureInfo.InvariantCulture) : "";
-                string gu = pm.ContainsKey("unpackTo") ? Convert.ToString(pm["unpackTo"], CultureInfo.InvariantCulture).Replace('\\', '/') : "";
+            foreach (object entry in pkgs) {
+                Dictionary<string, object> generationPackage = entry as Dictionary<string, object>;
+                if (generationPackage == null) continue;
+                string id = generationPackage.ContainsKey("id") ? Convert.ToString(generationPackage["id"], CultureInfo.InvariantCulture) : "";
+                string generationKind = generationPackage.ContainsKey("kind") ? Convert.ToString(generationPackage["kind"], CultureInfo.InvariantCulture) : "";
+                string generationVersion = generationPackage.ContainsKey("version") ? Convert.ToString(generationPackage["version"], CultureInfo.InvariantCulture) : "";
+                string generationSha = generationPackage.ContainsKey("archiveSha256") ? Convert.ToString(generationPackage["archiveSha256"], CultureInfo.InvariantCulture) : "";
+                string generationUnpack = generationPackage.ContainsKey("unpackTo") ? Convert.ToString(generationPackage["unpackTo"], CultureInfo.InvariantCulture).Replace('\\', '/') : "";
                 // Id and version must match exactly, and unpackTo must match after slash
                 // normalisation. Kind and SHA are compared without regard to case.
                 if (!string.Equals(id, package.id, StringComparison.Ordinal)) continue;
-                if (!string.Equals(gkind, kind, StringComparison.OrdinalIgnoreCase)) continue;
-                if (!string.Equals(gver, (package.version ?? ""), StringComparison.Ordinal)) continue;
-                if (!string.Equals(gu, needUnpack, StringComparison.Ordinal)) continue;
-                if (!string.Equals(gsha, wantSha, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!string.Equals(generationKind, kind, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!string.Equals(generationVersion, (package.version ?? ""), StringComparison.Ordinal)) continue;
+                if (!string.Equals(generationUnpack, needUnpack, StringComparison.Ordinal)) continue;
+                if (!string.Equals(generationSha, wantSha, StringComparison.OrdinalIgnoreCase)) continue;
                 // A matching entry still counts only if the active generation records a directory
                 // for this kind and that directory exists.
                 string unpackKey = (kind == "runtime") ? "runtimeRelativePath" : "imagesRelativePath";

@@ -109,7 +109,7 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost
 
         // status banner (76px mark) + fixed text rows sit above the summary card
         DrawResultBadge(g, RC(342f, 42f, 76f, 76f), ok);
-        using (Font h = FontPx(26, FontStyle.Bold), sub = FontPx(13.5f, FontStyle.Regular))
+        using (Font titleFont = FontPx(26, FontStyle.Bold), subFont = FontPx(13.5f, FontStyle.Regular))
         {
             // Preview wins over any acceleration state. Without a matching state the title is
             // plain "安装完成".
@@ -129,11 +129,11 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost
 
             string note = ok ? (previewRun ? "联调预览已跑通，未写入真实文件" : WindowsAccelerationCompletionText())
                              : (string.IsNullOrEmpty(resultDetail) ? "请重试，或检查磁盘空间后再装一次" : resultDetail);
-            DrawUiText(g, title, h, ok ? CTitle : CWarnTitle,
-                       (RectangleF)RC(40f, 132f, 680f, 36f),
+            DrawUiText(g, title, titleFont, ok ? CTitle : CWarnTitle,
+                       RC(40f, 132f, 680f, 36f),
                        StringAlignment.Center, StringAlignment.Center, false);
-            DrawUiText(g, note, sub, ok ? CSubText : CWarnNote,
-                       (RectangleF)RC(56f, 170f, 648f, 42f),
+            DrawUiText(g, note, subFont, ok ? CSubText : CWarnNote,
+                       RC(56f, 170f, 648f, 42f),
                        StringAlignment.Center, StringAlignment.Center, true);
         }
 
@@ -178,12 +178,12 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost
                     UiLeft(g, "立即启动 99模拟器", check, CBodyText, RC(332f, 331f, 180f, 22f));
                 }
                 else if (WindowsAccelerationSetup.NeedsUserAction(windowsAcceleration))
-                    DrawUiText(g, "稍后处理", check, CLink, (RectangleF)RC(260f, 331f, 240f, 22f), StringAlignment.Center, StringAlignment.Center, false);
+                    DrawUiText(g, "稍后处理", check, CLink, RC(260f, 331f, 240f, 22f), StringAlignment.Center, StringAlignment.Center, false);
                 string reclaimedText = ReclaimedRuntimeText();
                 // The reclaimed-space line is drawn only for real installs that reclaimed
                 // something.
                 if (!previewRun && reclaimedText.Length > 0)
-                    DrawUiText(g, reclaimedText, hint, CHintText, (RectangleF)RC(40f, 428f, 680f, 18f), StringAlignment.Center, StringAlignment.Center, false);
+                    DrawUiText(g, reclaimedText, hint, CHintText, RC(40f, 428f, 680f, 18f), StringAlignment.Center, StringAlignment.Center, false);
             }
         }
 

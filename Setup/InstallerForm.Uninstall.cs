@@ -560,8 +560,7 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost {
                 // Three stacked fills make a coloured rim, a white band from inset 5 to inset 8,
                 // and a coloured centre.
                 g.FillEllipse(ring, box);
-                Rectangle center = Inset(box, D(5f));
-                g.FillEllipse(inset, center);
+                g.FillEllipse(inset, Inset(box, D(5f)));
                 g.FillEllipse(ring, Inset(box, D(8f)));
             }
             return;

@@ -203,13 +203,13 @@ internal sealed partial class InstallerForm : Form, IInstallerExecutionHost
             long bytes = 0;
             while (true)
             {
-                long read0 = Stopwatch.GetTimestamp();
+                long readStart = Stopwatch.GetTimestamp();
                 int count = input.Read(buffer, 0, buffer.Length);
-                readTicks += Stopwatch.GetTimestamp() - read0;
+                readTicks += Stopwatch.GetTimestamp() - readStart;
                 if (count == 0) { break; }
-                long write0 = Stopwatch.GetTimestamp();
+                long writeStart = Stopwatch.GetTimestamp();
                 output.Write(buffer, 0, count);
-                writeTicks += Stopwatch.GetTimestamp() - write0;
+                writeTicks += Stopwatch.GetTimestamp() - writeStart;
                 bytes += count;
             }
             InstallerPerformanceDiagnostics.RecordElapsed(observer, "container-materialization", "zip-extract-read", readTicks, bytes);

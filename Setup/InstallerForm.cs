@@ -264,7 +264,7 @@ private void RunUninstall() {
     } catch(Exception ex) {
       // Failure sets a non-zero exit code right away on the worker; success sets 0 on the UI
       // thread.
-      Environment.ExitCode=26;
+      Environment.ExitCode=UninstallFlow.FailedExitCode;
       BeginInvoke((MethodInvoker)delegate {
         AppendLogLine("UNINSTALL_FAILED"); AppendLogLine("UNINSTALL_FAILED_DETAIL: "+ex.Message);
         uninstallFailed=true;
@@ -302,9 +302,9 @@ private void LayoutUninstallRects() {
 private void DrawUninstallConfirm(Graphics g) {
   const string title="同时删除用户数据和设备备份";
   bool sizeAccurate=string.IsNullOrEmpty(uninstallDataSizeError);
-  // keepData is true only when deletion is selected and the size probe succeeded. While true, the
+  // deleteData is true only when deletion is selected and the size probe succeeded. While true, the
   // card, tag and texts show the delete styling.
-  bool keepData=uninstallDeleteData && sizeAccurate;
+  bool deleteData=uninstallDeleteData && sizeAccurate;
   using (Font titleFont=FontPx(24,FontStyle.Bold)) using (Font sub=FontPx(13.5f,FontStyle.Regular)) using (Font bold=FontPx(13.5f,FontStyle.Bold)) using (Font small=FontPx(12.5f,FontStyle.Regular)) using (Font body=FontPx(14,FontStyle.Regular)) using (Font tiny=FontPx(12,FontStyle.Regular)) {
     UiLeft(g,"卸载 99模拟器",titleFont,CTitle,RC(96,30,340,34));
     UiLeft(g,"卸载前请确认是否保留您的安卓设备与游戏数据",sub,CSubText,RC(96,68,520,22));
@@ -315,25 +315,25 @@ private void DrawUninstallConfirm(Graphics g) {
     }
     DrawWarnGlyph(g,new Rectangle(warnRect.X+D(18),warnRect.Y+D(26),D(22),D(22)));
     // There are three cases: size unreadable, data to be deleted, or data kept.
-    UiLeft(g,!sizeAccurate?"无法读取数据的磁盘实际占用":keepData?"将永久删除全部实例与用户数据":"卸载后将保留您的安卓设备与用户数据",bold,CWarnTitle,new Rectangle(warnRect.X+D(52),warnRect.Y+D(13),D(496),D(22)));
-    UiLeft(g,!sizeAccurate?"为保护数据，本次卸载已锁定为保留数据":keepData?BuildUninstallPurgeWarningNote(uninstallDataGb):"再次安装到同一目录即可直接恢复全部安卓设备与应用",small,CWarnNote,new Rectangle(warnRect.X+D(52),warnRect.Y+D(40),D(496),D(20)));
+    UiLeft(g,!sizeAccurate?"无法读取数据的磁盘实际占用":deleteData?"将永久删除全部实例与用户数据":"卸载后将保留您的安卓设备与用户数据",bold,CWarnTitle,new Rectangle(warnRect.X+D(52),warnRect.Y+D(13),D(496),D(22)));
+    UiLeft(g,!sizeAccurate?"为保护数据，本次卸载已锁定为保留数据":deleteData?BuildUninstallPurgeWarningNote(uninstallDataGb):"再次安装到同一目录即可直接恢复全部安卓设备与应用",small,CWarnNote,new Rectangle(warnRect.X+D(52),warnRect.Y+D(40),D(496),D(20)));
     Rectangle optionCard=RC(96,200,568,128);
     bool optionHover=string.Equals(hoverTarget,"uninstallCard");
-    using (SolidBrush fill=new SolidBrush(optionHover?ColorHex(0x13203A):Color.FromArgb(215,CCardBg))) using (Pen border=new Pen(keepData?(optionHover?ColorHex(0xFB7185):CWarnBorder):(optionHover?CAccentCyan:CCardBorder),1)) { g.FillRoundedRectangle(fill,optionCard,D(12)); g.DrawRoundedRectangle(border,new Rectangle(optionCard.X,optionCard.Y,optionCard.Width-1,optionCard.Height-1),D(12)); }
+    using (SolidBrush fill=new SolidBrush(optionHover?ColorHex(0x13203A):Color.FromArgb(215,CCardBg))) using (Pen border=new Pen(deleteData?(optionHover?ColorHex(0xFB7185):CWarnBorder):(optionHover?CAccentCyan:CCardBorder),1)) { g.FillRoundedRectangle(fill,optionCard,D(12)); g.DrawRoundedRectangle(border,new Rectangle(optionCard.X,optionCard.Y,optionCard.Width-1,optionCard.Height-1),D(12)); }
     Rectangle optionCheck=RC(118,222,18,18);
-    DrawSpecCheckbox(g,optionCheck,keepData,null,Rectangle.Empty);
+    DrawSpecCheckbox(g,optionCheck,deleteData,null,Rectangle.Empty);
     UiLeft(g,title,body,CBodyText,RC(146,219,236,24));
     if(sizeAccurate) {
       Rectangle optionTag=RC(388,221,86,20);
-      using(SolidBrush pb=new SolidBrush(keepData?ColorHex(0x3B1323):ColorHex(0x0E2F26)))
-      using(Pen pp=new Pen(keepData?ColorHex(0x9F1239):ColorHex(0x15803D),1))
+      using(SolidBrush pb=new SolidBrush(deleteData?ColorHex(0x3B1323):ColorHex(0x0E2F26)))
+      using(Pen pp=new Pen(deleteData?ColorHex(0x9F1239):ColorHex(0x15803D),1))
       using(Font pillFont=FontPx(11,FontStyle.Bold)) {
         g.FillRoundedRectangle(pb,optionTag,D(10)); g.DrawRoundedRectangle(pp,new Rectangle(optionTag.X,optionTag.Y,optionTag.Width-1,optionTag.Height-1),D(10));
-        DrawUiText(g,keepData?"将永久删除":"保留数据",pillFont,keepData?ColorHex(0xFDA4AF):ColorHex(0x6EE7B7),optionTag,StringAlignment.Center,StringAlignment.Center,false);
+        DrawUiText(g,deleteData?"将永久删除":"保留数据",pillFont,deleteData?ColorHex(0xFDA4AF):ColorHex(0x6EE7B7),optionTag,StringAlignment.Center,StringAlignment.Center,false);
       }
     }
-    UiWrap(g,sizeAccurate?keepData?"已默认勾选：卸载将一并清除安装目录内的安卓设备、应用与存档（实际占用约 "+uninstallDataGb+" GB）":"已取消勾选：卸载仅移除主程序，保留您的设备与应用数据（实际占用约 "+uninstallDataGb+" GB）":"实际占用暂不可读取；本次不会删除设备与用户数据",tiny,CSubText,RC(146,248,498,40));
-    UiLeft(g,keepData?"如需保留设备与游戏进度，请取消上方勾选":"保留的数据可稍后重新安装恢复或手动清理",tiny,CHintText,RC(146,294,498,20));
+    UiWrap(g,sizeAccurate?deleteData?"已默认勾选：卸载将一并清除安装目录内的安卓设备、应用与存档（实际占用约 "+uninstallDataGb+" GB）":"已取消勾选：卸载仅移除主程序，保留您的设备与应用数据（实际占用约 "+uninstallDataGb+" GB）":"实际占用暂不可读取；本次不会删除设备与用户数据",tiny,CSubText,RC(146,248,498,40));
+    UiLeft(g,deleteData?"如需保留设备与游戏进度，请取消上方勾选":"保留的数据可稍后重新安装恢复或手动清理",tiny,CHintText,RC(146,294,498,20));
   }
   using (SolidBrush d=new SolidBrush(CFooterLine)) g.FillRectangle(d,RC(36,384,688,1));
   DrawSpecOutlineButton(g,uninstallCancelRect,"取消");

@@ -220,10 +220,10 @@ internal static class ArchiveFileManifestVerifier
             // caller's stream open when the ZipArchive is disposed.
             archive.Position = 0;
             HashSet<string> seenFile = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            using (ZipArchive z = new ZipArchive(archive, ZipArchiveMode.Read, true))
+            using (ZipArchive zip = new ZipArchive(archive, ZipArchiveMode.Read, true))
             {
                 byte[] buffer = new byte[1024 * 1024];
-                foreach (ZipArchiveEntry entry in z.Entries)
+                foreach (ZipArchiveEntry entry in zip.Entries)
                 {
                     string rawName = (entry.FullName ?? "").Replace('\\', '/');
                     // Directory entries need not be listed.
@@ -259,13 +259,13 @@ internal static class ArchiveFileManifestVerifier
                             total += n;
                         }
                         sha.TransformFinalBlock(buffer, 0, 0);
-                        StringBuilder hx = new StringBuilder(64);
-                        byte[] h = sha.Hash;
-                        for (int bi = 0; bi < h.Length; bi++)
+                        StringBuilder hex = new StringBuilder(64);
+                        byte[] digest = sha.Hash;
+                        for (int i = 0; i < digest.Length; i++)
                         {
-                            hx.Append(h[bi].ToString("x2", CultureInfo.InvariantCulture));
+                            hex.Append(digest[i].ToString("x2", CultureInfo.InvariantCulture));
                         }
-                        actualSha = hx.ToString();
+                        actualSha = hex.ToString();
                     }
                     if (total != want.bytes
                         || !string.Equals(actualSha, want.sha256.Trim(), StringComparison.OrdinalIgnoreCase))
@@ -355,12 +355,12 @@ internal static class ArchiveFileManifestVerifier
                         // disposed in finally.
                         openZip = ZipFile.OpenRead(outerZip);
                     }
-                    ZipArchiveEntry ze = openZip.GetEntry(entryPath);
+                    ZipArchiveEntry zipEntry = openZip.GetEntry(entryPath);
                     // Length is the uncompressed size. Empty or oversized entries are skipped and
                     // fall through to the loose folder.
-                    if (ze != null && ze.Length > 0 && ze.Length <= MaxFileManifestBytes)
+                    if (zipEntry != null && zipEntry.Length > 0 && zipEntry.Length <= MaxFileManifestBytes)
                     {
-                        using (Stream s = ze.Open())
+                        using (Stream s = zipEntry.Open())
                         using (MemoryStream ms = new MemoryStream())
                         {
                             s.CopyTo(ms);

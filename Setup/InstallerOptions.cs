@@ -370,7 +370,7 @@ sealed class InstallerOptions
     {
         Dictionary<string, string> map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         bool requestSilent = false;
-        bool requestSystemIntegrationEnabled = false;
+        bool requestSystemIntegrationDisabled = false;
         bool requestInstallDir = false;
 
         foreach (string arg in args)
@@ -392,7 +392,7 @@ sealed class InstallerOptions
                     if (string.Equals(key, "silent", StringComparison.OrdinalIgnoreCase))
                         requestSilent = string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
                     if (string.Equals(key, "system-integration", StringComparison.OrdinalIgnoreCase))
-                        requestSystemIntegrationEnabled = string.Equals(value, "false", StringComparison.OrdinalIgnoreCase);
+                        requestSystemIntegrationDisabled = string.Equals(value, "false", StringComparison.OrdinalIgnoreCase);
                     if (string.Equals(key, "install-dir", StringComparison.OrdinalIgnoreCase))
                         requestInstallDir = !string.IsNullOrWhiteSpace(value);
                 }
@@ -403,7 +403,7 @@ sealed class InstallerOptions
                     if (string.Equals(key, "silent", StringComparison.OrdinalIgnoreCase))
                         requestSilent = false;
                     if (string.Equals(key, "system-integration", StringComparison.OrdinalIgnoreCase))
-                        requestSystemIntegrationEnabled = false;
+                        requestSystemIntegrationDisabled = false;
                     if (string.Equals(key, "install-dir", StringComparison.OrdinalIgnoreCase))
                         requestInstallDir = false;
                 }
@@ -426,7 +426,7 @@ sealed class InstallerOptions
         options.PerformanceDiagnosticsRequested = map.ContainsKey("performance-diagnostics");
         options.PerformanceDiagnosticsPath = Get(map, "performance-diagnostics", "").Trim().Trim('"');
         options.PerformanceDiagnosticsSilentExplicit = requestSilent;
-        options.PerformanceDiagnosticsSystemIntegrationExplicit = requestSystemIntegrationEnabled;
+        options.PerformanceDiagnosticsSystemIntegrationExplicit = requestSystemIntegrationDisabled;
         options.PerformanceDiagnosticsInstallDirExplicit = requestInstallDir;
         options.SelfCheckPath = Get(map, "selfcheck", "");
         options.EnableWindowsAcceleration = IsTrue(Get(map, "enable-windows-acceleration", ""));

@@ -46,10 +46,9 @@ internal sealed class RemoteContainerIndex {
                 if (k == null) return false;
                 object proxyEnable = k.GetValue("ProxyEnable");
                 // A missing or non-integer ProxyEnable counts as disabled.
-                int pe = (proxyEnable is int) ? (int)proxyEnable : 0;
-                object autoCfg = k.GetValue("AutoConfigURL");
-                string pacUrl = (autoCfg as string);
-                if (pe == 0 && String.IsNullOrWhiteSpace(pacUrl))
+                int proxyEnableValue = (proxyEnable is int) ? (int)proxyEnable : 0;
+                string pacUrl = k.GetValue("AutoConfigURL") as string;
+                if (proxyEnableValue == 0 && String.IsNullOrWhiteSpace(pacUrl))
                     return true;
             }
         } catch {}
@@ -104,22 +103,22 @@ internal sealed class RemoteContainerIndex {
             // body is not read.
             if (resp.StatusCode != HttpStatusCode.PartialContent)
                 throw new IOException("REMOTE_CONTAINER_RANGE_UNSUPPORTED:" + ((int)resp.StatusCode).ToString(CultureInfo.InvariantCulture));
-            string cr = resp.Headers["Content-Range"] ?? "";
-            Match m = Regex.Match(cr, @"^bytes\s+(\d+)-(\d+)/(\d+)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            string contentRange = resp.Headers["Content-Range"] ?? "";
+            Match m = Regex.Match(contentRange, @"^bytes\s+(\d+)-(\d+)/(\d+)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             if (!m.Success)
                 throw new IOException("REMOTE_CONTAINER_CONTENT_RANGE_INVALID");
-            long s = Int64.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
-            long e = Int64.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
+            long rangeStart = Int64.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+            long rangeEnd = Int64.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
             totalLength = Int64.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture);
             // Only the start must match. The end may be earlier than requested, so callers check
             // buffer lengths.
-            if (s != start || e < s)
+            if (rangeStart != start || rangeEnd < rangeStart)
                 throw new IOException("REMOTE_CONTAINER_CONTENT_RANGE_MISMATCH");
-            using (Stream ios = resp.GetResponseStream())
+            using (Stream responseStream = resp.GetResponseStream())
             using (MemoryStream ms = new MemoryStream()) {
                 byte[] buf = new byte[65536];
                 int r;
-                while ((r = ios.Read(buf, 0, buf.Length)) > 0) {
+                while ((r = responseStream.Read(buf, 0, buf.Length)) > 0) {
                     ms.Write(buf, 0, r);
                     // Slices are capped at 4 MB.
                     if (ms.Length > 4 * 1024 * 1024) // metadata slices only
@@ -261,15 +260,15 @@ internal sealed class RemoteContainerIndex {
         // A non-negative DataOffset is treated as already resolved.
         if (member.DataOffset >= 0) return member.DataOffset;
         string finalUrl; string etag; long total;
-        byte[] lh = FetchRangeBytes(FinalUrl, member.LocalHeaderOffset, member.LocalHeaderOffset + 29, ETag,
+        byte[] localHeader = FetchRangeBytes(FinalUrl, member.LocalHeaderOffset, member.LocalHeaderOffset + 29, ETag,
             out finalUrl, out etag, out total, activeProxyMode, activeBypassCache);
-        if (lh.Length < 30 || BitConverter.ToUInt32(lh, 0) != 0x04034b50)
+        if (localHeader.Length < 30 || BitConverter.ToUInt32(localHeader, 0) != 0x04034b50)
             throw new InvalidDataException("REMOTE_CONTAINER_LOCAL_HEADER_INVALID:" + member.Name);
-        int nl = BitConverter.ToUInt16(lh, 26);
-        int el = BitConverter.ToUInt16(lh, 28);
+        int nameLength = BitConverter.ToUInt16(localHeader, 26);
+        int extraLength = BitConverter.ToUInt16(localHeader, 28);
         // Name and extra lengths are read from the local header because they may differ from the
         // central directory copy. The fixed part of the local header is 30 bytes.
-        member.DataOffset = member.LocalHeaderOffset + 30 + nl + el;
+        member.DataOffset = member.LocalHeaderOffset + 30 + nameLength + extraLength;
         return member.DataOffset;
     }
 
@@ -316,19 +315,19 @@ internal sealed class RemoteContainerIndex {
             throw new InvalidDataException("REMOTE_CONTAINER_SMALL_MEMBER_TOO_LARGE:" + entryName);
         // The slack covers the 30-byte fixed header, the name and up to 128 bytes of extra field.
         // For "latest.json" (11 bytes) at offset 5000 with CompSize 1000, that is 169 bytes of
-        // slack and he = 5000 + 169 + 1000 - 1 = 6168.
+        // slack and rangeEnd = 5000 + 169 + 1000 - 1 = 6168.
         int headerSlack = 30 + Encoding.UTF8.GetByteCount(m.Name) + 128;
-        long hs = m.LocalHeaderOffset;
+        long headerStart = m.LocalHeaderOffset;
         // Clamped so the range never runs past the last byte of the file.
-        long he = Math.Min(FileSize - 1, hs + headerSlack + m.CompSize - 1);
+        long rangeEnd = Math.Min(FileSize - 1, headerStart + headerSlack + m.CompSize - 1);
         string finalUrl; string etag; long total;
-        byte[] combined = FetchRangeBytes(FinalUrl, hs, he, ETag, out finalUrl, out etag, out total, activeProxyMode, activeBypassCache);
+        byte[] combined = FetchRangeBytes(FinalUrl, headerStart, rangeEnd, ETag, out finalUrl, out etag, out total, activeProxyMode, activeBypassCache);
         if (combined.Length < 30 || BitConverter.ToUInt32(combined, 0) != 0x04034b50)
             throw new InvalidDataException("REMOTE_CONTAINER_LOCAL_HEADER_INVALID:" + m.Name);
-        int nl = BitConverter.ToUInt16(combined, 26);
-        int el = BitConverter.ToUInt16(combined, 28);
-        int dataOff = 30 + nl + el;
-        m.DataOffset = hs + dataOff;
+        int nameLength = BitConverter.ToUInt16(combined, 26);
+        int extraLength = BitConverter.ToUInt16(combined, 28);
+        int dataOff = 30 + nameLength + extraLength;
+        m.DataOffset = headerStart + dataOff;
         // A local extra field longer than the 128-byte slack leaves the data incomplete, so the
         // payload is fetched again from the now-known DataOffset.
         if (dataOff + m.CompSize <= combined.Length)
@@ -344,7 +343,7 @@ internal sealed class RemoteContainerIndex {
         // 1) When all requested members lie in one compact span (<= 512KB), fetch it with
         //    a single ranged read.
         RemoteContainerMember[] members = new RemoteContainerMember[entryNames.Length];
-        long minL = Int64.MaxValue, maxE = -1;
+        long spanStart = Int64.MaxValue, spanEnd = -1;
         for (int i = 0; i < entryNames.Length; i++) {
             RemoteContainerMember m;
             if (!Entries.TryGetValue(entryNames[i], out m))
@@ -352,28 +351,28 @@ internal sealed class RemoteContainerIndex {
             if (m.CompSize <= 0 || m.CompSize > 2 * 1024 * 1024)
                 throw new InvalidDataException("REMOTE_CONTAINER_SMALL_MEMBER_TOO_LARGE:" + entryNames[i]);
             members[i] = m;
-            int hs = 30 + Encoding.UTF8.GetByteCount(m.Name) + 128;
-            if (m.LocalHeaderOffset < minL) minL = m.LocalHeaderOffset;
-            long me = Math.Min(FileSize - 1, m.LocalHeaderOffset + hs + m.CompSize - 1);
-            if (me > maxE) maxE = me;
+            int headerSlack = 30 + Encoding.UTF8.GetByteCount(m.Name) + 128;
+            if (m.LocalHeaderOffset < spanStart) spanStart = m.LocalHeaderOffset;
+            long memberEnd = Math.Min(FileSize - 1, m.LocalHeaderOffset + headerSlack + m.CompSize - 1);
+            if (memberEnd > spanEnd) spanEnd = memberEnd;
         }
         // A single read is used only when the whole span from the first header to the last member
         // end is at most 512 KB.
-        if (minL >= 0 && maxE >= minL && maxE - minL + 1 <= 512 * 1024) {
-            string fUrlB; string etagB; long totalB;
-            byte[] combined = FetchRangeBytes(FinalUrl, minL, maxE, ETag,
-                out fUrlB, out etagB, out totalB, activeProxyMode, activeBypassCache);
+        if (spanStart >= 0 && spanEnd >= spanStart && spanEnd - spanStart + 1 <= 512 * 1024) {
+            string finalUrl; string etag; long total;
+            byte[] combined = FetchRangeBytes(FinalUrl, spanStart, spanEnd, ETag,
+                out finalUrl, out etag, out total, activeProxyMode, activeBypassCache);
             bool coalesceOk = true;
             for (int i = 0; i < members.Length; i++) {
                 RemoteContainerMember m = members[i];
-                long off = m.LocalHeaderOffset - minL;
+                long off = m.LocalHeaderOffset - spanStart;
                 // Any header or length problem abandons the single read and falls through to
                 // per-member fetches, which overwrite any results already filled in.
                 if (off < 0 || off + 30 > combined.Length || BitConverter.ToUInt32(combined, (int)off) != 0x04034b50) { coalesceOk = false; break; }
-                int nlB = BitConverter.ToUInt16(combined, (int)off + 26);
-                int elB = BitConverter.ToUInt16(combined, (int)off + 28);
-                long dataOffAbs = off + 30 + nlB + elB;
-                m.DataOffset = m.LocalHeaderOffset + 30 + nlB + elB;
+                int nameLength = BitConverter.ToUInt16(combined, (int)off + 26);
+                int extraLength = BitConverter.ToUInt16(combined, (int)off + 28);
+                long dataOffAbs = off + 30 + nameLength + extraLength;
+                m.DataOffset = m.LocalHeaderOffset + 30 + nameLength + extraLength;
                 if (dataOffAbs + m.CompSize > combined.Length) { coalesceOk = false; break; }
                 results[i] = DecodeMemberPayload(m, combined, (int)dataOffAbs, (int)m.CompSize);
             }
@@ -426,7 +425,7 @@ internal sealed class RemoteContainerIndex {
                 if (attempt > 0) System.Threading.Thread.Sleep(attempt == 1 ? 300 : 600);
                 RemoteContainerIndex idx = FetchIndex(rawUrl, allowLoopbackHttp, proxyModes[attempt], bypassSchedule[attempt]);
                 byte[][] batch = idx.FetchSmallMembersBatch(new string[] { "latest.json", "legal/user-agreement.txt", "legal/privacy-policy.txt" });
-                byte[] latest = batch[0], ua = batch[1], pp = batch[2];
+                byte[] latest = batch[0], userAgreement = batch[1], privacyPolicy = batch[2];
                 // Land the three files in a temp ZIP so LegalBundle can read them with the
                 // local ZIP reader.
                 string frame = Path.Combine(Path.GetTempPath(), "99sim-remote-meta-" + Guid.NewGuid().ToString("N") + ".99sim");
@@ -437,8 +436,8 @@ internal sealed class RemoteContainerIndex {
                 using (FileStream fs = new FileStream(frame, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
                 using (ZipArchive zip = new ZipArchive(fs, ZipArchiveMode.Create, false, Encoding.UTF8)) {
                     WriteZipBytes(zip, "latest.json", latest);
-                    WriteZipBytes(zip, "legal/user-agreement.txt", ua);
-                    WriteZipBytes(zip, "legal/privacy-policy.txt", pp);
+                    WriteZipBytes(zip, "legal/user-agreement.txt", userAgreement);
+                    WriteZipBytes(zip, "legal/privacy-policy.txt", privacyPolicy);
                 }
                 byte[] frameBytes;
                 bundle = LegalBundle.LoadFromContainer(frame, out frameBytes);

@@ -7,7 +7,7 @@ using System.Web.Script.Serialization;
 
 // static class SelfCheck
 // 无人值守的行为自检（不出 UI）。
-// 做完各项检查，把结果 JSON 写到 --sc-out 指定文件。
+// 做完各项检查，把结果 JSON 写到 --selfcheck 指定文件。
 internal static class SelfCheck
 {
     /// <summary>
@@ -17,53 +17,53 @@ internal static class SelfCheck
     /// </summary>
     public static void Run(InstallerOptions options)
     {
-        Dictionary<string, object> r = new Dictionary<string, object>();
-        r["installerVersion"] = InstallGuards.InstallerVersion;
+        Dictionary<string, object> report = new Dictionary<string, object>();
+        report["installerVersion"] = InstallGuards.InstallerVersion;
         // For the local-container source, Manifest points at an extracted copy that is deleted in
         // the finally below, so a fixed label is reported instead.
-        r["manifestPath"] = string.Equals(options.ManifestSource, "local-container", StringComparison.Ordinal)
+        report["manifestPath"] = string.Equals(options.ManifestSource, "local-container", StringComparison.Ordinal)
             ? "embedded:latest.json" : options.Manifest;
-        r["manifestSource"] = options.ManifestSource;
-        r["installDir"] = options.InstallDir;
-        r["previewMode"] = options.PreviewMode;
-        r["mode"] = options.UninstallPurge ? "uninstall-purge" : (options.Uninstall ? "uninstall" : "install");
-        r["selfName"] = Path.GetFileName(Application.ExecutablePath);
-        r["root"] = options.Root ?? "";
+        report["manifestSource"] = options.ManifestSource;
+        report["installDir"] = options.InstallDir;
+        report["previewMode"] = options.PreviewMode;
+        report["mode"] = options.UninstallPurge ? "uninstall-purge" : (options.Uninstall ? "uninstall" : "install");
+        report["selfName"] = Path.GetFileName(Application.ExecutablePath);
+        report["root"] = options.Root ?? "";
         // This value is replaced if loading the manifest below throws.
         if (!string.IsNullOrWhiteSpace(options.ManifestResolutionError))
         {
-            r["manifestError"] = options.ManifestResolutionError;
+            report["manifestError"] = options.ManifestResolutionError;
         }
 
         try
         {
             options.RequireLegalAdmission();
             LegalBundle legal = options.CandidateLegalBundle;
-            r["legalBundleLoaded"] = legal != null;
+            report["legalBundleLoaded"] = legal != null;
             if (legal != null)
             {
-                r["legalChannel"] = legal.Channel;
-                r["legalBundleId"] = legal.BundleId;
-                r["legalStatus"] = legal.Status;
-                r["legalAudience"] = legal.Audience;
+                report["legalChannel"] = legal.Channel;
+                report["legalBundleId"] = legal.BundleId;
+                report["legalStatus"] = legal.Status;
+                report["legalAudience"] = legal.Audience;
                 List<Dictionary<string, object>> legalDocs = new List<Dictionary<string, object>>();
                 foreach (LegalDocument doc in legal.Documents)
                 {
-                    Dictionary<string, object> ld = new Dictionary<string, object>();
-                    ld["id"] = doc.Id;
-                    ld["entry"] = doc.Entry;
-                    ld["size"] = doc.Bytes.Length;
-                    ld["sha256"] = doc.Sha256;
-                    ld["text"] = doc.Text;
-                    legalDocs.Add(ld);
+                    Dictionary<string, object> legalDocument = new Dictionary<string, object>();
+                    legalDocument["id"] = doc.Id;
+                    legalDocument["entry"] = doc.Entry;
+                    legalDocument["size"] = doc.Bytes.Length;
+                    legalDocument["sha256"] = doc.Sha256;
+                    legalDocument["text"] = doc.Text;
+                    legalDocs.Add(legalDocument);
                 }
-                r["legalDocuments"] = legalDocs;
+                report["legalDocuments"] = legalDocs;
             }
         }
         catch (InvalidDataException legalException)
         {
-            r["legalBundleLoaded"] = false;
-            r["legalError"] = legalException.Message;
+            report["legalBundleLoaded"] = false;
+            report["legalError"] = legalException.Message;
         }
 
         try
@@ -79,65 +79,64 @@ internal static class SelfCheck
                 {
                     manifestText = File.ReadAllText(options.Manifest, Encoding.UTF8);
                 }
-                JavaScriptSerializer ser = new JavaScriptSerializer();
-                InstallerManifest m = ser.Deserialize<InstallerManifest>(manifestText);
-                r["manifestLoaded"] = m != null;
+                InstallerManifest m = new JavaScriptSerializer().Deserialize<InstallerManifest>(manifestText);
+                report["manifestLoaded"] = m != null;
                 if (m != null)
                 {
-                    r["manifestVersion"] = m.version;
-                    r["packageCount"] = m.GetPackages().Count;
-                    r["contractErrors"] = InstallGuards.ValidateManifest(m);
+                    report["manifestVersion"] = m.version;
+                    report["packageCount"] = m.GetPackages().Count;
+                    report["contractErrors"] = InstallGuards.ValidateManifest(m);
 
                     List<Dictionary<string, object>> locals = new List<Dictionary<string, object>>();
                     foreach (PackageInfo pkg in m.GetPackages())
                     {
-                        string lp = InstallerForm.ResolveLocalPackagePath(pkg.url);
-                        string localSource = string.IsNullOrEmpty(lp) ? "none" : "loose";
+                        string localPath = InstallerForm.ResolveLocalPackagePath(pkg.url);
+                        string localSource = string.IsNullOrEmpty(localPath) ? "none" : "loose";
                         string containerEntry = "";
                         // A loose file next to the package URL wins. Only when none resolves is a
                         // container beside the executable searched, with the URL as the entry
                         // name.
-                        if (string.IsNullOrEmpty(lp))
+                        if (string.IsNullOrEmpty(localPath))
                         {
                             string exeDir = Path.GetDirectoryName(Application.ExecutablePath);
                             string container = InstallerOptions.FindContainerContaining(exeDir, pkg.url);
                             if (!string.IsNullOrEmpty(container))
                             {
-                                lp = container;
+                                localPath = container;
                                 localSource = "container";
                                 containerEntry = pkg.url;
                             }
                         }
-                        Dictionary<string, object> lo = new Dictionary<string, object>();
-                        lo["id"] = pkg.id;
-                        lo["url"] = pkg.url;
-                        lo["localResolved"] = !string.IsNullOrEmpty(lp);
-                        lo["localPath"] = lp;
-                        lo["localSource"] = localSource;
-                        lo["containerEntry"] = containerEntry;
-                        locals.Add(lo);
+                        Dictionary<string, object> localPackage = new Dictionary<string, object>();
+                        localPackage["id"] = pkg.id;
+                        localPackage["url"] = pkg.url;
+                        localPackage["localResolved"] = !string.IsNullOrEmpty(localPath);
+                        localPackage["localPath"] = localPath;
+                        localPackage["localSource"] = localSource;
+                        localPackage["containerEntry"] = containerEntry;
+                        locals.Add(localPackage);
                     }
-                    r["localPackages"] = locals;
+                    report["localPackages"] = locals;
                 }
             }
             else
             {
-                r["manifestLoaded"] = false;
+                report["manifestLoaded"] = false;
             }
         }
         catch (Exception ex)
         {
-            r["manifestError"] = ex.Message;
+            report["manifestError"] = ex.Message;
         }
 
         // 8589934592 = 8 × 1024³ bytes, i.e. 8 GiB. A null verdict means the target passed.
-        string tv = InstallGuards.ValidateInstallTarget(options.InstallDir, 8589934592L);
-        r["targetVerdict"] = tv == null ? "ok" : tv;
-        r["ownedProcess"] = InstallGuards.FindOwnedProcess(options.InstallDir);
-        r["orphanRoot"] = InstallGuards.HasOrphanRoot(options.InstallDir);
+        string targetVerdict = InstallGuards.ValidateInstallTarget(options.InstallDir, 8589934592L);
+        report["targetVerdict"] = targetVerdict == null ? "ok" : targetVerdict;
+        report["ownedProcess"] = InstallGuards.FindOwnedProcess(options.InstallDir);
+        report["orphanRoot"] = InstallGuards.HasOrphanRoot(options.InstallDir);
         try
         {
-            r["versionRetention"] = GenerationJson.ParseObject(
+            report["versionRetention"] = GenerationJson.ParseObject(
                 GenerationRetirement.Inspect(
                     options.InstallDir,
                     () => InstallGuards.ProbeRetirementConsumers(options.InstallDir)));
@@ -146,17 +145,17 @@ internal static class SelfCheck
         {
             // A retention failure is reported as "HOLD:" plus the exception type name rather than
             // dropping the report.
-            r["versionRetention"] = "HOLD:" + versionRetentionException.GetType().Name;
+            report["versionRetention"] = "HOLD:" + versionRetentionException.GetType().Name;
         }
 
         // 顺带记一下目标路径所在卷的格式与可用空间。
         try
         {
             DriveInfo di = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(options.InstallDir)));
-            r["driveFormat"] = di.DriveFormat;
+            report["driveFormat"] = di.DriveFormat;
             // Integer division truncates, so 8.9 GiB free reports 8. If the drive cannot be read,
             // both keys are left out.
-            r["driveFreeGb"] = di.AvailableFreeSpace / (1024L * 1024L * 1024L);
+            report["driveFreeGb"] = di.AvailableFreeSpace / (1024L * 1024L * 1024L);
         }
         catch
         {
@@ -165,7 +164,7 @@ internal static class SelfCheck
         try
         {
             // UTF8Encoding(false) writes no BOM.
-            File.WriteAllText(options.SelfCheckPath, new JavaScriptSerializer().Serialize(r), new UTF8Encoding(false));
+            File.WriteAllText(options.SelfCheckPath, new JavaScriptSerializer().Serialize(report), new UTF8Encoding(false));
         }
         finally
         {
