@@ -144,7 +144,7 @@ internal sealed class GenerationConsumerReferences : IDisposable
         FileStream stream;bool reused=held.TryGetValue(path,out stream);
         if(!reused)stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read);
         // This is true when the handle belongs to held, so the finally block must not dispose it.
-        bool returned=reused;
+        bool retained=reused;
         try
         {
             // A held handle is reused from an earlier read and must be rewound.
@@ -155,13 +155,13 @@ internal sealed class GenerationConsumerReferences : IDisposable
             {
                 Require(held.Count<2048,"HOLD_CONSUMER_HANDLE_LIMIT");
                 held.Add(path,stream);
-                returned=true;
+                retained=true;
             }
             T value=reader(stream);
             Require(GenerationFileIdentity.CaptureImmutableFile(path)==before,"HOLD_CONSUMER_FILE_CHANGED");
             return value;
         }
-        finally{if(!returned)stream.Dispose();}
+        finally{if(!retained)stream.Dispose();}
     }
     private static byte[] Bytes(Stream stream,int count)
     {
@@ -398,7 +398,7 @@ internal sealed class GenerationConsumerReferences : IDisposable
     {
         List<string> values=new List<string>();
         // Keys match case-insensitively after trimming, and Trim also drops a trailing '\r'.
-        foreach(string raw in Utf8.GetString(Small(path)).Split('\n')){int e=raw.IndexOf('=');if(e>0&&raw.Substring(0,e).Trim().Equals(key,StringComparison.OrdinalIgnoreCase))values.Add(raw.Substring(e+1).Trim());}
+        foreach(string raw in Utf8.GetString(Small(path)).Split('\n')){int split=raw.IndexOf('=');if(split>0&&raw.Substring(0,split).Trim().Equals(key,StringComparison.OrdinalIgnoreCase))values.Add(raw.Substring(split+1).Trim());}
         Require(!exactlyOne||values.Count==1,"HOLD_INI_REFERENCE_UNKNOWN");
         return values.ToArray();
     }
@@ -415,7 +415,7 @@ internal sealed class GenerationConsumerReferences : IDisposable
     {
         foreach(string raw in Utf8.GetString(Small(path)).Split('\n'))
         {
-            int e=raw.IndexOf('=');if(e<=0)continue;string key=raw.Substring(0,e).Trim(),value=raw.Substring(e+1).Trim();
+            int split=raw.IndexOf('=');if(split<=0)continue;string key=raw.Substring(0,split).Trim(),value=raw.Substring(split+1).Trim();
             // GenPath runs first so that a secondary sysdir in the candidate reports KEEP. Any
             // other secondary sysdir still holds.
             if(key.StartsWith("image.sysdir.",StringComparison.OrdinalIgnoreCase)&&key!="image.sysdir.1"){GenPath(value,"KEEP_AVD_IMAGE_GENERATION");throw new Decision("HOLD_SECONDARY_IMAGE_SYSDIR");}
@@ -427,7 +427,7 @@ internal sealed class GenerationConsumerReferences : IDisposable
         bool systemPartition=false;HashSet<string> seen=new HashSet<string>(Names);
         foreach(string raw in Utf8.GetString(Small(path)).Split('\n'))
         {
-            int e=raw.IndexOf('=');if(e<1)continue;string key=raw.Substring(0,e).Trim(),value=raw.Substring(e+1).Trim();
+            int split=raw.IndexOf('=');if(split<1)continue;string key=raw.Substring(0,split).Trim(),value=raw.Substring(split+1).Trim();
             // Every key ending in "path" may appear once. disk.systemPartition.initPath must be
             // present with a non-empty value.
             if(key.EndsWith("path",StringComparison.OrdinalIgnoreCase)){Require(seen.Add(key),"HOLD_DUPLICATE_HARDWARE_REFERENCE");if(value.Length!=0){MediaPath(value,avd,"KEEP_HARDWARE_IMAGE");if(key.Equals("disk.systemPartition.initPath",StringComparison.OrdinalIgnoreCase))systemPartition=true;}}
@@ -600,12 +600,12 @@ internal sealed class GenerationConsumerReferences : IDisposable
                 if(children.Length!=0)
                 {
                     Require(Has(children,"sdk")&&Has(children,"sysimg-authority.json"),"HOLD_CACHE_AUTHORITY_UNKNOWN");
-                    var authority=Json(Path.Combine(p,"sysimg-authority.json"));string sysdimg=Normal(Field(authority,"sysimgDir"));
-                    Require(Field(authority,"generationId")==gid&&Under(sysdimg,Path.Combine(p,"sdk","system-images"))&&Regex.IsMatch(Field(authority,"fingerprint")??"","^[0-9a-f]{64}\\z"),"HOLD_CACHE_AUTHORITY_UNKNOWN");
+                    var authority=Json(Path.Combine(p,"sysimg-authority.json"));string sysimg=Normal(Field(authority,"sysimgDir"));
+                    Require(Field(authority,"generationId")==gid&&Under(sysimg,Path.Combine(p,"sdk","system-images"))&&Regex.IsMatch(Field(authority,"fingerprint")??"","^[0-9a-f]{64}\\z"),"HOLD_CACHE_AUTHORITY_UNKNOWN");
                     string cursor=Path.Combine(p,"sdk");
                     // Each directory from sdk down to sysimgDir must contain exactly one entry:
                     // the expected next segment.
-                    foreach(string expected in sysdimg.Substring(cursor.Length+1).Split('\\')){string[] chain=Children(cursor);Require(chain.Length==1&&Names.Equals(chain[0],expected),"HOLD_UNKNOWN_CACHE_CONSUMER");cursor=Path.Combine(cursor,expected);}
+                    foreach(string expected in sysimg.Substring(cursor.Length+1).Split('\\')){string[] chain=Children(cursor);Require(chain.Length==1&&Names.Equals(chain[0],expected),"HOLD_UNKNOWN_CACHE_CONSUMER");cursor=Path.Combine(cursor,expected);}
                     bool probeRuntimeRequired=false;
                     foreach(string leaf in Children(cursor))
                     {

@@ -1420,7 +1420,7 @@ internal sealed class GenerationInstallTransaction : IDisposable
         publishWatch = LogPublishStage(
             "pre-pointer-package-recheck", publishWatch);
         KeepDataInstallation.AttachForPendingAttempt(root, attemptDir);
-        GenerationAuthorityDecision initialTarget =
+        GenerationAuthorityDecision oldAuthorityBeforePublish =
             RequireExactOldAuthorityBeforePublish();
         if (thinShellMode)
         {
@@ -1433,7 +1433,7 @@ internal sealed class GenerationInstallTransaction : IDisposable
                 lease,
                 launcherTarget,
                 generationLauncher.Sha256,
-                initialTarget);
+                oldAuthorityBeforePublish);
         }
         publishWatch = LogPublishStage(
             "pre-pointer-rollback-authority-and-launch-plan", publishWatch);
@@ -1447,13 +1447,13 @@ internal sealed class GenerationInstallTransaction : IDisposable
             "intendedPointerPayload", intendedPointer.Payload,
             "intendedPointerSha256", intendedPointer.Sha256,
             "intendedPointerStagedRelativePath", RelativeToRoot(intendedPointer.Path),
-            "oldPointerIdentity", initialTarget.PointerIdentity ?? "",
+            "oldPointerIdentity", oldAuthorityBeforePublish.PointerIdentity ?? "",
             "oldInstallReceiptIdentity",
-                initialTarget.InstallReceiptIdentity ?? "",
+                oldAuthorityBeforePublish.InstallReceiptIdentity ?? "",
             "oldInstallReceiptPayload",
-                initialTarget.InstallReceiptPayload ?? "",
+                oldAuthorityBeforePublish.InstallReceiptPayload ?? "",
             "oldInstallReceiptSha256",
-                initialTarget.InstallReceiptSha256 ?? "");
+                oldAuthorityBeforePublish.InstallReceiptSha256 ?? "");
         if (thinShellMode)
         {
             publishObjects["generationLauncherIdentity"] = generationLauncher.Identity;
@@ -1494,11 +1494,11 @@ internal sealed class GenerationInstallTransaction : IDisposable
         string pointerBefore = Path.Combine(
             attemptDir, "active-generation.before.json");
         // Compare-and-swap against the revalidated old state. The expected payload is the old
-        // pointer text and the expected identity comes from initialTarget. When no generation was
+        // pointer text and the expected identity comes from oldAuthorityBeforePublish. When no generation was
         // active, both are "".
         GenerationDurableFile.ReplaceStagedTextCas(
             pointerPath, intendedPointer, expectedOldPointer,
-            initialTarget.PointerIdentity ?? "", pointerBefore);
+            oldAuthorityBeforePublish.PointerIdentity ?? "", pointerBefore);
         Fault("after-pointer-replace");
         Fault("after-pointer-replace-before-post-verify");
         publishWatch = LogPublishStage("pointer-cas", publishWatch);
@@ -1558,11 +1558,11 @@ internal sealed class GenerationInstallTransaction : IDisposable
             "activePointerIdentity", publishedIdentity,
             "activePointerSha256", GenerationHash.File(pointerPath),
             "expectedOldInstallReceiptIdentity",
-                initialTarget.InstallReceiptIdentity ?? "",
+                oldAuthorityBeforePublish.InstallReceiptIdentity ?? "",
             "expectedOldInstallReceiptPayload",
-                initialTarget.InstallReceiptPayload ?? "",
+                oldAuthorityBeforePublish.InstallReceiptPayload ?? "",
             "expectedOldInstallReceiptSha256",
-                initialTarget.InstallReceiptSha256 ?? "",
+                oldAuthorityBeforePublish.InstallReceiptSha256 ?? "",
             "generationId", generationId,
             "intendedInstallReceiptIdentity", installReceipt.Identity,
             "intendedInstallReceiptPayload", installReceipt.Payload,
@@ -1572,8 +1572,8 @@ internal sealed class GenerationInstallTransaction : IDisposable
         string installReceiptSha =
             GenerationInstallReceipt.PublishStaged(
                 root, attemptDir, common, pointer, installReceipt,
-                initialTarget.InstallReceiptPayload ?? "",
-                initialTarget.InstallReceiptIdentity ?? "");
+                oldAuthorityBeforePublish.InstallReceiptPayload ?? "",
+                oldAuthorityBeforePublish.InstallReceiptIdentity ?? "");
         Fault("after-install-receipt-replace-before-ready");
         string installReceiptIdentity =
             GenerationFileIdentity.CaptureImmutableFile(
@@ -1890,15 +1890,15 @@ internal sealed class GenerationInstallTransaction : IDisposable
         // present, the hashes differ and the topology is unknown. If the current hash equals the
         // new pointer hash, the switch has already happened and only recovery may proceed.
         GenerationStagedText currentPointer;
-        string currentPointerText = GenerationDurableFile.TryReadImmutableText(
+        string currentPointerSha = GenerationDurableFile.TryReadImmutableText(
             Path.Combine(root, "install", "active-generation.json"), out currentPointer)
                 ? currentPointer.Sha256 : "";
         string oldPointerSha = GenerationJson.String(common, "oldPointerSha256", false);
         string expectedNewSha = GenerationJson.String(common, "newPointerSha256", false);
         bool newPointerPresent = expectedNewSha.Length > 0 &&
-            String.Equals(currentPointerText, expectedNewSha,
+            String.Equals(currentPointerSha, expectedNewSha,
                 StringComparison.OrdinalIgnoreCase);
-        bool oldPointerPresent = String.Equals(currentPointerText, oldPointerSha,
+        bool oldPointerPresent = String.Equals(currentPointerSha, oldPointerSha,
             StringComparison.OrdinalIgnoreCase);
         if (newPointerPresent)
         {
@@ -1946,7 +1946,7 @@ internal sealed class GenerationInstallTransaction : IDisposable
         }
         Append("ABORT_INTENT", Objects("reason", reason ?? "install_failed"));
         Dictionary<string, object> rolledBackEvidence = Objects(
-            "activePointerSha256", currentPointerText,
+            "activePointerSha256", currentPointerSha,
             "reason", reason ?? "install_failed");
         if (thinShellMode && launcherPointerPlan != null)
         {

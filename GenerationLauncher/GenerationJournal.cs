@@ -316,10 +316,10 @@ internal static class GenerationJournal
         foreach (string key in new string[] {"attemptId","manifestSha256","newPointerPayload","newPointerSha256","oldPointerPayload","oldPointerSha256","ownerProcessNonce"})
             common[key] = GenerationJson.String(receipt, key, key == "attemptId" || key == "ownerProcessNonce");
         GenerationThinShellBootstrapAuthority.CopyReceiptToCommon(receipt, common);
-        bool hasStep = receipt.ContainsKey("systemIntegrationPlanPayload");
+        bool hasPlan = receipt.ContainsKey("systemIntegrationPlanPayload");
         bool hasHash = receipt.ContainsKey("systemIntegrationPlanSha256");
-        if (hasStep != hasHash) throw new InvalidDataException("SYSTEM_INTEGRATION_PLAN_COMMON_INCOMPLETE");
-        if (hasStep)
+        if (hasPlan != hasHash) throw new InvalidDataException("SYSTEM_INTEGRATION_PLAN_COMMON_INCOMPLETE");
+        if (hasPlan)
         {
             common["systemIntegrationPlanPayload"] = GenerationJson.String(receipt, "systemIntegrationPlanPayload", true);
             common["systemIntegrationPlanSha256"] = GenerationJson.String(receipt, "systemIntegrationPlanSha256", true);
@@ -489,17 +489,17 @@ internal static class GenerationJournal
         foreach (string entry in entries)
         {
             string name = Path.GetFileName(entry);
-            bool required;
+            bool isDirectory;
             // An unknown name fails at once. The map value says whether the entry must be a
             // directory (true) or a file (false).
-            if (!AttemptRootEntries.TryGetValue(name, out required))
+            if (!AttemptRootEntries.TryGetValue(name, out isDirectory))
                 return "TXN_ATTEMPT_ENTRY_INVALID";
             FileAttributes attributes;
             if (!TryGetAttributes(entry, out attributes) ||
                 (attributes & FileAttributes.ReparsePoint) != 0 ||
-                ((attributes & FileAttributes.Directory) != 0) != required)
+                ((attributes & FileAttributes.Directory) != 0) != isDirectory)
                 return "TXN_ATTEMPT_ENTRY_INVALID";
-            if (required)
+            if (isDirectory)
             {
                 GenerationPath.RequirePlainDirectory(entry);
             }

@@ -34,9 +34,9 @@ internal static class GenerationMaterialRetention
     /// </summary>
     private static void PinDirectory(string path, List<IDisposable> held)
     {
-        string full = Path.GetFullPath(path); string drive = Path.GetPathRoot(full);
-        held.Add(GenerationFileIdentity.OpenPinnedDirectory(drive));
-        foreach (string part in full.Substring(drive.Length).Split(new char[] {Path.DirectorySeparatorChar}, StringSplitOptions.RemoveEmptyEntries)) { drive = Path.Combine(drive, part); held.Add(GenerationFileIdentity.OpenPinnedDirectory(drive)); }
+        string full = Path.GetFullPath(path); string current = Path.GetPathRoot(full);
+        held.Add(GenerationFileIdentity.OpenPinnedDirectory(current));
+        foreach (string part in full.Substring(current.Length).Split(new char[] {Path.DirectorySeparatorChar}, StringSplitOptions.RemoveEmptyEntries)) { current = Path.Combine(current, part); held.Add(GenerationFileIdentity.OpenPinnedDirectory(current)); }
     }
     /// <summary>
     /// Handles are released in reverse, leaf first.
@@ -152,7 +152,7 @@ internal static class GenerationMaterialRetention
         // records and as many flush records (3 × 2 × 16384 = 98304), plus one stage and one move
         // record per package. The names are counted before any record is read, so a flooded store
         // fails fast.
-        if (all.Length > 16384 * 6 + 6) { throw new InvalidDataException("PARTIAL_RECORD_COUNT_BOUND"); }
+        if (all.Length > PartialExtraction.MaximumEntries * 6 + 6) { throw new InvalidDataException("PARTIAL_RECORD_COUNT_BOUND"); }
         foreach (string path in all)
         {
             if (!Path.GetFileName(path).StartsWith("part-stage-", StringComparison.Ordinal)) { continue; }
@@ -164,7 +164,7 @@ internal static class GenerationMaterialRetention
             // The candidate must lie under this attempt's candidate.tmp/b and be in normalized
             // form, so it round-trips through GenerationPath.Relative unchanged.
             if (!candidate.StartsWith(fixedPrefix, StringComparison.Ordinal) || GenerationPath.Relative(candidate.Substring(fixedPrefix.Length)).Replace('\\', '/') != candidate.Substring(fixedPrefix.Length)) { throw new InvalidDataException("PARTIAL_CANDIDATE_SCOPE"); }
-            long entries = PartialNumber(row, "entryCount"); if (entries > 16384L) { throw new InvalidDataException("PARTIAL_ENTRY_BOUND"); }
+            long entries = PartialNumber(row, "entryCount"); if (entries > PartialExtraction.MaximumEntries) { throw new InvalidDataException("PARTIAL_ENTRY_BOUND"); }
             Dictionary<string,object> wanted = Binding(root, id); wanted["recordKind"] = "partial_extract_stage_v1"; wanted["packageId"] = package;
             wanted["archiveReceiptSha256"] = ArchiveReceipt(journal, package); wanted["stageRelativePath"] = "install/transactions/" + id + "/extract/" + package;
             wanted["stageIdentity"] = PartialIdentity(row, "stageIdentity", false); wanted["candidateRelativePath"] = candidate; wanted["entryCount"] = entries;
@@ -653,8 +653,8 @@ internal static class GenerationMaterialRetention
                         {
                             // The path is normalized under the matched slot and made relative to
                             // the root, so the delete record names the same path on every run.
-                            string safe = GenerationPath.UnderRoot(match, GenerationJson.String(file, "relativePath", true)).Substring(root.TrimEnd(Path.DirectorySeparatorChar).Length + 1).Replace('\\', '/');
-                            DeleteRow(root, attemptId, store, journal.LastReceiptSha256, sha, safe, GenerationJson.String(file, "fileIdentity", true), Convert.ToInt64(file["bytes"], CultureInfo.InvariantCulture), match, expectedIdentity, result, observer, preview, GenerationJson.String(file, "sha256", true));
+                            string relative = GenerationPath.UnderRoot(match, GenerationJson.String(file, "relativePath", true)).Substring(root.TrimEnd(Path.DirectorySeparatorChar).Length + 1).Replace('\\', '/');
+                            DeleteRow(root, attemptId, store, journal.LastReceiptSha256, sha, relative, GenerationJson.String(file, "fileIdentity", true), Convert.ToInt64(file["bytes"], CultureInfo.InvariantCulture), match, expectedIdentity, result, observer, preview, GenerationJson.String(file, "sha256", true));
                         }
                     }
                 }

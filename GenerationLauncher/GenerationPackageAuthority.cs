@@ -294,8 +294,8 @@ internal static class GenerationPackageAuthority
         GenerationComponentReference reference,
         Dictionary<string, object> evidence)
     {
-        Dictionary<string, object> binary;
-        string packageRoot = GenerationComponentReferences.Resolve(installRoot, package, reference, out binary);
+        Dictionary<string, object> currentRow;
+        string packageRoot = GenerationComponentReferences.Resolve(installRoot, package, reference, out currentRow);
         string recordedRootIdentity = GenerationJson.String(evidence, "packageRootIdentity", true);
         if (GenerationFileIdentity.Capture(packageRoot) != recordedRootIdentity)
         {

@@ -91,13 +91,13 @@ internal static class GenerationRetirement
 
     internal static List<GenerationAttemptInspection> TerminalHistory(string root)
     {
-        GenerationTransactionNamespaceInspection namespaceRows = GenerationJournal.InspectTransactionNamespace(root);
+        GenerationTransactionNamespaceInspection namespaceInspection = GenerationJournal.InspectTransactionNamespace(root);
         // A missing, corrupt or retryable transaction namespace stops everything. Without a
         // complete history no version can be shown to be unreferenced.
-        if (!namespaceRows.Exists || namespaceRows.Corrupt || namespaceRows.Retryable)
+        if (!namespaceInspection.Exists || namespaceInspection.Corrupt || namespaceInspection.Retryable)
             throw new InvalidDataException("RETIREMENT_HISTORY_UNKNOWN");
         var terminal = new List<GenerationAttemptInspection>();
-        foreach (string directory in namespaceRows.Attempts)
+        foreach (string directory in namespaceInspection.Attempts)
         {
             GenerationAttemptInspection attempt = GenerationJournal.Inspect(directory);
             // One attempt that recovery may still act on makes every version ineligible, so the
@@ -176,13 +176,13 @@ internal static class GenerationRetirement
             GenerationStagedText ownershipRecord;
             Dictionary<string, object> ownership = ReadBoundOwnership(root, gid, store, attempt, ready, out ownershipRecord);
             string pointer = GenerationJson.String(attempt.LastReceipt, "newPointerPayload", true);
-            Dictionary<string, object> object_ = GenerationJson.ParseObject(pointer);
+            Dictionary<string, object> pointerObject = GenerationJson.ParseObject(pointer);
             // The published pointer must hash to its receipt value and must name this attempt,
             // this generation and the manifest hash from the ownership record.
             if (GenerationHash.Text(pointer) != GenerationJson.String(attempt.LastReceipt, "newPointerSha256", true)
-                || GenerationJson.String(object_, "publishedAttemptId", true) != attempt.AttemptId
-                || GenerationJson.String(object_, "generationId", true) != gid
-                || GenerationJson.String(object_, "generationManifestSha256", true)
+                || GenerationJson.String(pointerObject, "publishedAttemptId", true) != attempt.AttemptId
+                || GenerationJson.String(pointerObject, "generationId", true) != gid
+                || GenerationJson.String(pointerObject, "generationManifestSha256", true)
                     != GenerationJson.String(ownership, "manifestSha256", true))
                 throw new InvalidDataException("RETIREMENT_HISTORY_READER_BINDING");
             return ownership;
@@ -361,14 +361,14 @@ internal static class GenerationRetirement
                 string payload = GenerationJson.String(attempt.LastReceipt, "newPointerPayload", false);
                 // An empty new pointer payload publishes no generation, so the attempt is skipped.
                 if (payload.Length == 0) continue;
-                Dictionary<string, object> object_ = GenerationJson.ParseObject(payload);
-                string generationId = GenerationJson.String(object_, "generationId", true);
+                Dictionary<string, object> pointerObject = GenerationJson.ParseObject(payload);
+                string generationId = GenerationJson.String(pointerObject, "generationId", true);
                 // The payload must already be in canonical form. A pointer that parses but was
                 // written differently is treated as unreliable history.
-                if (!Gid.IsMatch(generationId) || GenerationJson.Canonical(object_) != payload) return "HOLD_COMPONENT_REFERENCE_HISTORY";
+                if (!Gid.IsMatch(generationId) || GenerationJson.Canonical(pointerObject) != payload) return "HOLD_COMPONENT_REFERENCE_HISTORY";
                 if (generationId == ownerGenerationId) continue;
-                string runtime = GenerationJson.String(object_, "runtimeRelativePath", true);
-                string images = GenerationJson.String(object_, "imagesRelativePath", true);
+                string runtime = GenerationJson.String(pointerObject, "runtimeRelativePath", true);
+                string images = GenerationJson.String(pointerObject, "imagesRelativePath", true);
                 // A pointer keeps the owner when either its runtime or its images path is the
                 // owner's folder or lies under it, e.g. "versions/<owner>/runtime/x". A sibling
                 // such as "runtime2" does not count.
@@ -454,14 +454,14 @@ internal static class GenerationRetirement
                     Dictionary<string, object> info = ReadBoundOwnership(root, gid, store, attempt, ready, out ownershipRecord);
                     // Consumers are checked again just before acting, then the publication
                     // rollback proof.
-                    string rollbackBlock = Consumers(root, gid, processOrResume) ?? RequirePublicationRollback(root, attempt);
+                    string publicationHold = Consumers(root, gid, processOrResume) ?? RequirePublicationRollback(root, attempt);
                     IDisposable consumerLease = null;
                     try
                     {
                         // The consumer lease is taken only when collecting. Taking it can itself
                         // return a block.
-                        if (rollbackBlock == null && collect) consumerLease = GenerationConsumerReferences.Acquire(root, gid, out rollbackBlock);
-                        if (rollbackBlock != null) decision = rollbackBlock;
+                        if (publicationHold == null && collect) consumerLease = GenerationConsumerReferences.Acquire(root, gid, out publicationHold);
+                        if (publicationHold != null) decision = publicationHold;
                         else
                         {
                             if (decision == "KEEP_ORIGINAL_ROLLBACK_SLOT")

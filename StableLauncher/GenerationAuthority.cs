@@ -317,19 +317,19 @@ internal static class GenerationAuthority
             string mainDir = PointerDirectory(decision.Root, pointer, "mainRelativePath", generationId);
             string runtimeDir = PointerDirectory(decision.Root, pointer, "runtimeRelativePath", generationId);
             string imagesDir = PointerDirectory(decision.Root, pointer, "imagesRelativePath", generationId);
-            string mainExt = FindMainExecutable(mainDir);
-            if (mainExt.Length == 0)
+            string mainExe = FindMainExecutable(mainDir);
+            if (mainExe.Length == 0)
             {
                 throw new InvalidDataException("ACTIVE_MAIN_EXECUTABLE_MISSING");
             }
 
             // Strips the generation directory prefix, e.g. "<root>\versions\<id>\main\<exe>" gives
             // "main\<exe>", the form the manifest records.
-            string mainRel = mainExt.Substring(generationDir.TrimEnd(new char[] { '\\' }).Length).TrimStart(new char[] { '\\' });
+            string mainRel = mainExe.Substring(generationDir.TrimEnd(new char[] { '\\' }).Length).TrimStart(new char[] { '\\' });
             string mainSha = GenerationTree.FindRecordedFileSha(generationDir, mainRel);
             // An empty hash means the executable is not listed in the manifest, which is treated
             // the same as a hash mismatch.
-            if (mainSha.Length == 0 || !string.Equals(mainSha, GenerationHash.File(mainExt), StringComparison.OrdinalIgnoreCase))
+            if (mainSha.Length == 0 || !string.Equals(mainSha, GenerationHash.File(mainExe), StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException("ACTIVE_MAIN_EXECUTABLE_HASH_MISMATCH");
             }
@@ -339,9 +339,7 @@ internal static class GenerationAuthority
             // executable.
             if (!string.IsNullOrEmpty(expectedExecutable))
             {
-                string e1 = Path.GetFullPath(expectedExecutable);
-                string e2 = Path.GetFullPath(mainExt);
-                if (!string.Equals(e1, e2, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(Path.GetFullPath(expectedExecutable), Path.GetFullPath(mainExe), StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidDataException("DIRECT_MAIN_BYPASS_BLOCKED");
                 }
@@ -354,7 +352,7 @@ internal static class GenerationAuthority
             decision.MainDirectory = mainDir;
             decision.RuntimeDirectory = runtimeDir;
             decision.ImagesDirectory = imagesDir;
-            decision.MainExecutable = mainExt;
+            decision.MainExecutable = mainExe;
             decision.PointerSha256 = GenerationHash.Text(pointerRaw);
             decision.ManifestSha256 = manifestSha;
             decision.PointerPayload = pointerRaw;

@@ -164,8 +164,8 @@ internal sealed class GenerationInstallTransaction : IDisposable
             if (!initial.Allowed && initial.Code != "NO_ACTIVE_GENERATION") throw new InvalidOperationException(initial.Code);
             if (initial.LegacyLayout) throw new InvalidOperationException("LEGACY_LAYOUT_ADOPTION_REQUIRED");
             GenerationRollbackSlot.ValidateNamespace(root);
-            string ownerRace = liveProcessProbe != null ? liveProcessProbe() : null;
-            if (!string.IsNullOrWhiteSpace(ownerRace)) throw new InvalidOperationException("TXN_OWNED_PROCESS_RACE_BLOCKED:" + ownerRace);
+            string liveOwner = liveProcessProbe != null ? liveProcessProbe() : null;
+            if (!string.IsNullOrWhiteSpace(liveOwner)) throw new InvalidOperationException("TXN_OWNED_PROCESS_RACE_BLOCKED:" + liveOwner);
             return new GenerationInstallTransaction(root, packages, log, faultHook, lease, initial);
         }
         catch
@@ -301,11 +301,11 @@ internal sealed class GenerationInstallTransaction : IDisposable
         // package has both an archive receipt and a tree receipt.
         if (archiveReady.Count != packages.Count || treeReady.Count != packages.Count) throw new InvalidOperationException("PACKAGE_RECEIPTS_INCOMPLETE");
         VerifyRecordedPackageAuthority(buildingCandidate);
-        GenerationPublication sealed0 = GenerationTree.Seal(buildingCandidate, packages);
-        string generationId = sealed0.GenerationId;
+        GenerationPublication sealedPublication = GenerationTree.Seal(buildingCandidate, packages);
+        string generationId = sealedPublication.GenerationId;
         // common is passed to every later journal append, so the manifest hash is set here, before
         // the first record of the publish phase.
-        common["manifestSha256"] = sealed0.ManifestSha256;
+        common["manifestSha256"] = sealedPublication.ManifestSha256;
 
         string mainPath = PointerPackagePath("app", generationId);
         string runtimePath = PointerPackagePath("runtime", generationId);
@@ -313,7 +313,7 @@ internal sealed class GenerationInstallTransaction : IDisposable
         Dictionary<string, object> pointer = new Dictionary<string, object>();
         pointer["generationId"] = generationId;
         pointer["generationManifestRelativePath"] = "versions/" + generationId + "/generation-manifest.json";
-        pointer["generationManifestSha256"] = sealed0.ManifestSha256;
+        pointer["generationManifestSha256"] = sealedPublication.ManifestSha256;
         pointer["imagesRelativePath"] = imagesPath;
         pointer["mainRelativePath"] = mainPath;
         pointer["publishedAttemptId"] = AttemptId;
@@ -347,7 +347,7 @@ internal sealed class GenerationInstallTransaction : IDisposable
         // stays inside the attempt directory.
         if (GenerationPath.TryRequireOwnedPlainDirectory(root, "versions/" + generationId))
         {
-            GenerationTree.Verify(versionDirectory, generationId, sealed0.ManifestSha256, true);
+            GenerationTree.Verify(versionDirectory, generationId, sealedPublication.ManifestSha256, true);
             Dictionary<string, object> adopted = Objects(
                 "adoption", "idempotent_existing",
                 "versionDirectoryIdentity", GenerationFileIdentity.Capture(versionDirectory),
@@ -364,7 +364,7 @@ internal sealed class GenerationInstallTransaction : IDisposable
             Directory.Move(namedCandidate, versionDirectory);
             string versionIdentity = GenerationFileIdentity.Capture(versionDirectory);
             if (!string.Equals(namedIdentity, versionIdentity, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("VERSION_RENAME_IDENTITY_MISMATCH");
-            GenerationTree.Verify(versionDirectory, generationId, sealed0.ManifestSha256, true);
+            GenerationTree.Verify(versionDirectory, generationId, sealedPublication.ManifestSha256, true);
             Append("CANDIDATE_READY", Objects("adoption", "same_volume_directory_rename", "versionDirectoryIdentity", versionIdentity, "versionPath", RelativeToRoot(versionDirectory)));
         }
         Fault("after-version-rename-before-pointer");
@@ -391,10 +391,10 @@ internal sealed class GenerationInstallTransaction : IDisposable
             Append("ROLLBACK_POINTER_READY", GenerationRollbackSlot.ReadyObjects(slot, createdSlot ? "published_new" : "verified_existing_history"));
             GenerationRollbackSlot.ValidateNamespace(root);
         }
-        GenerationTree.Verify(versionDirectory, generationId, sealed0.ManifestSha256, true);
+        GenerationTree.Verify(versionDirectory, generationId, sealedPublication.ManifestSha256, true);
         Fault("after-final-tree-verify-before-pointer");
 
-        GenerationTree.Verify(versionDirectory, generationId, sealed0.ManifestSha256, true);
+        GenerationTree.Verify(versionDirectory, generationId, sealedPublication.ManifestSha256, true);
         string publishPackageDigest = VerifyRecordedPackageAuthority(versionDirectory);
         string verifiedVersionIdentity = GenerationFileIdentity.Capture(versionDirectory);
         // The new pointer is staged, and its identity recorded in PUBLISH_INTENT, before the swap.
@@ -432,7 +432,7 @@ internal sealed class GenerationInstallTransaction : IDisposable
         Fault("after-pointer-replace");
         Fault("after-pointer-replace-before-post-verify");
 
-        GenerationTree.Verify(versionDirectory, generationId, sealed0.ManifestSha256, true);
+        GenerationTree.Verify(versionDirectory, generationId, sealedPublication.ManifestSha256, true);
         if (!string.Equals(VerifyRecordedPackageAuthority(versionDirectory), publishPackageDigest, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("PACKAGE_AUTHORITY_DIGEST_CHANGED");
         string activePointerIdentity = GenerationFileIdentity.CaptureImmutableFile(pointerPath);
         if (!string.Equals(activePointerIdentity, stagedPointer.Identity, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("PUBLISHED_POINTER_IDENTITY_MISMATCH");
@@ -488,7 +488,7 @@ internal sealed class GenerationInstallTransaction : IDisposable
             GenerationId = generationId,
             GenerationDirectory = versionDirectory,
             ManifestPath = Path.Combine(versionDirectory, "generation-manifest.json"),
-            ManifestSha256 = sealed0.ManifestSha256,
+            ManifestSha256 = sealedPublication.ManifestSha256,
             PointerPath = pointerPath,
             PointerJson = pointerJson,
             PointerSha256 = GenerationHash.Text(pointerJson)
@@ -549,8 +549,7 @@ internal sealed class GenerationInstallTransaction : IDisposable
         catch { restored = null; }
         if (restored == null || !restored.Allowed)
         {
-            bool retry = restored != null && restored.Retryable;
-            if (retry) throw new InvalidOperationException("ROLLBACK_AUTHORITY_IO_TRANSIENT");
+            if (restored != null && restored.Retryable) throw new InvalidOperationException("ROLLBACK_AUTHORITY_IO_TRANSIENT");
             GenerationJournal.MarkCorrupt(attemptDir, "TXN_ROLLBACK_FAILED_BLOCKED");
             throw new InvalidOperationException("TXN_ROLLBACK_FAILED_BLOCKED");
         }
@@ -684,8 +683,8 @@ internal sealed class GenerationInstallTransaction : IDisposable
         List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
         foreach (GenerationPackagePlan package in ordered)
         {
-            string p = GenerationPath.UnderRoot(generationRoot, package.UnpackTo);
-            string current = GenerationHash.Text(GenerationJson.Canonical(new Dictionary<string, object> { { "directories", GenerationTree.ScanDirectories(p) }, { "files", GenerationTree.ScanFiles(p) } }));
+            string packageRoot = GenerationPath.UnderRoot(generationRoot, package.UnpackTo);
+            string current = GenerationHash.Text(GenerationJson.Canonical(new Dictionary<string, object> { { "directories", GenerationTree.ScanDirectories(packageRoot) }, { "files", GenerationTree.ScanFiles(packageRoot) } }));
             string expected;
             if (!packageTreeIdentitySha.TryGetValue(package.Id, out expected) || !string.Equals(current, expected, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("PACKAGE_TREE_IDENTITY_CHANGED:" + package.Id);
             Dictionary<string, object> row = new Dictionary<string, object>();

@@ -654,15 +654,15 @@ internal static class GenerationRecovery {
         // These three hold the staged new install receipt's payload, hash and identity, or "" when
         // no INSTALL_RECEIPT_INTENT was journaled. They are written to, and compared against, the
         // failedInstallReceipt* fields of ROLLBACK_INTENT.
-        string failedPointerPayload = stagedNewReceipt == null ? "" : stagedNewReceipt.Payload;
-        string failedPointerSha = stagedNewReceipt == null ? "" : stagedNewReceipt.Sha256;
-        string failedPointerIdentity = stagedNewReceipt == null ? "" : stagedNewReceipt.Identity;
+        string failedReceiptPayload = stagedNewReceipt == null ? "" : stagedNewReceipt.Payload;
+        string failedReceiptSha = stagedNewReceipt == null ? "" : stagedNewReceipt.Sha256;
+        string failedReceiptIdentity = stagedNewReceipt == null ? "" : stagedNewReceipt.Identity;
         // Recorded before restoring, so a resumed run knows whether a failed-new copy should exist
         // in private-staging.
         string failedPointerObserved = observedNewPointer ? "present" : "absent";
         string failedReceiptObserved = observedNewReceipt ? "present" : "absent";
-        string failedReceiptPayload;
-        string failedReceiptSha;
+        string failedReceiptPayloadObserved;
+        string failedReceiptShaObserved;
         // On resume, the observations journaled in ROLLBACK_INTENT decide what counts as failed
         // new evidence. They must still agree exactly with the current intents and old snapshot;
         // the live state seen now cannot replace them.
@@ -671,8 +671,8 @@ internal static class GenerationRecovery {
             string oldReceiptPayloadObserved = GenerationJson.String(observations, "oldInstallReceiptPayload", false);
             string oldReceiptShaObserved = GenerationJson.String(observations, "oldInstallReceiptSha256", false);
             string oldReceiptIdentityObserved = GenerationJson.String(observations, "oldInstallReceiptIdentity", false);
-            failedReceiptPayload = GenerationJson.String(observations, "failedInstallReceiptPayload", false);
-            failedReceiptSha = GenerationJson.String(observations, "failedInstallReceiptSha256", false);
+            failedReceiptPayloadObserved = GenerationJson.String(observations, "failedInstallReceiptPayload", false);
+            failedReceiptShaObserved = GenerationJson.String(observations, "failedInstallReceiptSha256", false);
             failedPointerObserved = GenerationJson.String(observations, "failedPointerObserved", true);
             failedReceiptObserved = GenerationJson.String(observations, "failedInstallReceiptObserved", true);
             // Only "present" and "absent" are valid observations.
@@ -689,18 +689,18 @@ internal static class GenerationRecovery {
                 || !string.Equals(oldReceiptPayloadObserved, oldReceiptPayload, StringComparison.Ordinal)
                 || !string.Equals(oldReceiptShaObserved, oldReceiptSha, StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(oldReceiptIdentityObserved, oldReceiptIdentity, StringComparison.OrdinalIgnoreCase)
-                || !string.Equals(failedReceiptPayload, failedPointerPayload, StringComparison.Ordinal)
-                || !string.Equals(failedReceiptSha, failedPointerSha, StringComparison.OrdinalIgnoreCase)
-                || !string.Equals(GenerationJson.String(observations, "failedInstallReceiptIdentity", false), failedPointerIdentity, StringComparison.OrdinalIgnoreCase)) {
+                || !string.Equals(failedReceiptPayloadObserved, failedReceiptPayload, StringComparison.Ordinal)
+                || !string.Equals(failedReceiptShaObserved, failedReceiptSha, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(GenerationJson.String(observations, "failedInstallReceiptIdentity", false), failedReceiptIdentity, StringComparison.OrdinalIgnoreCase)) {
                 throw new InvalidDataException("ROLLBACK_INTENT_SNAPSHOT_INVALID");
             }
         } else {
             // First run: every old and failed value is journaled before any live file changes. A
             // crash after this point resumes through the ROLLBACK_INTENT branch above.
             Dictionary<string, object> rollback = new Dictionary<string, object>();
-            rollback["failedInstallReceiptIdentity"] = failedPointerIdentity ?? "";
-            rollback["failedInstallReceiptPayload"] = failedPointerPayload;
-            rollback["failedInstallReceiptSha256"] = failedPointerSha;
+            rollback["failedInstallReceiptIdentity"] = failedReceiptIdentity ?? "";
+            rollback["failedInstallReceiptPayload"] = failedReceiptPayload;
+            rollback["failedInstallReceiptSha256"] = failedReceiptSha;
             rollback["failedInstallReceiptObserved"] = failedReceiptObserved;
             rollback["failedPointerIdentity"] = stagedNewPointer.Identity;
             rollback["failedPointerObserved"] = failedPointerObserved;

@@ -312,12 +312,12 @@ internal sealed class GenerationRootLease : IDisposable
         // name. Only the first 24 hex characters of the hash are used.
         string normalized = fullRoot.ToUpperInvariant();
         string name = "Global\\99SimulatorTransaction-" + GenerationHash.Text(normalized).Substring(0, 24);
-        Mutex fileMutex = new Mutex(false, name);
+        Mutex rootMutex = new Mutex(false, name);
         bool entered = false;
         try
         {
             // A timeout of zero means a busy root fails at once instead of waiting.
-            try { entered = fileMutex.WaitOne(0, false); }
+            try { entered = rootMutex.WaitOne(0, false); }
             catch (AbandonedMutexException) { entered = true; }
             if (!entered) throw new InvalidOperationException("TRANSACTION_BUSY:MUTEX");
             string volumeRoot = Path.GetPathRoot(fullRoot);
@@ -350,7 +350,7 @@ internal sealed class GenerationRootLease : IDisposable
                 }
             }
             catch (IOException) { throw new InvalidOperationException("TRANSACTION_BUSY:LOCK_FILE"); }
-            return new GenerationRootLease(fileMutex, stream);
+            return new GenerationRootLease(rootMutex, stream);
         }
         catch
         {
@@ -358,9 +358,9 @@ internal sealed class GenerationRootLease : IDisposable
             // original exception is rethrown.
             if (entered)
             {
-                try { fileMutex.ReleaseMutex(); } catch { }
+                try { rootMutex.ReleaseMutex(); } catch { }
             }
-            fileMutex.Dispose();
+            rootMutex.Dispose();
             throw;
         }
     }

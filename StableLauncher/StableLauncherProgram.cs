@@ -15,12 +15,12 @@ internal static class StableLauncherProgram
     static int Main(string[] args)
     {
         string root = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\');
-        GenerationRootLease lifecycle = null;
+        GenerationRootLease rootLease = null;
         GenerationBootstrapDecision decision = null;
         try
         {
             // The root lease is held while the generation is inspected and main is started.
-            lifecycle = GenerationRootLease.Acquire(root);
+            rootLease = GenerationRootLease.Acquire(root);
             decision = GenerationBootstrap.Decide(root);
             if (decision.Action == "START_MAIN")
             {
@@ -70,8 +70,8 @@ internal static class StableLauncherProgram
             {
                 // The root lease is released before the coordinator starts, so the launcher does
                 // not hold it while the coordinator runs.
-                lifecycle.Dispose();
-                lifecycle = null;
+                rootLease.Dispose();
+                rootLease = null;
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = decision.CoordinatorPath;
                 psi.WorkingDirectory = Path.GetDirectoryName(decision.CoordinatorPath);
@@ -111,9 +111,9 @@ internal static class StableLauncherProgram
             {
                 try { decision.CoordinatorLease.Dispose(); } catch { }
             }
-            if (lifecycle != null)
+            if (rootLease != null)
             {
-                try { lifecycle.Dispose(); } catch { }
+                try { rootLease.Dispose(); } catch { }
             }
         }
     }
